@@ -1,0 +1,16 @@
+namespace ValdeTra.Invasions
+{
+    /// <summary>
+    /// Listed in order; zero is not a phase.
+    /// </summary>
+    internal enum InvasionPhase
+    {
+        Announced = 1,
+        Marching = 2,
+        Halfway = 3,
+        AtBase = 4,
+        Fighting = 5,
+        Repelled = 6,
+        Left = 7,
+    }
+}
