@@ -25,6 +25,9 @@ namespace ValdeTra
         internal static ConfigEntry<string> ScalesRecipe;
         internal static ConfigEntry<string> VaultRecipe;
         internal static ConfigEntry<string> ShelfRecipe;
+        internal static ConfigEntry<string> SorterRecipe;
+        internal static ConfigEntry<int> AutoCategoryReleaseMinutes;
+        internal static ConfigEntry<int> ResortCooldownMinutes;
         internal static ConfigEntry<int> RequestContractsMax;
         internal static ConfigEntry<bool> SearchEnabled;
         internal static ConfigEntry<bool> SummaryEnabled;
@@ -138,6 +141,7 @@ namespace ValdeTra
         internal static ConfigEntry<int> CelebrationMinutes;
         internal static ConfigEntry<int> CelebrationBuffMinutes;
         internal static ConfigEntry<bool> KeeperGreets;
+        internal static ConfigEntry<bool> TitlePerks;
 
         internal static ConfigSync Sync { get; private set; }
 
@@ -270,6 +274,17 @@ namespace ValdeTra
             ScalesRecipe = Add("ScalesRecipe", "FineWood:6,Bronze:4", ("Рецепт «Счётные весы» (уровень 2)", "\"Counting scales\" recipe (level 2)"), (RecipeRu, RecipeEn));
             VaultRecipe = Add("VaultRecipe", "RoundLog:10,Iron:6", ("Рецепт «Сундук-сейф» (уровень 3)", "\"Strongbox\" recipe (level 3)"), (RecipeRu, RecipeEn));
             ShelfRecipe = Add("ShelfRecipe", "FineWood:10,Silver:6", ("Рецепт «Стеллаж с картой» (уровень 4)", "\"Map shelf\" recipe (level 4)"), (RecipeRu, RecipeEn));
+            SorterRecipe = Add("SorterRecipe", "FineWood:10,BlackMetal:6", ("Рецепт «Распределитель» (уровень 5)", "\"Sorter\" recipe (level 5)"), (RecipeRu, RecipeEn));
+            AutoCategoryReleaseMinutes = Add("AutoCategoryReleaseMinutes", 10,
+                ("Авто-категория пустого сундука снимается через, минут", "An empty chest's automatic category is released after, minutes"),
+                ("Распределитель сам назначает категорию сундуку; если сундук столько простоял пустым, категория снимается.",
+                 "The sorter stamps a category on a chest by itself; a chest left empty this long loses it."),
+                new AcceptableValueRange<int>(1, 1440));
+            ResortCooldownMinutes = Add("ResortCooldownMinutes", 10,
+                ("Переразложить можно раз в, минут", "Re-sort can be run once every, minutes"),
+                ("Сколько ждать между двумя «Переразложить» на одном столе.",
+                 "How long to wait between two re-sorts of one table."),
+                new AcceptableValueRange<int>(0, 240));
             RequestContractsMax = Add("RequestContractsMax", 6,
                 ("Контрактов из заявок на доске", "Request contracts on the board"),
                 ("Со 3-го уровня стола заявки попадают на доску как групповые контракты на поставку; " +
@@ -761,6 +776,10 @@ namespace ValdeTra
                 ("Трактирщица сама заговаривает с подошедшими (у каждого игрока своё).",
                  "The innkeeper speaks to those who come near (each player decides)."),
                 null, ConfigSyncMode.ClientOnly);
+            TitlePerks = Add("TitlePerks", true,
+                ("Умения титулов", "Title perks"),
+                ("Носимый титул саги даёт свой небольшой бонус.",
+                 "The saga title a player wears gives its small perk."));
 
             Migrate();
         }

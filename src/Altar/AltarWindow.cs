@@ -146,7 +146,7 @@ namespace ValdeTra.Altar
                 float needed = Mathf.Max(1f, s != null ? s.Needed : 1f);
                 Ui.ProgressBar(box, fav / needed, Loc.T($"Благосклонность {fav:0} / {needed:0}", $"Favour {fav:0} / {needed:0}"));
                 if (s != null && s.Givers.Count > 0)
-                    Ui.Label(box, Loc.T("Дары: ", "Offerings: ") + string.Join(", ", s.Givers.Select(g => $"{g.Name} {g.Count}")), 14, Ui.Muted);
+                    Ui.Label(box, Loc.T("Дары: ", "Offerings: ") + string.Join(", ", s.Givers.Select(g => $"{g.who} {g.points}")), 14, Ui.Muted);
             }
         }
 

@@ -2,7 +2,6 @@ using BepInEx.Bootstrap;
 using ConditionalConfigSync;
 using Jotunn.Managers;
 using UnityEngine;
-using ValdeTra.Common;
 
 namespace ValdeTra.BloodMoon
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using ValdeTra.Altar;
-using ValdeTra.Common;
 using BepInEx;
 using Jotunn.Managers;
 using UnityEngine;
@@ -137,7 +136,7 @@ namespace ValdeTra.BloodMoon
             // Surviving the night is the feast people remember: give the tavern its wake.
             if (was == MoonPhase.Risen && phase == MoonPhase.None && PackConfig.Enabled.Value && PackConfig.BloodMoonEnabled.Value)
                 ValdeTra.Tavern.TavernServer.Instance?.Celebrate(
-                    Common.Loc.Both("Кровавая луна пережита", "The blood moon is survived"));
+                    Loc.Both("Кровавая луна пережита", "The blood moon is survived"));
         }
 
         private void Broadcast()

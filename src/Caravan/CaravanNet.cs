@@ -6,6 +6,71 @@ using UnityEngine;
 
 namespace ValdeTra.Caravan
 {
+    /// <summary>
+    /// One line of the stock the merchant offers, either to buy from him or to sell to him.
+    /// </summary>
+    internal sealed class OfferLine
+    {
+        public string Prefab;
+        public int Tier;          // the tier of the item
+        public int Pack;          // items per pack, trades are made in packs
+        public int Price;         // in coins, per pack
+        public int Left;          // packs still available
+        public int Magic = -1;    // enchantment rarity, -1 plain
+
+        internal void Write(ZPackage pkg)
+        {
+            pkg.Write(Prefab);
+            pkg.Write(Tier);
+            pkg.Write(Pack);
+            pkg.Write(Price);
+            pkg.Write(Left);
+            pkg.Write(Magic);
+        }
+
+        internal static OfferLine Read(ZPackage pkg, bool withMagic = true)
+            => new OfferLine { Prefab = pkg.ReadString(), Tier = pkg.ReadInt(), Pack = pkg.ReadInt(),
+                Price = pkg.ReadInt(), Left = pkg.ReadInt(), Magic = withMagic ? pkg.ReadInt() : -1 };
+
+        internal string RarityName => Magic >= 0
+            ? Loc.T(RarityRu[UnityEngine.Mathf.Min(Magic, RarityRu.Length - 1)],
+                    RarityEn[UnityEngine.Mathf.Min(Magic, RarityEn.Length - 1)]) : "";
+
+        internal static readonly string[] RarityRu = { "Магический", "Редкий", "Эпический", "Легендарный", "Мифический", "Древний" };
+        internal static readonly string[] RarityEn = { "Magic", "Rare", "Epic", "Legendary", "Mythic", "Ancient" };
+        internal static readonly string[] RarityColor = { "#9cd4ff", "#6f9cff", "#c77dff", "#ffb347", "#ff6f6f", "#e8e070" };
+    }
+
+    internal sealed class CaravanOffer
+    {
+        public System.Collections.Generic.List<OfferLine> Goods = new System.Collections.Generic.List<OfferLine>();
+        public System.Collections.Generic.List<OfferLine> Wants = new System.Collections.Generic.List<OfferLine>();
+        /// <summary>What the merchant can pay out, -1 when there is no limit.</summary>
+        public int Purse = -1;
+
+        /// <summary>How many packs of a line can be traded, given what is in the purse.</summary>
+        internal int Affordable(OfferLine line)
+            => Purse >= 0 ? Mathf.Min(line.Left, Purse / Mathf.Max(1, line.Price)) : line.Left;
+
+        internal void Write(ZPackage pkg)
+        {
+            pkg.Write(Goods.Count);
+            foreach (var l in Goods) l.Write(pkg);
+            pkg.Write(Wants.Count);
+            foreach (var l in Wants) l.Write(pkg);
+            pkg.Write(Purse);
+        }
+
+        internal static CaravanOffer Read(ZPackage pkg, bool withMagic = true, bool withPurse = true)
+        {
+            var o = new CaravanOffer();
+            int goods = pkg.ReadInt(); for (int i = 0; i < goods; i++) o.Goods.Add(OfferLine.Read(pkg, withMagic));
+            int wants = pkg.ReadInt(); for (int i = 0; i < wants; i++) o.Wants.Add(OfferLine.Read(pkg, withMagic));
+            o.Purse = withPurse ? pkg.ReadInt() : -1;
+            return o;
+        }
+    }
+
     internal static class CaravanNet
     {
         private const string StateRpc = "LC_CaravanState";
@@ -264,7 +329,7 @@ namespace ValdeTra.Caravan
             }
 
             var key = package.ReadString();
-            var offer = CaravanOffer.Read(package, buyWanted: true, sellWanted: true);
+            var offer = CaravanOffer.Read(package, withMagic: true, withPurse: true);
 
             // An offer for another caravan key is dropped. With no state yet it is kept, so an
             // offer may land before the first state.

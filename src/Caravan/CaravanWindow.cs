@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using ValdeTra.Common;
 using ValdeTra.Storage;
 using ValdeTra.UI;
 using UnityEngine;

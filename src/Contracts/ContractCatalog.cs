@@ -194,6 +194,27 @@ namespace ValdeTra.Contracts
         public string TitleEn { get; set; }
     }
 
+    // Весь каталог: файл contracts_catalog.yaml целиком. Списки никогда не null.
+    internal sealed class Catalog
+    {
+        public int Version { get; set; }
+
+        // Во сколько раз групповой контракт просит больше, чем личный.
+        public float GroupAmountMultiplier { get; set; } = 1f;
+
+        public List<CatalogTier> Tiers { get; set; } = new List<CatalogTier>();
+
+        public CatalogRewards Rewards { get; set; } = new CatalogRewards();
+
+        public List<CatalogModifier> Modifiers { get; set; } = new List<CatalogModifier>();
+
+        public List<CatalogCategory> Categories { get; set; } = new List<CatalogCategory>();
+
+        public List<CatalogChain> Chains { get; set; } = new List<CatalogChain>();
+
+        public List<CatalogWeekly> Weekly { get; set; } = new List<CatalogWeekly>();
+    }
+
     internal static class ContractKinds
     {
         // What this kind asks the player to do, and therefore what the target's
@@ -513,6 +534,17 @@ namespace ValdeTra.Contracts
         }
 
         internal static Dictionary<string, CatalogTarget> TargetsById { get; private set; } = new Dictionary<string, CatalogTarget>();
+
+        /// <summary>True when the game knows an item by this prefab name.</summary>
+        internal static bool ItemExists(string prefab) =>
+            ObjectDB.instance != null && !string.IsNullOrEmpty(prefab) && ObjectDB.instance.GetItemPrefab(prefab) != null;
+
+        /// <summary>
+        /// The coin value of one material: the tier's coins per point (1 without a tier) times the
+        /// points a material is worth.
+        /// </summary>
+        internal static float CoinsPerMaterial(Catalog catalog, CatalogTier tier) =>
+            (tier?.CoinsPerPoint ?? 1f) * catalog.Rewards.PointsPerMaterial;
 
         private sealed class CatalogCommand : Jotunn.Entities.ConsoleCommand
         {

@@ -216,7 +216,7 @@ namespace ValdeTra.Contracts
 
         private void Broadcast()
         {
-            var shared = _state.Serialize(own: true);   // the group block is the same for everyone
+            var shared = _state.Serialize(forClients: true);   // the group block is the same for everyone
             foreach (var peer in ZNet.instance.GetPeers()) SendState(peer.m_uid, PlayerIdOf(peer), shared);
             if (!ZNet.instance.IsDedicated()) SendState(ZRoutedRpc.instance.m_id, LocalPlayerId, shared);
         }
@@ -224,7 +224,7 @@ namespace ValdeTra.Contracts
         private void SendState(long peer, long playerId, byte[] shared = null)
         {
             var pkg = new ZPackage();
-            pkg.Write(shared ?? _state.Serialize(own: true));
+            pkg.Write(shared ?? _state.Serialize(forClients: true));
             _state.WriteOwn(pkg, playerId);
             ZRoutedRpc.instance.InvokeRoutedRPC(peer, "LC_ContractState", pkg);
         }
@@ -1045,7 +1045,7 @@ namespace ValdeTra.Contracts
                         player.CompletedChains.Add(contract.ChainId);
                         player.ChainContract = null;
                         player.ChainId = "";
-                        ContractNotices.Send(NoticeKind.ChainCompleted, new[] { player.PlayerId }, active, Loc.Both($"«{chain?.Name}» — награды ждут у доски", $"\"{chain?.NameEn ?? chain?.Name}\" — rewards are waiting at the board"));
+                        ContractNotices.Send(NoticeKind.ChainDone, new[] { player.PlayerId }, active, Loc.Both($"«{chain?.Name}» — награды ждут у доски", $"\"{chain?.NameEn ?? chain?.Name}\" — rewards are waiting at the board"));
                     }
                     break;
                 }

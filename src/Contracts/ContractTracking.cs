@@ -104,6 +104,17 @@ namespace ValdeTra.Contracts
                 : new System.Collections.Generic.Dictionary<long, float>();
         }
 
+        /// <summary>The same snapshot; the names the damagers had when they hit are added to names.</summary>
+        internal static System.Collections.Generic.Dictionary<long, float> DamageBy(Character creature, System.Collections.Generic.Dictionary<long, string> names)
+        {
+            var map = DamageBy(creature);
+            foreach (var id in map.Keys)
+                if (DamagerNames.TryGetValue(id, out var name)) names[id] = name;
+            return map;
+        }
+
+        private static readonly System.Collections.Generic.Dictionary<long, string> DamagerNames = new System.Collections.Generic.Dictionary<long, string>();
+
         [HarmonyPatch(typeof(Character), nameof(Character.ApplyDamage)), HarmonyPrefix]
         private static void RecordDamage(Character __instance, HitData hit)
         {
@@ -118,6 +129,7 @@ namespace ValdeTra.Contracts
             var map = Damage.GetOrCreateValue(__instance);
             map.TryGetValue(attacker.GetPlayerID(), out var sum);
             map[attacker.GetPlayerID()] = sum + hit.GetTotalDamage();
+            DamagerNames[attacker.GetPlayerID()] = attacker.GetPlayerName();
         }
 
         // ------------------ убийство ------------------

@@ -198,6 +198,15 @@ namespace ValdeTra.Legends
             catch (System.Exception e) { Plugin.Log.LogError($"Legends: death handling failed: {e}"); }
         }
 
+        /// <summary>
+        /// A player's name from the loaded players, then from the names known elsewhere, then from
+        /// the contract board's state.
+        /// </summary>
+        internal static string NameOf(long playerId, Dictionary<long, string> own, Dictionary<long, string> extra)
+            => own.TryGetValue(playerId, out var n) ? n
+             : extra.TryGetValue(playerId, out n) ? n
+             : Contracts.ContractNet.ClientState.NameOf(playerId);
+
         // Every loaded player, by id.
         internal static Dictionary<long, string> PlayerNames()
         {

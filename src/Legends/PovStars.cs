@@ -20,6 +20,12 @@ namespace ValdeTra.Legends
 
         internal static bool PovInstalled => Chainloader.PluginInfos.ContainsKey(PovGuid);
 
+        /// <summary>
+        /// Stars above the game's own maximum are kept only where PathOfValheiman is installed to
+        /// carry them; otherwise they are capped at vanillaMax.
+        /// </summary>
+        internal static int Cap(int stars, int vanillaMax) => PovInstalled ? stars : Mathf.Min(stars, vanillaMax);
+
         internal static void Apply(Character legend, int stars)
         {
             // One persistent runner hosts every coroutine, so the legend's object is not the one

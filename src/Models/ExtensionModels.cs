@@ -43,7 +43,7 @@ namespace ValdeTra.Models
             if (ModelLibrary.TryApply(prefab, "storage_vault", out _)) { return; }
             GameObject root = Kitbash.PrepareRoot(prefab, "Strongbox");
             Transform r = root.transform;
-            Transform chest = Kitbash.CopyVisual("piece_chest", r, "Chest");
+            GameObject chest = Kitbash.CopyVisual("piece_chest", r, "Chest");
             Kitbash.Fit(chest, new Vector3(0f, 0.38f, 0f), new Vector3(1.05f, 0.76f, 0.68f), 0f, true);
             Kitbash.Fit(Kitbash.CopyVisual("Iron", r, "BarA"), new Vector3(-0.22f, 0.80f, 0.04f), new Vector3(0.32f, 0.08f, 0.14f));
             // Stacked on BarA and turned 18 degrees.
@@ -84,7 +84,7 @@ namespace ValdeTra.Models
             Kitbash.Fit(Kitbash.CopyVisual("Silver", r, "Silver3"), new Vector3(0.3f, heights[2] + 0.05f, 0f), new Vector3(0.3f, 0.07f, 0.13f));
 
             // A map pinned above the top shelf:
-            GameObject map = Parchment.Create(r, "Map", null, seed: 0, style: Parchment.Style.Map);
+            GameObject map = Parchment.Create(r, "Map", null, 0, Parchment.Style.Map);
             // 0.33 above the top shelf and 0.18 behind the posts' line, turned to face the other
             // way and tilted 8 degrees.
             map.transform.localPosition = new Vector3(0f, heights[2] + 0.33f, -0.18f);
@@ -103,7 +103,7 @@ namespace ValdeTra.Models
             Transform r = root.transform;
             // The chest's lid is at 0.8.
             Kitbash.Fit(Kitbash.CopyVisual("piece_chest", r, "Chest"), new Vector3(0f, 0.4f, 0f), new Vector3(1.5f, 0.8f, 0.9f), 0f, true);
-            Transform hopper = Kitbash.CopyVisual("piece_cauldron", r, "Hopper");
+            GameObject hopper = Kitbash.CopyVisual("piece_cauldron", r, "Hopper");
             // Centered at 1.02 and 0.44 tall, the hopper's bottom is at 0.80, on the lid.
             Kitbash.Fit(hopper, new Vector3(0f, 1.02f, 0f), new Vector3(0.8f, 0.44f, 0.8f), 0f, false);
             // The chutes at x ±0.85 stand just past the chest's half width of 0.75.

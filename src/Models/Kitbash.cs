@@ -121,7 +121,7 @@ namespace ValdeTra.Models
 
         // Removes every component that is not purely visual: joints first, then
         // behaviours, then whatever is left.
-        private static void StripToVisuals(GameObject root)
+        internal static void StripToVisuals(GameObject root)
         {
             // Matching is by type name only, so any type with one of these names is kept, whatever
             // its namespace.
@@ -255,13 +255,22 @@ namespace ValdeTra.Models
 
         // Puts a part (any transform, any mesh layout) into the given bounds: longest
         // axis of the piece onto the tallest dimension asked for, and so on, then sets
-        // the measured size exactly. `spin` turns the piece about the vertical
+        // the measured size exactly. `yaw` turns the piece about the vertical
         // afterwards, `keepAxes` leaves its orientation alone and only scales each axis.
-        internal static void Fit(GameObject part, Vector3 center, Vector3 size, float spin = 0f, bool keepAxes = false)
+        // `collide` false takes off any collider the part still carries.
+        internal static void Fit(GameObject part, Vector3 center, Vector3 size, float yaw = 0f, bool keepAxes = false,
+            bool collide = true)
         {
             if ((UnityEngine.Object)part == (UnityEngine.Object)null)
             {
                 return;
+            }
+            if (!collide)
+            {
+                foreach (Collider collider in part.GetComponentsInChildren<Collider>(true))
+                {
+                    UnityEngine.Object.DestroyImmediate((UnityEngine.Object)collider, true);
+                }
             }
             Transform t = part.transform;
             // The transform is reset first so that LocalBounds measures the piece as it is, not as
@@ -312,7 +321,7 @@ namespace ValdeTra.Models
                 // a division by zero.
                 scale[axis] = ((native[axis] > 0.0001f) ? (target / native[axis]) : 1f);
             }
-            t.localRotation = Quaternion.Euler(0f, spin, 0f) * fit;
+            t.localRotation = Quaternion.Euler(0f, yaw, 0f) * fit;
             t.localScale = scale;
             // The position moves the scaled and rotated centre of the mesh bounds onto the
             // requested centre, so a piece whose pivot sits off its middle still lands where it

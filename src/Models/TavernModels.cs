@@ -173,7 +173,7 @@ namespace ValdeTra.Models
         /// frame. Inactive children are included. When no mesh exists, returns a width x height x
         /// width box resting on the origin.
         /// </summary>
-        private static Bounds BoundsIn(GameObject part, Transform space,
+        internal static Bounds BoundsIn(GameObject part, Transform space,
             float width = 1f, float height = 1f)
         {
             var toSpace = space.worldToLocalMatrix;

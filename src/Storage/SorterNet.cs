@@ -53,6 +53,7 @@ namespace ValdeTra.Storage
         /// </summary>
         internal enum Msg
         {
+            Ok = 0,
             Marked = 1,
             Unmarked,
             NoAccess,

@@ -401,7 +401,7 @@ namespace ValdeTra.Storage
                          "No room: " + what + " — mark more chests");
           break;
         default:
-          reason = SorterNet.MsgText(status) + ": " + what;
+          reason = SorterNet.MsgText(status, 0) + ": " + what;
           break;
       }
       if (!returned) reason += Loc.T("\n(возвращено в инвентарь)", "\n(returned to your inventory)");

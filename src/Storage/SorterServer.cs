@@ -1401,7 +1401,7 @@ namespace ValdeTra.Storage
                 SorterNet.SendMsg(peer, SorterNet.Msg.TooFar, 0);
                 return;
             }
-            SorterNet.Msg done = category == "" ? SorterNet.Msg.ItemCategoryCleared : SorterNet.Msg.ItemCategorySet;
+            SorterNet.Msg done = category == "" ? SorterNet.Msg.ItemCategoryAuto : SorterNet.Msg.ItemCategorySet;
             // Setting the category an item already has still gets the success reply.
             if ((StorageCategories.OverrideOf(prefab) ?? "") == category)
             {
@@ -2125,7 +2125,7 @@ namespace ValdeTra.Storage
             amount = Mathf.Min(amount, allowed);
             if (amount <= 0)
             {
-                SorterNet.SendMsg(peer, stored > 0 ? SorterNet.Msg.Reserved : SorterNet.Msg.NotFound, 0);
+                SorterNet.SendMsg(peer, stored > 0 ? SorterNet.Msg.Reserved : SorterNet.Msg.NothingToTake, 0);
                 yield break;
             }
             var locked = new List<ZDOID>();
@@ -2169,7 +2169,7 @@ namespace ValdeTra.Storage
             }
             if (given.Count == 0)
             {
-                SorterNet.SendMsg(peer, signature != null ? SorterNet.Msg.NoSuchVariant : SorterNet.Msg.Busy, 0);
+                SorterNet.SendMsg(peer, signature != null ? SorterNet.Msg.InstanceGone : SorterNet.Msg.Busy, 0);
             }
             else
             {

@@ -10,6 +10,63 @@ using YamlDotNet.Serialization.NamingConventions;
 
 namespace ValdeTra.Storage
 {
+    /// <summary>Одна категория склада из storage_categories.yaml или своя категория мира.</summary>
+    internal sealed class StorageCategory
+    {
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+
+        /// <summary>Английское имя; без него показывается Name.</summary>
+        public string NameEn { get; set; }
+
+        /// <summary>Префаб значка; варианты через «|».</summary>
+        public string Icon { get; set; }
+
+        /// <summary>Мод, к которому относится категория; пусто — игра.</summary>
+        public string Mod { get; set; }
+
+        /// <summary>Своя категория мира, заведённая игроком.</summary>
+        [YamlIgnore]
+        public bool Custom { get; set; }
+
+        public List<string> Items { get; set; } = new List<string>();
+
+        public List<string> Prefixes { get; set; } = new List<string>();
+
+        public List<string> Suffixes { get; set; } = new List<string>();
+
+        public List<StorageModSet> Mods { get; set; } = new List<StorageModSet>();
+
+        public string DisplayName => Loc.T(Name ?? Id, NameEn ?? Name ?? Id);
+    }
+
+    /// <summary>Предметы категории, которые приносит отдельный мод.</summary>
+    internal sealed class StorageModSet
+    {
+        public string Mod { get; set; }
+
+        public List<string> Items { get; set; } = new List<string>();
+
+        public List<string> Prefixes { get; set; } = new List<string>();
+
+        public List<string> Suffixes { get; set; } = new List<string>();
+    }
+
+    /// <summary>Файл storage_categories.yaml целиком.</summary>
+    internal sealed class StorageCategoryFile
+    {
+        public List<StorageCategory> Categories { get; set; } = new List<StorageCategory>();
+
+        /// <summary>Тип предмета игры → id категории.</summary>
+        public Dictionary<string, string> Types { get; set; }
+
+        /// <summary>Роль предмета ("seed", "food"…) → id категории.</summary>
+        public Dictionary<string, string> Infer { get; set; }
+
+        public string Fallback { get; set; }
+    }
+
     /// <summary>
     /// Каталог категорий склада из storage_categories.yaml: списки предметов,
     /// префиксы и суффиксы имён, наборы для отдельных модов, категории по типу

@@ -115,6 +115,9 @@ namespace ValdeTra.Storage
 
         internal Vector3 ConnectionPoint => transform.position + Vector3.up;
 
+        /// <summary>The table's ZDO id, or ZDOID.None when it has no valid view.</summary>
+        internal ZDOID ZdoId => IsValid ? _nview.GetZDO().m_uid : ZDOID.None;
+
         /// <summary>Уровень стола по его позиции, см. <see cref="StorageLevels"/> для радиуса и количества заявок.</summary>
         internal int Level => StorageLevels.LevelAt(transform.position);
         internal float Radius => StorageLevels.Radius(Level);

@@ -506,7 +506,7 @@ namespace ValdeTra.Storage
                     _searchRebuildAt = Time.unscaledTime + SearchDelay;
                 });
                 _summary = Ui.Label(bar.transform, SummaryText(), 15, Ui.Muted, TextAnchor.MiddleRight);
-                Ui.Layout(_summary.gameObject, preferredWidth: 420f);
+                Ui.Layout(_summary.gameObject, width: 420f);
                 Ui.Button(bar.transform, Loc.T("Обновить", "Refresh"), 130f, () => Rescan(force: true));
                 // Every branch sets the header height, so no tab keeps the previous tab's header.
                 SetHeaderHeight(SmallCell);  // одна строка поиска, подгоняем шапку под неё
@@ -516,11 +516,11 @@ namespace ValdeTra.Storage
             if (_tab == Tab.Requests && _creating)
             {
                 GameObject title = Ui.Row(Header, 8f);
-                Ui.Layout(Ui.Label(title.transform, Loc.T("Название:", "Title:")).gameObject, preferredWidth: 130f);
+                Ui.Layout(Ui.Label(title.transform, Loc.T("Название:", "Title:")).gameObject, width: 130f);
                 Ui.Input(title.transform, Loc.T("например, «Мост через реку»", "e.g. \"Bridge over the river\""), 0f, _newTitle,
                     v => _newTitle = v, InputField.ContentType.Standard, 60);
                 GameObject search = Ui.Row(Header, 8f);
-                Ui.Layout(Ui.Label(search.transform, Loc.T("Добавить:", "Add:")).gameObject, preferredWidth: 130f);
+                Ui.Layout(Ui.Label(search.transform, Loc.T("Добавить:", "Add:")).gameObject, width: 130f);
                 Ui.Input(search.transform, Loc.T("начните вводить название ресурса...", "start typing a resource name..."), 0f, _itemQuery,
                     v => { _itemQuery = v; Rebuild(preserveScroll: false); });
                 SetHeaderHeight(82f);
@@ -847,14 +847,14 @@ namespace ValdeTra.Storage
 
             GameObject head = Ui.Row(_detailPane, 10f);
             Ui.Icon(head.transform, item.Icon, 56f);
-            Ui.Layout(Ui.Label(head.transform, item.Name, 20, Ui.Orange).gameObject, flex: 1f);
+            Ui.Layout(Ui.Label(head.transform, item.Name, 20, Ui.Orange).gameObject, flexWidth: 1f);
             Ui.Label(_detailPane, Loc.T($"На складе: {item.Total:N0}", $"In storage: {item.Total:N0}"), 17, Color.white);
             if (_reserved.TryGetValue(item.PrefabName, out int reserved))
             {
                 Ui.Label(_detailPane, Loc.T($"В резерве под заявки: {reserved:N0}", $"Reserved for requests: {reserved:N0}"), 16, Ui.Orange);
             }
             GameObject acts = Ui.Row(_detailPane, 8f);
-            Ui.Layout(Ui.Label(acts.transform, item.Containers.Count == 1 ? Loc.T("в 1 сундуке", "in 1 chest") : Loc.T($"в сундуках: {item.Containers.Count}", $"in {item.Containers.Count} chests"), 16, Ui.Muted).gameObject, flex: 1f);
+            Ui.Layout(Ui.Label(acts.transform, item.Containers.Count == 1 ? Loc.T("в 1 сундуке", "in 1 chest") : Loc.T($"в сундуках: {item.Containers.Count}", $"in {item.Containers.Count} chests"), 16, Ui.Muted).gameObject, flexWidth: 1f);
             if (PackConfig.SearchEnabled.Value)
             {
                 Ui.Button(acts.transform, Loc.T("Где?", "Where?"), 110f, () => StartHighlight(item));
@@ -1298,7 +1298,7 @@ namespace ValdeTra.Storage
             }
 
             GameObject bar = Ui.Row(Content, 8f);
-            Ui.Layout(Ui.Label(bar.transform, Loc.T($"Складских сундуков: {chests.Count}", $"Storage chests: {chests.Count}"), 18).gameObject, flex: 1f);
+            Ui.Layout(Ui.Label(bar.transform, Loc.T($"Складских сундуков: {chests.Count}", $"Storage chests: {chests.Count}"), 18).gameObject, flexWidth: 1f);
             float wait = SorterNet.ResortWait(_table);
             // The wait is rounded up to whole minutes: 61 s shows as 2 min.
             string resort = wait > 0f ? Loc.T($"Переразложить (через {Mathf.CeilToInt(wait / 60f)} мин)", $"Re-sort (in {Mathf.CeilToInt(wait / 60f)} min)") : Loc.T("Переразложить", "Re-sort");
@@ -1340,8 +1340,8 @@ namespace ValdeTra.Storage
             GameObject head = Ui.Row(card.transform, 8f);
             Ui.Icon(head.transform, CategoryIcon(category), 34f);
             string name = category == null ? Loc.T("без категории", "no category") : category.DisplayName + (manual ? Loc.T(" (закреплено)", " (fixed)") : Loc.T(" (авто)", " (auto)"));
-            Ui.Layout(Ui.Label(head.transform, name, 17).gameObject, flex: 1f);
-            Ui.Layout(Ui.Label(head.transform, Loc.T($"{distance:0} м", $"{distance:0} m"), 15, Ui.Muted, TextAnchor.MiddleRight).gameObject, preferredWidth: 60f);
+            Ui.Layout(Ui.Label(head.transform, name, 17).gameObject, flexWidth: 1f);
+            Ui.Layout(Ui.Label(head.transform, Loc.T($"{distance:0} м", $"{distance:0} m"), 15, Ui.Muted, TextAnchor.MiddleRight).gameObject, width: 60f);
             Ui.FillBar(card.transform, load, Loc.T($"занято {used} из {size}", $"{used} of {size} slots"),
                 load >= 0.9f ? Ui.Bad : load >= 0.6f ? Ui.Orange : Ui.Good);
             GameObject buttons = Ui.Row(card.transform, 6f);
@@ -1357,7 +1357,7 @@ namespace ValdeTra.Storage
             }
             string label = string.IsNullOrEmpty(current) ? Loc.T("Категория: авто", "Category: auto") : Loc.T("Категория: " + StorageMarks.CategoryName(current), "Category: " + StorageMarks.CategoryName(current));
             ZDOID chestId = zdo.m_uid;
-            Ui.Layout(Ui.Button(buttons.transform, label, -1f, () => OpenChestCategory(chestId, current)).gameObject, flex: 1f, preferredHeight: 34f);
+            Ui.Layout(Ui.Button(buttons.transform, label, -1f, () => OpenChestCategory(chestId, current)).gameObject, flexWidth: 1f, height: 34f);
         }
 
         // сундуки «авто» идут после всех именованных категорий
@@ -1394,7 +1394,7 @@ namespace ValdeTra.Storage
             Transform box = Ui.Box(Content, new Color(0.30f, 0.20f, 0.06f, 0.35f)).transform;
             GameObject head = Ui.Row(box, 8f);
             List<StorageCategory> custom = StorageCategories.Custom;
-            Ui.Layout(Ui.Label(head.transform, Loc.T($"Свои категории мира: {custom.Count} из {20}", $"The world's own categories: {custom.Count} of {20}"), 18, Ui.Orange).gameObject, flex: 1f);
+            Ui.Layout(Ui.Label(head.transform, Loc.T($"Свои категории мира: {custom.Count} из {20}", $"The world's own categories: {custom.Count} of {20}"), 18, Ui.Orange).gameObject, flexWidth: 1f);
             // Creating is disabled at 20 custom categories.
             Ui.Button(head.transform, Loc.T("Новая категория", "New category"), 220f, OpenCreateCategory, interactable: custom.Count < 20);
             if (custom.Count == 0)
@@ -1405,7 +1405,7 @@ namespace ValdeTra.Storage
             {
                 GameObject row = Ui.Row(box, 8f);
                 Ui.Icon(row.transform, CategoryIcon(c), 30f);
-                Ui.Layout(Ui.Label(row.transform, c.DisplayName, 17).gameObject, flex: 1f);
+                Ui.Layout(Ui.Label(row.transform, c.DisplayName, 17).gameObject, flexWidth: 1f);
                 string id = c.Id;
                 string name = c.DisplayName;
                 Ui.Button(row.transform, Loc.T("Переименовать", "Rename"), 170f, () => OpenRename(id, name));
@@ -1428,7 +1428,7 @@ namespace ValdeTra.Storage
             _newName = "";
             _pickedIcon = null;
             GameObject name = Ui.Row(box, 8f);
-            Ui.Layout(Ui.Label(name.transform, Loc.T("Название:", "Name:"), 17).gameObject, preferredWidth: 120f);
+            Ui.Layout(Ui.Label(name.transform, Loc.T("Название:", "Name:"), 17).gameObject, width: 120f);
             // The name is capped at 24 characters and trimmed on Create.
             Ui.Input(name.transform, Loc.T("например, «Стрелы»", "e.g. \"Arrows\""), 0f, "", v => _newName = v, InputField.ContentType.Standard, 24);
             IconSearch(box, icon =>
@@ -1472,7 +1472,7 @@ namespace ValdeTra.Storage
             _onIcon = onPick;
             _iconQuery = "";
             GameObject search = Ui.Row(box, 8f);
-            Ui.Layout(Ui.Label(search.transform, Loc.T("Значок:", "Icon:"), 17).gameObject, preferredWidth: 120f);
+            Ui.Layout(Ui.Label(search.transform, Loc.T("Значок:", "Icon:"), 17).gameObject, width: 120f);
             Ui.Input(search.transform, Loc.T("поиск предмета...", "search an item..."), 0f, "", v =>
             {
                 _iconQuery = v;
@@ -1480,7 +1480,7 @@ namespace ValdeTra.Storage
             });
             _iconGrid = Ui.Column(box, 4f).transform;
             // постоянная высота сетки значков, чтобы окно не скакало при поиске
-            Ui.Layout(_iconGrid.gameObject, preferredHeight: 232f);
+            Ui.Layout(_iconGrid.gameObject, height: 232f);
             FillIconGrid();
         }
 
@@ -1556,7 +1556,7 @@ namespace ValdeTra.Storage
         private void FillRequests()
         {
             GameObject bar = Ui.Row(Content, 8f);
-            Ui.Layout(Ui.Label(bar.transform, Loc.T($"Открыто заявок: {_data.Requests.Count} из {_table.MaxRequests}", $"Open requests: {_data.Requests.Count} of {_table.MaxRequests}"), 18).gameObject, flex: 1f);
+            Ui.Layout(Ui.Label(bar.transform, Loc.T($"Открыто заявок: {_data.Requests.Count} из {_table.MaxRequests}", $"Open requests: {_data.Requests.Count} of {_table.MaxRequests}"), 18).gameObject, flexWidth: 1f);
             Ui.Button(bar.transform, Loc.T("Новая заявка", "New request"), 200f, StartNewRequest, interactable: _data.Requests.Count < _table.MaxRequests);
 
             if (_data.Requests.Count == 0)
@@ -1591,11 +1591,11 @@ namespace ValdeTra.Storage
                 int missing = Mathf.Max(0, line.Needed - have);
                 GameObject row = Ui.Row(box, 8f);
                 Ui.Icon(row.transform, at?.Icon ?? ItemIcon(line.Prefab), 30f);
-                Ui.Layout(Ui.Label(row.transform, line.DisplayName, 17).gameObject, flex: 1f);
+                Ui.Layout(Ui.Label(row.transform, line.DisplayName, 17).gameObject, flexWidth: 1f);
                 string left = reserved && line.Reserved > 0 ? Loc.T($"  ·  резерв {line.Reserved}", $"  ·  reserved {line.Reserved}") : "";
-                Ui.Layout(Ui.Label(row.transform, $"{have} / {line.Needed}{left}", 16, Color.white, TextAnchor.MiddleRight).gameObject, preferredWidth: 200f);
+                Ui.Layout(Ui.Label(row.transform, $"{have} / {line.Needed}{left}", 16, Color.white, TextAnchor.MiddleRight).gameObject, width: 200f);
                 Ui.Layout(Ui.Label(row.transform, missing > 0 ? Loc.T($"не хватает {missing}", $"{missing} missing") : Loc.T("хватает", "enough"),
-                    16, missing > 0 ? Ui.Bad : Ui.Good, TextAnchor.MiddleRight).gameObject, preferredWidth: 160f);
+                    16, missing > 0 ? Ui.Bad : Ui.Good, TextAnchor.MiddleRight).gameObject, width: 160f);
             }
 
             // Only players who can manage the request get the reserve and close buttons.
@@ -1647,7 +1647,7 @@ namespace ValdeTra.Storage
                     GameObject row = Ui.Row(Content, 8f);
                     Ui.Icon(row.transform, ItemIcon(match.Key), 30f);
                     string prefab = match.Key;
-                    Ui.Layout(Ui.Button(row.transform, match.Value, -1f, () => AddLine(prefab), 32f).gameObject, flex: 1f, preferredHeight: 32f);
+                    Ui.Layout(Ui.Button(row.transform, match.Value, -1f, () => AddLine(prefab), 32f).gameObject, flexWidth: 1f, height: 32f);
                 }
             }
             Ui.Label(Content, _newLines.Count > 0 ? Loc.T("Что нужно:", "What is needed:") : Loc.T("Добавьте ресурсы через поле «Добавить».", "Add resources with the \"Add\" field."), 18, Ui.Orange);
@@ -1655,7 +1655,7 @@ namespace ValdeTra.Storage
             {
                 GameObject row = Ui.Row(Content, 8f);
                 Ui.Icon(row.transform, ItemIcon(line.Prefab), 30f);
-                Ui.Layout(Ui.Label(row.transform, line.DisplayName, 17).gameObject, flex: 1f);
+                Ui.Layout(Ui.Label(row.transform, line.DisplayName, 17).gameObject, flexWidth: 1f);
                 RequestLine target = line;
                 Ui.Input(row.transform, Loc.T("кол-во", "amount"), 110f, line.Needed.ToString(),
                     v => target.Needed = int.TryParse(v, out int n) ? n : 0, InputField.ContentType.IntegerNumber, 6);

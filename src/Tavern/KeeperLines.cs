@@ -5,6 +5,9 @@ using UnityEngine;
 
 namespace ValdeTra.Tavern
 {
+    /// <summary>The gesture the keeper makes with a line.</summary>
+    internal enum KeeperGesture { None, Laugh, No }
+
     /// Что Хозяйка сама заговаривает с игроком.
     ///
     /// Не коробка фраз: каждую реплику выбирает мир в этот момент. Погода, время

@@ -396,7 +396,7 @@ namespace ValdeTra.Tavern
 
         /// <summary>Who took part, by their names as the saga reads them.</summary>
         internal static string People(SagaEntry e) =>
-            e.People.Count > 0 ? string.Join(", ", e.People.Select(p => p.Name)) : Loc.T("никто", "nobody");
+            e.People.Count > 0 ? string.Join(", ", e.People.Select(p => p.Item2)) : Loc.T("никто", "nobody");
 
         /// <summary>
         /// What a legend is named and what a slain boss was named, from the book where the mod has

@@ -2,6 +2,11 @@ using System.Collections.Generic;
 
 namespace ValdeTra.Tavern;
 
+/// <summary>
+/// Stored as ints in the saga; new kinds go at the end.
+/// </summary>
+internal enum SagaKind { BloodMoon, RaidRepelled, RaidFailed, LegendSlain, LegendLeft, Boss, Feast, Celebration }
+
 internal sealed class SagaEntry
 {
     public int Day;

@@ -15,4 +15,13 @@ namespace ValdeTra.Tavern
     public Func<string> How;
     public Func<string> Perk;
   }
+
+  /// <summary>
+  /// Stored as ints in a player's counts (int[16]); new stats go at the end.
+  /// </summary>
+  internal enum SagaStat
+  {
+    Legends, Raids, Bosses, Feasts, Meads, BloodMoons, Contracts, Blessings,
+    Trades, NightKills, Toasts, MeadKinds, Hangovers, Builds, Trees, Deaths
+  }
 }

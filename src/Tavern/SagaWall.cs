@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ValdeTra.Compat;
 using ValdeTra.Legends;
 using ValdeTra.Models;
 using Jotunn.Managers;
@@ -75,7 +74,8 @@ namespace ValdeTra.Tavern
             {
                 foreach (int n in new[]{1, 2})
                 {
-                    ModelLibrary.AddFlame(body, $"Torch_{n}", TorchSources, ModelLibrary.Anchor(ModelName, $"Light_{n}"));
+                    ModelLibrary.AddFlame(body, $"Torch_{n}", TorchSources, ModelLibrary.Anchor(ModelName, $"Light_{n}"),
+                        TorchFlameScale);
                 }
                 col = prefab.transform.Find("LC_Collider");
             }

@@ -166,8 +166,8 @@ namespace ValdeTra.Tavern
             {
                 var card = Ui.Box(Content, null);
                 var row = Ui.Row(card.transform, 8f);
-                Ui.Layout(Ui.Label(row.transform, Loc.T("День " + entry.Day, "Day " + entry.Day), 16, Ui.Orange).gameObject, preferred: 110f);
-                Ui.Layout(Ui.Label(row.transform, SagaText.Text(entry), 16, Color.white, TextAnchor.MiddleLeft, false).gameObject, flexible: 1f);
+                Ui.Layout(Ui.Label(row.transform, Loc.T("День " + entry.Day, "Day " + entry.Day), 16, Ui.Orange).gameObject, width: 110f);
+                Ui.Layout(Ui.Label(row.transform, SagaText.Text(entry), 16, Color.white, TextAnchor.MiddleLeft, false).gameObject, flexWidth: 1f);
             }
         }
 
@@ -182,7 +182,7 @@ namespace ValdeTra.Tavern
             {
                 var card = Ui.Box(Content, null).transform;
                 var top = Ui.Row(card, 8f);
-                Ui.Layout(Ui.Label(top.transform, SagaText.Name(entry), 18, Ui.Orange).gameObject, flexible: 1f);
+                Ui.Layout(Ui.Label(top.transform, SagaText.Name(entry), 18, Ui.Orange).gameObject, flexWidth: 1f);
                 Ui.Label(top.transform, Loc.T("День " + entry.Day, "Day " + entry.Day), 15, Ui.Muted, TextAnchor.MiddleRight);
                 Ui.Label(card, Loc.T("Победители: ", "Victors: ") + SagaText.People(entry), 15, Color.white, TextAnchor.MiddleLeft, false);
             }
@@ -202,10 +202,10 @@ namespace ValdeTra.Tavern
                 any = true;
                 var card = Ui.Box(Content, null);
                 var row = Ui.Row(card.transform, 8f);
-                Ui.Layout(Ui.Label(row.transform, SagaTitles.StatName(stat), 16, Ui.Beige).gameObject, preferred: 320f);
+                Ui.Layout(Ui.Label(row.transform, SagaTitles.StatName(stat), 16, Ui.Beige).gameObject, width: 320f);
                 Ui.Layout(Ui.Label(row.transform, string.Join(",  ",
                     leaders.Select(p => p.Name + " <color=#8fd96f>" + SagaTitles.Count(p.Counts, stat) + "</color>")), 16,
-                    Color.white, TextAnchor.MiddleLeft, false).gameObject, flexible: 1f);
+                    Color.white, TextAnchor.MiddleLeft, false).gameObject, flexWidth: 1f);
             }
             // Shown only when no stat had a single leader.
             if (!any) Ui.Label(Content, Loc.T("Пока никто не отличился.", "Nobody has made a name yet."), 15, Ui.Muted);
@@ -235,8 +235,8 @@ namespace ValdeTra.Tavern
                         "Only the worn title gives a perk, and not every title has one."), 15, Ui.Muted);
 
             var setRow = Ui.Row(Content, 8f);
-            Ui.Button(setRow.transform, Loc.T("Самый редкий", "The rarest"), 220f, () => SagaNet.Wear(""), preferred: 34f, enabled: choice != "");
-            Ui.Button(setRow.transform, Loc.T("Без титула", "No title"), 220f, () => SagaNet.Wear("-"), preferred: 34f, enabled: choice != "-");
+            Ui.Button(setRow.transform, Loc.T("Самый редкий", "The rarest"), 220f, () => SagaNet.Wear(""), height: 34f, interactable: choice != "");
+            Ui.Button(setRow.transform, Loc.T("Без титула", "No title"), 220f, () => SagaNet.Wear("-"), height: 34f, interactable: choice != "-");
 
             // Earned titles come first (true sorts above false when descending), then by stat and
             // by need.
@@ -245,14 +245,14 @@ namespace ValdeTra.Tavern
                 var has = SagaTitles.Has(counts, title);
                 var card = Ui.Box(Content, has ? new Color(0.15f, 0.30f, 0.10f, 0.45f) : (Color?)null);
                 var row = Ui.Row(card.transform, 8f);
-                Ui.Layout(Ui.Label(row.transform, title.Name(), 19, has ? Ui.Orange : Ui.Muted).gameObject, flexible: 1f);
+                Ui.Layout(Ui.Label(row.transform, title.Name(), 19, has ? Ui.Orange : Ui.Muted).gameObject, flexWidth: 1f);
                 if (ReferenceEquals(worn, title))
                     Ui.Label(row.transform, Loc.T("Носите", "Worn"), 16, Ui.Good, TextAnchor.MiddleRight);
                 else if (has)
                 {
                     // The button captures this title's Id.
                     var name = title.Id;
-                    Ui.Button(row.transform, Loc.T("Носить", "Wear"), 160f, () => SagaNet.Wear(name), preferred: 34f, enabled: true);
+                    Ui.Button(row.transform, Loc.T("Носить", "Wear"), 160f, () => SagaNet.Wear(name), height: 34f, interactable: true);
                 }
                 Ui.Label(card.transform, title.How(), 15, Color.white, TextAnchor.MiddleLeft, false);
                 if (title.Perk != null)

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
-using ValdeTra.Core;
 using ValdeTra.Invasions;
 using ValdeTra.Legends;
 

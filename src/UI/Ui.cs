@@ -25,7 +25,8 @@ namespace ValdeTra.UI
 
     internal static RectTransform Rect(GameObject go) => (RectTransform)go.transform;
 
-    internal static void Stretch(RectTransform rt, float left, float top, float right, float bottom)
+    internal static void Stretch(RectTransform rt, float left = 0f, float top = 0f, float right = 0f,
+      float bottom = 0f)
     {
       rt.anchorMin = Vector2.zero;
       rt.anchorMax = Vector2.one;
@@ -232,7 +233,7 @@ namespace ValdeTra.UI
     // UiCell, so hover and click feedback match the square cells.
     internal static UiCell Chip(Transform parent, Sprite icon, string text, string right,
       bool selected, Action<PointerEventData.InputButton> onClick, float height = 34f,
-      Color? textColor = null)
+      Color? tint = null)
     {
       var go = Node("Chip", parent);
       Layout(go, height: height, flexWidth: 1f);
@@ -257,7 +258,7 @@ namespace ValdeTra.UI
       Icon(go.transform, icon, height - 8f).raycastTarget = false;
 
       var label = Label(go.transform, text, size: 16,
-        color: textColor, align: TextAnchor.MiddleLeft, bold: true);
+        color: tint, align: TextAnchor.MiddleLeft, bold: true);
       label.raycastTarget = false;
       // Long text shrinks from 16 down to 11 before being cut off, and vertical truncation keeps
       // it inside the row.
@@ -270,7 +271,7 @@ namespace ValdeTra.UI
       if (!string.IsNullOrEmpty(right))
       {
         var rightLabel = Label(go.transform, right, size: 15,
-          color: textColor ?? Color.white, align: TextAnchor.MiddleRight);
+          color: tint ?? Color.white, align: TextAnchor.MiddleRight);
         rightLabel.raycastTarget = false;
         // A fixed 64 px column keeps right-hand values aligned across rows.
         Layout(rightLabel.gameObject, width: 64f, flexWidth: 0f);
@@ -373,7 +374,7 @@ namespace ValdeTra.UI
 
     // Scroll list filling the parent slot, built from GUIManager's Valheim scroll view.
     // The returned content column keeps a ContentSizeFitter so it grows with its children.
-    internal static Transform Scroll(Transform parent, out ScrollRect scroll, float spacing = 6f)
+    internal static Transform Scroll(Transform parent, out ScrollRect scroll, float gap = 6f)
     {
       var template = GUIManager.Instance.CreateScrollView(parent, false, true, 8f, 5f,
         GUIManager.Instance.ValheimScrollbarHandleColorBlock,
@@ -401,7 +402,7 @@ namespace ValdeTra.UI
 
       var group = content.GetComponent<VerticalLayoutGroup>()
         ?? content.gameObject.AddComponent<VerticalLayoutGroup>();
-      group.spacing = spacing;
+      group.spacing = gap;
       group.padding = new RectOffset(6, 6, 6, 6);
       group.childControlWidth = true;
       group.childControlHeight = true;
@@ -420,7 +421,7 @@ namespace ValdeTra.UI
 
     // Vertical panel slot; width <= 0 lets it flex. All inner column content is padded
     // away from the frame edges.
-    internal static Transform Pane(Transform parent, float width, Color? tint = null)
+    internal static Transform Pane(Transform parent, float width = 0f, Color? tint = null)
     {
       var go = Column(parent, 6f, 6);
       var image = go.AddComponent<Image>();

@@ -59,7 +59,7 @@ namespace ValdeTra.UI
             _panel = GUIManager.Instance.CreateWoodpanel(front.transform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, Mathf.Min(size.x, Screen.width - 40f), Mathf.Min(size.y, Screen.height - 60f));
             _panel.name = "ValdeTra_" + GetType().Name;
 
-            _title = Ui.Label(_panel.transform, Title, 26, Ui.Orange, alignment: TextAnchor.MiddleCenter, bold: true);
+            _title = Ui.Label(_panel.transform, Title, 26, Ui.Orange, align: TextAnchor.MiddleCenter, bold: true);
             RectTransform titleRect = Ui.Rect(_title.gameObject);
             titleRect.anchorMin = new Vector2(0f, 1f);
             titleRect.anchorMax = new Vector2(1f, 1f);
@@ -185,7 +185,7 @@ namespace ValdeTra.UI
             fit.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
             box.GetComponent<VerticalLayoutGroup>().spacing = 8f;
 
-            Ui.Label(box.transform, title, 22, Ui.Orange, alignment: TextAnchor.MiddleCenter, bold: true);
+            Ui.Label(box.transform, title, 22, Ui.Orange, align: TextAnchor.MiddleCenter, bold: true);
             return box.transform;
         }
 
@@ -209,7 +209,7 @@ namespace ValdeTra.UI
             foreach ((string label, bool selected, Action onClick) in tabs)
             {
                 Component button = Ui.Button(_tabs, selected ? "<color=#ffcb4a>" + label + "</color>" : label, -1f, () => onClick(), 36f);
-                Ui.Layout(button.gameObject, -1f, 36f, flexHeight: 1f);
+                Ui.Layout(button.gameObject, -1f, 36f, flexWidth: 1f);
             }
         }
 
@@ -306,7 +306,10 @@ namespace ValdeTra.UI
         {
         }
 
-        protected void Rebuild(bool resetScroll = false)
+        /// <summary>
+        /// Callers name either flag: resetScroll true, or preserveScroll false, jumps to the top.
+        /// </summary>
+        protected void Rebuild(bool resetScroll = false, bool preserveScroll = true)
         {
             if (_panel == null)
             {
@@ -326,7 +329,7 @@ namespace ValdeTra.UI
             Fill();
             // Stops an earlier pending restore, so it cannot overwrite this one a frame later.
             StopAllCoroutines();
-            StartCoroutine(RestoreScroll(_scroll, resetScroll ? 1f : scroll));
+            StartCoroutine(RestoreScroll(_scroll, resetScroll || !preserveScroll ? 1f : scroll));
         }
 
         protected static IEnumerator RestoreScroll(ScrollRect scroll, float position)

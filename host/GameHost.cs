@@ -1,0 +1,89 @@
+// The example host: plays the mod loader's and the game's part for the plug-in, then reads
+// commands from standard input. It is no game: it starts the stand-ins under stubs/ and ticks them.
+using System;
+using System.IO;
+using BepInEx;
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace ValdeTra.Host
+{
+    public static class GameHost
+    {
+        /// <summary>Game seconds one frame lasts.</summary>
+        public const float FrameSeconds = 0.1f;
+
+        public static Plugin Plugin { get; private set; }
+
+        /// <summary>
+        /// The loader's part (config folder, the plug-in created as a component so Awake runs),
+        /// then the game's: its objects, the vanilla prefabs, a world hosted by this process, the
+        /// local player, and a first frame, in which Game.Start runs.
+        /// </summary>
+        public static void Start(string configFolder, string playerName = "Host")
+        {
+            Paths.ConfigPath = Path.GetFullPath(configFolder);
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+
+            ZNet.World = new World { m_name = "HostWorld", m_uid = 42 };
+            new GameObject("ZNet").AddComponent<ZNet>();
+            new GameObject("ZNetScene").AddComponent<ZNetScene>();
+            var game = new GameObject("_GameMain");
+            foreach (var type in new[] { typeof(EnvMan), typeof(ZoneSystem), typeof(Game), typeof(MessageHud), typeof(Minimap),
+                         typeof(Chat), typeof(Console), typeof(InventoryGui), typeof(Hud), typeof(Menu), typeof(GameCamera) })
+                game.AddComponent(type);
+            // The day starts in the morning, as a new world does.
+            ZNet.instance.m_netTime = EnvMan.instance.m_dayLengthSec * 0.3;
+            Vanilla.Load();
+            new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
+            PrefabManager.InvokeOnVanillaPrefabsAvailable();
+            GUIManager.CreateCustomGUI();
+
+            var body = new GameObject("Player");
+            body.AddComponent<ZNetView>();
+            body.AddComponent<Skills>();
+            var player = body.AddComponent<Player>();
+            player.SetPlayerID(Game.instance.m_playerProfile.m_playerID != 0 ? Game.instance.m_playerProfile.m_playerID : 1, playerName);
+            Player.m_localPlayer = player;
+            Frame();
+        }
+
+        public static void Frame(float seconds = FrameSeconds) => EngineLoop.Tick(seconds);
+
+        /// <summary>Runs frames for that many seconds of game time.</summary>
+        public static void Wait(float seconds)
+        {
+            for (float done = 0f; done < seconds; done += FrameSeconds) Frame();
+        }
+
+        /// <summary>One typed line: a host verb, or else a console command. False ends the host.</summary>
+        public static bool Handle(string line)
+        {
+            string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return true;
+            switch (words[0])
+            {
+                case "quit":
+                    return false;
+                case "wait":
+                    Wait(words.Length > 1 && float.TryParse(words[1], System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out float seconds) ? seconds : 1f);
+                    System.Console.WriteLine($"[Host] day {EnvMan.instance.GetCurrentDay()}, time {ZNet.instance.GetTimeSeconds():0}s");
+                    return true;
+                default:
+                    Console.instance.TryRunCommand(line.Trim());
+                    Frame();
+                    return true;
+            }
+        }
+
+        /// <summary>The game closing: scripts are told, and the plug-in is destroyed as the loader does.</summary>
+        public static void Stop()
+        {
+            EngineLoop.Quit();
+            UnityEngine.Object.Destroy(Plugin.gameObject);
+            Frame();
+        }
+    }
+}
