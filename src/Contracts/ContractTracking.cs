@@ -79,8 +79,10 @@ namespace ValdeTra.Contracts
                 ValdeTra.Invasions.InvasionServer.Start(ZNet.instance);
                 ValdeTra.Caravan.CaravanServer.Start(ZNet.instance);
                 ValdeTra.Tavern.TavernServer.Start(ZNet.instance);
+                ValdeTra.Tavern.SagaServer.Start(ZNet.instance);
             }
             ValdeTra.Tavern.TavernNet.Register();
+            ValdeTra.Tavern.SagaNet.Register();
             // Client trackers and UI are created on every peer, host included, after the
             // networking is in place.
             ContractClientTracker.Ensure();
