@@ -2,6 +2,7 @@
 // commands from standard input. It is no game: it starts the stand-ins under stubs/ and ticks them.
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using Jotunn.Managers;
 using UnityEngine;
@@ -72,8 +73,13 @@ namespace ValdeTra.Host
                     System.Console.WriteLine($"[Host] day {EnvMan.instance.GetCurrentDay()}, time {ZNet.instance.GetTimeSeconds():0}s");
                     return true;
                 default:
-                    Console.instance.TryRunCommand(line.Trim());
-                    Frame();
+                    if (Verbs.All.TryGetValue(words[0], out var verb))
+                        verb.run(words.Skip(1).ToArray());
+                    else
+                    {
+                        Console.instance.TryRunCommand(line.Trim());
+                        Frame();
+                    }
                     return true;
             }
         }
