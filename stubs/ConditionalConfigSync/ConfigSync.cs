@@ -221,7 +221,7 @@ namespace ConditionalConfigSync
         private static bool VersionAtLeast(string version, string minimum)
         {
             if (string.IsNullOrEmpty(minimum)) return true;
-            return Version.TryParse(version, out var have) && Version.TryParse(minimum, out var need) && have >= need;
+            return System.Version.TryParse(version, out var have) && System.Version.TryParse(minimum, out var need) && have >= need;
         }
     }
 }

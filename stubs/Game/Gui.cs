@@ -63,6 +63,7 @@ public class InventoryGui : MonoBehaviour
     // Closes the open container and leaves the inventory open.
     public void CloseContainer()
     {
+        m_currentContainer?.SetInUse(false);
         m_currentContainer = null;
         m_dragItem = null;
         m_dragInventory = null;
@@ -71,6 +72,7 @@ public class InventoryGui : MonoBehaviour
     public void Hide()
     {
         m_visible = false;
+        m_currentContainer?.SetInUse(false);
         m_currentContainer = null;
         m_dragItem = null;
         m_dragInventory = null;
@@ -162,9 +164,11 @@ public class InventoryGui : MonoBehaviour
         }
         ItemDrop.ItemData moved = item.Clone();
         moved.m_stack = amount;
-        if (Player.m_localPlayer.GetInventory().AddItem(moved))
+        // What did not fit stays behind in moved.m_stack.
+        Player.m_localPlayer.GetInventory().AddItem(moved);
+        if (amount - moved.m_stack > 0)
         {
-            from.RemoveItem(item, amount);
+            from.RemoveItem(item, amount - moved.m_stack);
         }
     }
 }

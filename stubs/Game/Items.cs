@@ -26,17 +26,11 @@ public static class Version
     {
         Vegvisir = 1,
     }
-
-    // Not the game's: this global name hides System.Version for the other stand-ins, whose
-    // Version.TryParse calls land here.
-    public static bool TryParse(string input, out System.Version result)
-    {
-        return System.Version.TryParse(input, out result);
-    }
 }
 
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
+    [Serializable]
     public class ItemData
     {
         public enum ItemType
@@ -52,6 +46,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
 
         // What every item of one prefab shares.
+        [Serializable]
         public class SharedData
         {
             public string m_name = "";
@@ -165,11 +160,16 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        // An instance must not share its item with the prefab it was made from.
+        // An instance has its own item, which shares the shared data of its prefab.
         m_itemData = m_itemData.Clone();
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
         {
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        }
+        ItemDrop prefab = m_itemData.m_dropPrefab != null ? m_itemData.m_dropPrefab.GetComponent<ItemDrop>() : null;
+        if (prefab != null && prefab != this)
+        {
+            m_itemData.m_shared = prefab.m_itemData.m_shared;
         }
         if (m_nview != null && m_nview.IsValid())
         {
@@ -226,9 +226,17 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             return false;
         }
-        if (!user.GetInventory().AddItem(m_itemData.Clone()))
+        ItemData item = m_itemData.Clone();
+        if (!user.GetInventory().AddItem(item))
         {
-            return false;
+            // What did not fit stays on the ground.
+            int before = m_itemData.m_stack;
+            m_itemData.m_stack = item.m_stack;
+            if (m_nview != null && m_nview.IsValid())
+            {
+                m_nview.GetZDO().Set("stack", m_itemData.m_stack);
+            }
+            return item.m_stack < before;
         }
         if (ZNetScene.instance != null)
         {
@@ -579,7 +587,8 @@ public class Inventory
         }
     }
 
-    // Replaces the contents with what Save wrote; items of prefabs this game does not know are left out.
+    // Replaces the contents with what Save wrote, each stack cut to its item's maximum; items of
+    // prefabs this game does not know are left out.
     public void Load(ZPackage pkg)
     {
         Version.Item version = (Version.Item)pkg.ReadInt();
@@ -590,6 +599,7 @@ public class Inventory
             (int _, ItemDrop.ItemData item) = ItemDrop.ItemData.Load(pkg, version);
             if (item.m_dropPrefab != null)
             {
+                item.m_stack = Mathf.Min(item.m_stack, Mathf.Max(1, item.m_shared.m_maxStackSize));
                 m_inventory.Add(item);
             }
         }
@@ -956,6 +966,7 @@ public class Piece : MonoBehaviour
         Carpet,
     }
 
+    [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
@@ -1319,6 +1330,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 // A merchant.
 public class Trader : MonoBehaviour, Hoverable, Interactable
 {
+    [Serializable]
     public class TradeItem
     {
         public ItemDrop m_prefab;
@@ -1327,11 +1339,13 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
     }
 
     // An item the trader takes when it is used on him.
+    [Serializable]
     public class TraderUseItem
     {
         public ItemDrop m_prefab;
     }
 
+    [Serializable]
     public class ConditionalDialog
     {
     }
@@ -1576,6 +1590,7 @@ public class Fireplace : MonoBehaviour
 
 public class Smelter : MonoBehaviour
 {
+    [Serializable]
     public class ItemConversion
     {
         public ItemDrop m_from;
@@ -1589,6 +1604,7 @@ public class Smelter : MonoBehaviour
 
 public class Fermenter : MonoBehaviour
 {
+    [Serializable]
     public class ItemConversion
     {
         public ItemDrop m_from;
@@ -1602,6 +1618,7 @@ public class Fermenter : MonoBehaviour
 
 public class CookingStation : MonoBehaviour
 {
+    [Serializable]
     public class ItemConversion
     {
         public ItemDrop m_from;

@@ -889,7 +889,19 @@ namespace UnityEngine
                 var copy = (IList)Activator.CreateInstance(type);
                 foreach (object element in source)
                 {
-                    copy.Add(element is Object o && map != null && map.TryGetValue(o, out Object m) ? m : element);
+                    copy.Add(element is Object o && map != null && map.TryGetValue(o, out Object m) ? m : CopyValue(element, map));
+                }
+                return copy;
+            }
+            // Serializable data classes are copied as the engine's serializer copies them: a new
+            // object holding copies of their fields.
+            if (type.IsClass && type.IsSerializable && type.Assembly != typeof(object).Assembly
+                && !typeof(Delegate).IsAssignableFrom(type))
+            {
+                object copy = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(type);
+                foreach (FieldInfo field in Fields(type))
+                {
+                    field.SetValue(copy, CopyValue(field.GetValue(value), map));
                 }
                 return copy;
             }
