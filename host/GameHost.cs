@@ -17,15 +17,20 @@ namespace ValdeTra.Host
         public static Plugin Plugin { get; private set; }
 
         /// <summary>
-        /// The loader's part (config folder, the plug-in created as a component so Awake runs),
+        /// The loader's part (config folder, the optional mods named, the plug-in created as a
+        /// component so Awake runs),
         /// then the game's: its objects, the vanilla prefabs, a world hosted by this process, the
         /// local player, and a first frame, in which Game.Start runs.
         /// </summary>
-        public static void Start(string configFolder, string playerName = "Host")
+        public static void Start(string configFolder, string playerName = "Host", params string[] mods)
         {
             Paths.ConfigPath = Path.GetFullPath(configFolder);
             Directory.CreateDirectory(Paths.ConfigPath);
-            Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            var loader = new GameObject("BepInEx_Manager");
+            // The optional mods asked for load first, as the loader orders soft dependencies.
+            foreach (string mod in mods)
+                loader.AddComponent(System.Reflection.Assembly.Load(mod).GetTypes().First(t => t.IsSubclassOf(typeof(BaseUnityPlugin))));
+            Plugin = loader.AddComponent<Plugin>();
 
             ZNet.World = new World { m_name = "HostWorld", m_uid = 42 };
             new GameObject("ZNet").AddComponent<ZNet>();

@@ -74,8 +74,11 @@ namespace ValdeTra.Host
             GameObject prefab = args.Length > 0 ? ZNetScene.instance.GetPrefab(args[0]) : null;
             Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
             if (piece == null) { Say("no piece " + (args.Length > 0 ? args[0] : "")); return; }
-            var ghost = new GameObject(args[0] + "_ghost");
-            ghost.transform.position = Me.transform.position + Me.transform.forward * Float(args, 1, 2f);
+            // The ghost is a copy of the piece, as the game's is, made without a network object.
+            ZNetView.m_forceDisableInit = true;
+            GameObject ghost;
+            try { ghost = UnityEngine.Object.Instantiate(prefab, Me.transform.position + Me.transform.forward * Float(args, 1, 2f), Me.transform.rotation); }
+            finally { ZNetView.m_forceDisableInit = false; }
             Me.m_placementGhost = ghost;
             try
             {
