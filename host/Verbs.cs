@@ -164,8 +164,10 @@ namespace ValdeTra.Host
                 ?? Screen().OfType<Button>().FirstOrDefault(b => Label(b).StartsWith(label, StringComparison.OrdinalIgnoreCase));
             if (button == null) { Say("no button " + label); return; }
             if (!button.interactable) { Say("disabled: " + label); return; }
+            // The label is read first: a click may rebuild the window and its texts with it.
+            string clicked = Label(button);
             button.onClick.Invoke();
-            Say("clicked " + Label(button));
+            Say("clicked " + clicked);
             GameHost.Frame();
         }
 

@@ -133,6 +133,8 @@ namespace ValdeTra.Altar
         {
             God god = AltarCatalog.Current.Find(godId);
             if (god == null || Player.m_localPlayer == null) { return; }
+            // The god's favour title makes her own blessing last longer.
+            if (Tavern.SagaPerks.BlessingShare > 0f) Blessings.Lengthen(godId, seconds * (1f + Tavern.SagaPerks.BlessingShare));
             UI.SoundFx.Play("blessing");
             MessageHud.instance?.QueueUnlockMsg(
                 Storage.StorageWindow.ItemIcon(god.Icon),

@@ -170,6 +170,7 @@ namespace ValdeTra.Altar
             state.Favor = Mathf.Min(state.Favor, Needed * 0.5f);
             state.Givers.Clear();
             AltarNet.Blessed(god.Id, state.Remaining);
+            Tavern.SagaServer.Instance?.BlessingGranted();
             Plugin.Log.LogInfo($"Altar: {god.NameEn ?? god.Name} blesses the group for "
                                + $"{state.Remaining / 60:0} min");
             Changed();

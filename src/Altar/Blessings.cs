@@ -158,6 +158,15 @@ namespace ValdeTra.Altar
         }
 
         private static readonly Dictionary<string, float> ExtendedUntil = new Dictionary<string, float>();
+
+        /// <summary>Lets one god's blessing run the given seconds from now on this client, where that
+        /// is longer than it has left (the god's favour title).</summary>
+        internal static void Lengthen(string god, float seconds)
+        {
+            if (SecondsLeft(god) >= seconds) return;
+            ExtendedUntil[god] = Time.time + seconds;
+            if (_instance != null) _instance._nextCheck = 0f;
+        }
         private static ZNet _extendedIn;
 
         /// <summary>Extends every running god blessing by the given share of its remaining time,

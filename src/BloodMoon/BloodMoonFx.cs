@@ -240,6 +240,8 @@ internal sealed class BloodMoonFx : MonoBehaviour
         int factor = Mathf.Max(1, PackConfig.BloodMoonLoot.Value);
         for (int i = 0; i < __result.Count; i++)
             __result[i] = new KeyValuePair<GameObject, int>(__result[i].Key, __result[i].Value * factor);
+        // The blood moon's title may add one more of a drop for the one who wears it.
+        Tavern.SagaPerks.BloodMoonDrop(__instance.m_character, __result);
     }
 
     [HarmonyPatch(typeof(EnvMan), "CanSleep")]

@@ -133,10 +133,14 @@ namespace ValdeTra.BloodMoon
             Plugin.Log.LogInfo("Blood moon: " + was + " → " + phase);
             Broadcast();
             BloodMoonNet.Notice(was, phase);
-            // Surviving the night is the feast people remember: give the tavern its wake.
+            // Surviving the night is the feast people remember: give the tavern its wake, and the
+            // saga its entry.
             if (was == MoonPhase.Risen && phase == MoonPhase.None && PackConfig.Enabled.Value && PackConfig.BloodMoonEnabled.Value)
+            {
+                ValdeTra.Tavern.SagaServer.Instance?.BloodMoonSurvived();
                 ValdeTra.Tavern.TavernServer.Instance?.Celebrate(
                     Loc.Both("Кровавая луна пережита", "The blood moon is survived"));
+            }
         }
 
         private void Broadcast()

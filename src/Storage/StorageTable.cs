@@ -212,7 +212,7 @@ namespace ValdeTra.Storage
             string requestsLine = open > 0
                 ? "\n" + Loc.T($"Открытых заявок: {open}", $"Open requests: {open}")
                 : "";
-            string extensions = string.Join(", ", Enumerable.Range(2, 3).Select(l =>
+            string extensions = string.Join(", ", Enumerable.Range(2, 4).Select(l =>
                 (attached.ContainsKey(l) ? "<color=#8fe070>" : "<color=#888888>") + StorageLevels.ExtensionName(l) + "</color>"));
             return Localization.instance.Localize(
                 GetHoverName() + "  <color=#ffcb4a>" + Loc.T($"уровень {level}", $"level {level}") + "</color>\n" +

@@ -81,8 +81,10 @@ namespace ValdeTra.Tavern
                 if (!_instance || _instance._points <= 0)
                     return 0f;
                 // One point wears off per step of at least 30 s. With 10 minutes a step is 600 s:
-                // 3 points and 200 s of decay give 2*600 + 400 = 1600 s.
+                // 3 points and 200 s of decay give 2*600 + 400 = 1600 s. The Bottomless Gullet's
+                // title makes each step 1.5 times shorter.
                 float step = Mathf.Max(30f, PackConfig.DrunkDecayMinutes.Value * 60f);
+                if (SagaPerks.Bottomless) step /= 1.5f;
                 return (_instance._points - 1) * step + Mathf.Max(0f, step - _instance._decay);
             }
         }
@@ -129,6 +131,7 @@ namespace ValdeTra.Tavern
             {
                 _decay += Time.deltaTime;
                 float step = Mathf.Max(30f, PackConfig.DrunkDecayMinutes.Value * 60f);
+                if (SagaPerks.Bottomless) step /= 1.5f;
                 if (_decay >= step)
                 {
                     // Decay resets to 0 at each step, so any overrun past the step is dropped.
@@ -294,8 +297,12 @@ namespace ValdeTra.Tavern
                 return;
             _instance._points = 0;
             _instance._decay = 0f;
+            // The Bottomless Gullet's title halves the hangover; the saga counts each one.
             if (PackConfig.HangoverMinutes.Value > 0)
-                AddHangover(__instance, PackConfig.HangoverMinutes.Value * 60f);
+            {
+                AddHangover(__instance, PackConfig.HangoverMinutes.Value * 60f * (SagaPerks.Bottomless ? 0.5f : 1f));
+                SagaNet.ReportHangover();
+            }
             _instance.Tick();
             _instance.Save();
         }

@@ -161,7 +161,7 @@ namespace ValdeTra.Tavern
             if (pkg != null) ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), NightKillRpc, pkg);
         }
 
-        /// <summary>Deaths, creatures killed and players killed, as her profile counts them.</summary>
+        /// <summary>Pieces built, trees felled and deaths, as her profile counts them.</summary>
         internal static void ReportStats()
         {
             var stats = Game.instance?.GetPlayerProfile()?.m_playerStats;
@@ -174,9 +174,9 @@ namespace ValdeTra.Tavern
             if (stats == null || stats.Length == 0) return;
             ZPackage pkg = Mine();
             if (pkg == null) return;
+            pkg.Write(Stat(PlayerStatType.Builds));
+            pkg.Write(Stat(PlayerStatType.Tree));
             pkg.Write(Stat(PlayerStatType.Deaths));
-            pkg.Write(Stat(PlayerStatType.EnemyKills));
-            pkg.Write(Stat(PlayerStatType.KilledPlayer));
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), StatsRpc, pkg);
         }
 
@@ -277,6 +277,24 @@ namespace ValdeTra.Tavern
             }
         }
 
+        /// <summary>A creature she finished off at night is told to the server, which counts it
+        /// only under a risen blood moon.</summary>
+        [HarmonyPatch(typeof(Character), nameof(Character.OnDeath))]
+        [HarmonyPrefix]
+        static void NightKill(Character __instance)
+        {
+            try
+            {
+                Player me = Player.m_localPlayer;
+                if (me == null || __instance is Player || !EnvMan.IsNight()) return;
+                if (__instance.m_lastHit?.GetAttacker() == me) ReportNightKill();
+            }
+            catch (System.Exception ex)
+            {
+                Plugin.Log.LogWarning($"Saga: night kill not reported: {ex.Message}");
+            }
+        }
+
         private static void RPC_Wear(long sender, ZPackage pkg)
         {
             long id = pkg.ReadLong();
@@ -312,10 +330,10 @@ namespace ValdeTra.Tavern
         {
             long id = pkg.ReadLong();
             string name = pkg.ReadString();
+            int builds = pkg.ReadInt();
+            int trees = pkg.ReadInt();
             int deaths = pkg.ReadInt();
-            int kills = pkg.ReadInt();
-            int pvp = pkg.ReadInt();
-            SagaServer.Instance?.OnStats(sender, id, name, deaths, kills, pvp);
+            SagaServer.Instance?.OnStats(sender, id, name, builds, trees, deaths);
         }
 
         /// <summary>

@@ -66,7 +66,7 @@ namespace ValdeTra.Tavern
 
         // ----- on her -----
 
-        /// <summary>Her food never goes down, on her own game.</summary>
+        /// <summary>Her drunkenness wears off 1.5 times faster and her hangovers last half as long, on her own game.</summary>
         internal static bool Bottomless => LocalWorn == "bottomless";
 
         /// <summary>A blessing lasts 8% longer if she wears the god's favour.</summary>

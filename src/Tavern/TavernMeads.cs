@@ -313,7 +313,8 @@ namespace ValdeTra.Tavern
                 sm.RemoveStatusEffect(old.NameHash(), true);
         }
 
-        // after the vanilla consume: a cold-proof mead clears "Cold" and the drunkenness is added
+        // after the vanilla consume: a cold-proof mead clears "Cold", the drunkenness is added and
+        // the saga hears of the drink
         [HarmonyPatch(typeof(Player), nameof(Player.ConsumeItem))]
         [HarmonyPostfix]
         private static void AfterDrink(Player __instance, ItemDrop.ItemData item, bool __result)
@@ -325,6 +326,7 @@ namespace ValdeTra.Tavern
             // Cold already on the player is cleared; the NoCold prefix only blocks new ones.
             if (mead.NoCold) __instance.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectCold, true);
             Drunk.Drink(mead.Drunkenness);
+            SagaNet.ReportDrink(item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
         }
 
         // "+x stamina": added to the food stamina

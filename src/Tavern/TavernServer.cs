@@ -169,8 +169,8 @@ namespace ValdeTra.Tavern
             // Counts everyone within 12 m, including the one raising the toast.
             if (Players().Count(p => Vector3.Distance(p.pos, position) <= 12f) < NeededGuests)
             {
-                TavernNet.Refuse(peer, Loc.Both($"Для тоста нужно хотя бы {NeededGuests} за столом (ближе {ToastSeconds:0} м)",
-                    $"A toast needs at least {NeededGuests} at the table (within {ToastSeconds:0} m)"));
+                TavernNet.Refuse(peer, Loc.Both($"Для тоста нужно хотя бы {NeededGuests} за столом (ближе {12f:0} м)",
+                    $"A toast needs at least {NeededGuests} at the table (within {12f:0} m)"));
                 return;
             }
             if (DishesOn(zdo).Count < 3)
@@ -222,9 +222,8 @@ namespace ValdeTra.Tavern
                 return;
             }
 
-            // The dishes are eaten via the table's own RPC; the key ties that call to this toast.
+            // The dishes are eaten via the table's own RPC, which reads the count and then the kinds.
             var pkg = new ZPackage();
-            pkg.Write(toast.Key);
             pkg.Write(dishes.Count);
             foreach (var dish in dishes) pkg.Write(dish);
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, toast.Table, "LC_FeastEat", pkg);

@@ -24,7 +24,7 @@ namespace ValdeTra.UI
         /// borrowed game sound.
         /// </summary>
         private static readonly string[] Names = { "alarm", "march", "howl", "legend",
-            "triumph", "blessing", "contract", "caravan", "dawn" };
+            "triumph", "blessing", "contract", "caravan", "dawn", "toast", "feast", "celebration", "title" };
         /// <summary>
         /// A name with no file of its own that uses another's: the march and the
         /// legend use the alarm's.

@@ -230,6 +230,18 @@ namespace BepInEx.Configuration
         /// <summary>When true, every bind and every changed value writes the file at once.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
 
+        /// <summary>The sections and keys of the bound settings, as a configuration screen lists them.</summary>
+        public ICollection<ConfigDefinition> Keys
+        {
+            get { lock (_lock) return _entries.Keys.ToList(); }
+        }
+
+        /// <summary>The bound setting of that section and key.</summary>
+        public ConfigEntryBase this[ConfigDefinition key]
+        {
+            get { lock (_lock) return _entries[key]; }
+        }
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             return Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -29,7 +29,9 @@ namespace ConditionalConfigSync
         private static ZRoutedRpc _registeredOn;
 
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _synced = new Dictionary<ConfigDefinition, ConfigEntryBase>();
-        // The last value the server sent for each setting, restored when a locked change is undone.
+        // The server's value of each setting as last known here (the value it was bound with, then
+        // each value set on the server, sent by it, or sent to it unlocked), restored when a locked
+        // change is undone.
         private readonly Dictionary<ConfigDefinition, string> _serverValues = new Dictionary<ConfigDefinition, string>();
         private ConfigEntry<bool> _lockingEntry;
         private bool _applying;
@@ -65,8 +67,12 @@ namespace ConditionalConfigSync
 
         private static bool IsAdmin => ZNet.instance != null && ZNet.instance.LocalPlayerIsAdminOrHost();
 
-        /// <summary>Locked: server-controlled settings cannot be changed from here.</summary>
-        private bool IsLocked => _lockingEntry != null && _lockingEntry.Value && !IsSourceOfTruth && !IsAdmin;
+        /// <summary>
+        /// Locked: server-controlled settings cannot be changed from here. The server's value of the
+        /// locking setting decides, so a local change of the lock itself is refused too.
+        /// </summary>
+        private bool IsLocked => _lockingEntry != null && !IsSourceOfTruth && !IsAdmin
+            && (_serverValues.TryGetValue(_lockingEntry.Definition, out string text) ? text == "true" : _lockingEntry.Value);
 
         /// <summary>The setting that, while true, lets only admins change server-controlled settings.</summary>
         public void AddLockingConfigEntry(ConfigEntry<bool> lockingConfig)
@@ -78,6 +84,7 @@ namespace ConditionalConfigSync
         {
             if (mode == ConfigSyncMode.ClientOnly) return;
             _synced[entry.Definition] = entry;
+            _serverValues[entry.Definition] = entry.GetSerializedValue();
             entry.SettingChanged += (_, __) => OnLocalChange(entry);
         }
 
@@ -118,6 +125,7 @@ namespace ConditionalConfigSync
             if (IsSourceOfTruth)
             {
                 // The server's own change goes out to every client.
+                _serverValues[entry.Definition] = entry.GetSerializedValue();
                 Send(ZRoutedRpc.Everybody, ValuesRpc, new[] { entry });
                 return;
             }
@@ -127,6 +135,8 @@ namespace ConditionalConfigSync
                 if (_serverValues.TryGetValue(entry.Definition, out string text)) Apply(entry, text);
                 return;
             }
+            // Not locked: the server takes the change and sends it back as its value.
+            _serverValues[entry.Definition] = entry.GetSerializedValue();
             if (ZRoutedRpc.instance != null)
                 Send(ZRoutedRpc.instance.GetServerPeerID(), ChangeRpc, new[] { entry });
         }

@@ -10,6 +10,8 @@ public class Character : MonoBehaviour
 
     public string m_name = "";
     public bool m_boss;
+    // The world's global key a boss's defeat sets.
+    public string m_defeatSetGlobalKey = "";
     // Max health at level 1; SetupMaxHealth scales it by the level.
     public float m_health = 10f;
     public ZNetView m_nview;
@@ -132,8 +134,13 @@ public class Character : MonoBehaviour
         }
     }
 
+    // Until it is first hurt (or healed), a creature has its full health, at whatever level.
     public float GetHealth()
     {
+        if (m_nview != null && m_nview.IsValid())
+        {
+            return m_nview.GetZDO().GetFloat("health", GetMaxHealth());
+        }
         return m_currentHealth;
     }
 
@@ -165,6 +172,12 @@ public class Character : MonoBehaviour
             return;
         }
         m_lastHit = hit;
+        // The creature's mind learns who hit it.
+        BaseAI ai = GetComponent<BaseAI>();
+        if (ai != null)
+        {
+            ai.OnDamaged(hit.GetTotalDamage(), hit.GetAttacker());
+        }
         ApplyDamage(hit);
     }
 
@@ -179,13 +192,17 @@ public class Character : MonoBehaviour
         }
     }
 
-    // Drops the loot and removes the creature from the world.
+    // Drops the loot, sets the defeated boss's global key and removes the creature from the world.
     public virtual void OnDeath()
     {
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null)
         {
             drop.OnDeath();
+        }
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null)
+        {
+            ZoneSystem.instance.m_globalKeys.Add(m_defeatSetGlobalKey);
         }
         if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null)
         {
@@ -236,7 +253,8 @@ public class Humanoid : Character
         return m_inventory;
     }
 
-    // Puts the item lying on the ground into the inventory and removes it from the world.
+    // Puts the item lying on the ground into the inventory and removes it from the world; what
+    // does not fit stays there.
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {
         ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
@@ -245,9 +263,16 @@ public class Humanoid : Character
             return false;
         }
         ItemDrop.ItemData item = drop.m_itemData.Clone();
-        if (!m_inventory.CanAddItem(item) || !m_inventory.AddItem(item))
+        int before = item.m_stack;
+        if (!m_inventory.AddItem(item))
         {
-            return false;
+            // What did not fit stays on the ground.
+            drop.m_itemData.m_stack = item.m_stack;
+            if (drop.m_nview != null && drop.m_nview.IsValid())
+            {
+                drop.m_nview.GetZDO().Set("stack", item.m_stack);
+            }
+            return item.m_stack < before;
         }
         if (ZNetScene.instance != null)
         {
@@ -304,6 +329,8 @@ public class Player : Humanoid
         // A copy of a prefab must not share these with it.
         m_customData = new Dictionary<string, string>();
         m_knownMaterial = new HashSet<string>();
+        // What comes into the inventory becomes a known material, as the game learns it.
+        m_inventory.m_onChanged += () => m_inventory.GetAllItems().ForEach(item => m_knownMaterial.Add(item.m_shared.m_name));
     }
 
     public override void OnDestroy()
@@ -379,9 +406,23 @@ public class Player : Humanoid
         }
     }
 
+    // A dead player stays where they fell, dead, until they respawn (the game then gives them
+    // their health back); the body is not removed as a creature's is.
     public override void OnDeath()
     {
-        base.OnDeath();
+        CountInProfile(PlayerStatType.Deaths);
+    }
+
+    // The local player's profile counts what they do (pieces built, deaths).
+    private void CountInProfile(PlayerStatType stat)
+    {
+        if (this != m_localPlayer || Game.instance == null)
+        {
+            return;
+        }
+        Dictionary<PlayerStatType, float> stats = Game.instance.GetPlayerProfile().m_playerStats[0].m_stats;
+        stats.TryGetValue(stat, out float count);
+        stats[stat] = count + 1f;
     }
 
     public void AddStamina(float v)
@@ -507,9 +548,17 @@ public class Player : Humanoid
         {
             return false;
         }
+        // A piece made at a station needs that station within its build range of the player.
+        if (piece.m_craftingStation != null && !CraftingStation.m_allStations.Exists(s => s.gameObject.activeInHierarchy && s.m_name == piece.m_craftingStation.m_name
+                && Vector3.Distance(s.transform.position, transform.position) <= s.m_rangeBuild))
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingrequirement " + piece.m_craftingStation.m_name);
+            return false;
+        }
         GameObject placed = Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
         placed.GetComponent<Piece>().SetCreator(GetPlayerID());
         m_stamina -= GetBuildStamina();
+        CountInProfile(PlayerStatType.Builds);
         return true;
     }
 
@@ -921,6 +970,11 @@ public class Skills : MonoBehaviour
     public List<SE_Stats> RunningStats()
     {
         var stats = new List<SE_Stats>();
+        // The player may be added to the object after its skills.
+        if (m_player == null)
+        {
+            m_player = GetComponent<Player>();
+        }
         if (m_player != null && m_player.GetSEMan() != null)
         {
             foreach (StatusEffect effect in m_player.GetSEMan().GetStatusEffects())

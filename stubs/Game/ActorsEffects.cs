@@ -218,6 +218,13 @@ public class SE_Stats : StatusEffect
 
 public class SE_Rested : SE_Stats
 {
+    // Rested lasts a minute for each level of the player's comfort.
+    public override void Setup(Character character)
+    {
+        base.Setup(character);
+        m_ttl = character is Player player ? Mathf.Max(1, player.m_comfortLevel) * 60f : 60f;
+    }
+
     public static int CalculateComfortLevel(Player player)
     {
         return CalculateComfortLevel(player.InShelter(), player.transform.position);

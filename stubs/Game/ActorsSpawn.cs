@@ -35,6 +35,21 @@ public class BaseAI : MonoBehaviour
         return true;
     }
 
+    // The creature thinks every frame where this process owns it.
+    public void Update()
+    {
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())
+        {
+            return;
+        }
+        UpdateAI(Time.deltaTime);
+    }
+
+    // A hit it took, and who dealt it.
+    public virtual void OnDamaged(float damage, Character attacker)
+    {
+    }
+
     public void SetDespawnInDay(bool despawn)
     {
         m_despawnInDay = despawn;
@@ -75,18 +90,37 @@ public class MonsterAI : BaseAI
     public bool m_attackPlayerObjects;
     public bool m_huntPlayer;
     public Character m_targetCreature;
+    // One blow: its damage, its reach and the seconds between two blows.
+    public float m_attackDamage = 5f;
+    public float m_attackRange = 2f;
+    public float m_attackInterval = 2f;
+    public float m_attackTimer;
 
     public void SetHuntPlayer(bool hunt)
     {
         m_huntPlayer = hunt;
     }
 
-    // Goes for its target (the closest player when hunting), else for its patrol point.
+    // Whoever hits it becomes its target.
+    public override void OnDamaged(float damage, Character attacker)
+    {
+        if (attacker != null && attacker != m_character)
+        {
+            m_targetCreature = attacker;
+        }
+    }
+
+    // Goes for its target (the closest player when hunting), else for its patrol point, and
+    // strikes its target within reach, or else (when it attacks player objects) a piece within reach.
     public override bool UpdateAI(float dt)
     {
         if (!base.UpdateAI(dt))
         {
             return false;
+        }
+        if (m_targetCreature != null && m_targetCreature.IsDead())
+        {
+            m_targetCreature = null;
         }
         if (m_targetCreature == null && m_huntPlayer)
         {
@@ -100,7 +134,48 @@ public class MonsterAI : BaseAI
         {
             MoveTo(dt, m_patrolPoint);
         }
+        m_attackTimer += dt;
+        if (m_attackTimer < m_attackInterval)
+        {
+            return true;
+        }
+        if (m_targetCreature != null && Vector3.Distance(m_targetCreature.transform.position, transform.position) <= m_attackRange)
+        {
+            m_attackTimer = 0f;
+            m_targetCreature.Damage(Blow(m_targetCreature.GetCenterPoint()));
+            return true;
+        }
+        if (m_attackPlayerObjects)
+        {
+            WearNTear nearest = null;
+            foreach (WearNTear piece in FindObjectsByType<WearNTear>(FindObjectsSortMode.None))
+            {
+                float distance = Vector3.Distance(piece.transform.position, transform.position);
+                if (piece.m_nview != null && piece.m_nview.IsValid() && distance <= m_attackRange
+                    && (nearest == null || distance < Vector3.Distance(nearest.transform.position, transform.position)))
+                {
+                    nearest = piece;
+                }
+            }
+            if (nearest != null)
+            {
+                m_attackTimer = 0f;
+                nearest.Damage(Blow(nearest.transform.position));
+            }
+        }
         return true;
+    }
+
+    private HitData Blow(Vector3 point)
+    {
+        var hit = new HitData
+        {
+            m_point = point,
+            m_dir = (point - transform.position).normalized,
+            m_attacker = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None,
+        };
+        hit.m_damage.m_blunt = m_attackDamage;
+        return hit;
     }
 }
 
@@ -216,6 +291,75 @@ public class SpawnSystem : MonoBehaviour
         public int m_maxLevel = 1;
         // Percent chance, per level, of one level more.
         public float m_levelUpChance = 10f;
+        // The biomes it lives in, and how many of it may be about at once.
+        public Heightmap.Biome m_biome;
+        public int m_maxSpawned = 2;
+    }
+
+    // The creatures that live in the world's biomes (the content table fills it).
+    public static readonly List<SpawnData> s_spawnList = new List<SpawnData>();
+
+    // A spawn round every so many seconds, each creature at a distance from the player (or from
+    // the event's centre) between the two below.
+    public float m_spawnInterval = 30f;
+    public float m_spawnDistanceMin = 40f;
+    public float m_spawnDistanceMax = 80f;
+    public float m_spawnTimer;
+
+    // A round: around the local player the creatures of its biome, and around a running event
+    // the event's creatures, each while fewer than its maximum of it are about.
+    public void Update()
+    {
+        m_spawnTimer += Time.deltaTime;
+        if (m_spawnTimer < m_spawnInterval)
+        {
+            return;
+        }
+        m_spawnTimer = 0f;
+        Player player = Player.m_localPlayer;
+        if (player == null || WorldGenerator.instance == null)
+        {
+            return;
+        }
+        Vector3 center = player.transform.position;
+        UpdateSpawnList(s_spawnList, center, WorldGenerator.instance.GetBiome(center), false);
+        RandEventSystem events = RandEventSystem.instance;
+        RandEventSystem.RandomEvent active = events != null ? events.GetActiveEvent() : null;
+        if (active != null)
+        {
+            UpdateSpawnList(active.m_spawn, events.m_activeEventPos, Heightmap.Biome.None, true);
+        }
+    }
+
+    private void UpdateSpawnList(List<SpawnData> list, Vector3 center, Heightmap.Biome biome, bool eventSpawner)
+    {
+        foreach (SpawnData data in list)
+        {
+            if (data.m_prefab == null || (!eventSpawner && (data.m_biome & biome) == 0))
+            {
+                continue;
+            }
+            int about = 0;
+            foreach (Character character in Character.GetAllCharacters())
+            {
+                if (!character.IsDead() && Utils.GetPrefabName(character.gameObject) == data.m_prefab.name
+                    && Vector3.Distance(character.transform.position, center) <= m_spawnDistanceMax + 20f)
+                {
+                    about++;
+                }
+            }
+            if (about >= data.m_maxSpawned)
+            {
+                continue;
+            }
+            Vector2 direction = UnityEngine.Random.insideUnitCircle.normalized;
+            Vector3 point = center + new Vector3(direction.x, 0f, direction.y) * UnityEngine.Random.Range(m_spawnDistanceMin, m_spawnDistanceMax);
+            if (ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(point, out float height))
+            {
+                point.y = height;
+            }
+            Spawn(data, point, eventSpawner);
+        }
     }
 
     public float GetLevelUpChance(Vector3 position, SpawnData creature)
@@ -269,6 +413,19 @@ public class SpawnArea : MonoBehaviour
     public List<SpawnData> m_prefabs = new List<SpawnData>();
     public float m_spawnRadius = 2f;
     public int m_maxNear = 3;
+    public float m_spawnIntervalSec = 30f;
+    public float m_spawnTimer;
+
+    // The nest tries to spawn every so many seconds.
+    public void Update()
+    {
+        m_spawnTimer += Time.deltaTime;
+        if (m_spawnTimer >= m_spawnIntervalSec)
+        {
+            m_spawnTimer = 0f;
+            UpdateSpawn();
+        }
+    }
 
     // Spawns one creature from the list round the nest while fewer than the maximum are near.
     public void UpdateSpawn()
@@ -310,6 +467,19 @@ public class CreatureSpawner : MonoBehaviour
     public int m_minLevel = 1;
     public int m_maxLevel = 1;
     public GameObject m_spawned;
+    // Seconds between two looks whether its creature is gone.
+    public float m_respawnInterval = 10f;
+    public float m_spawnTimer;
+
+    public void Update()
+    {
+        m_spawnTimer += Time.deltaTime;
+        if (m_spawnTimer >= m_respawnInterval)
+        {
+            m_spawnTimer = 0f;
+            UpdateSpawner();
+        }
+    }
 
     // Spawns the creature at the spawner while the last one is gone.
     public void UpdateSpawner()

@@ -37,6 +37,11 @@ public class InventoryGui : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        // The two grids the screen shows: the player's items and the open container's.
+        m_playerGrid = new GameObject("PlayerGrid").AddComponent<InventoryGrid>();
+        m_playerGrid.transform.SetParent(transform, false);
+        m_containerGrid = new GameObject("ContainerGrid").AddComponent<InventoryGrid>();
+        m_containerGrid.transform.SetParent(transform, false);
     }
 
     public void OnDestroy()
@@ -79,7 +84,9 @@ public class InventoryGui : MonoBehaviour
         OnSplitCancel();
     }
 
-    // Makes the selected recipe's item (or raises the quality of the item being upgraded).
+    // Makes the selected recipe's item (or raises the quality of the item being upgraded): the
+    // recipe's resources are taken from the player's inventory, and nothing is made when one is
+    // missing or the item does not fit.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoCrafting(Player player)
     {
@@ -87,23 +94,57 @@ public class InventoryGui : MonoBehaviour
         {
             return;
         }
+        Inventory inventory = player.GetInventory();
+        foreach (Piece.Requirement resource in m_craftRecipe.m_resources)
+        {
+            if (resource.m_resItem != null && inventory.CountItems(resource.m_resItem.m_itemData.m_shared.m_name) < resource.m_amount)
+            {
+                player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+                return;
+            }
+        }
+        ItemDrop.ItemData item = m_craftRecipe.m_item.m_itemData.Clone();
+        item.m_dropPrefab = m_craftRecipe.m_item.gameObject;
+        item.m_stack = m_craftRecipe.m_amount;
+        item.m_crafterID = player.GetPlayerID();
+        item.m_crafterName = player.GetPlayerName();
+        if (m_craftUpgradeItem == null && !inventory.CanAddItem(item))
+        {
+            player.Message(MessageHud.MessageType.Center, "$inventory_full");
+            return;
+        }
+        foreach (Piece.Requirement resource in m_craftRecipe.m_resources)
+        {
+            if (resource.m_resItem != null)
+            {
+                inventory.RemoveItem(resource.m_resItem.m_itemData.m_shared.m_name, resource.m_amount);
+            }
+        }
         if (m_craftUpgradeItem != null)
         {
             m_craftUpgradeItem.m_quality++;
             return;
         }
-        player.GetInventory().AddItem(m_craftRecipe.m_item.m_itemData.Clone());
+        inventory.AddItem(item);
     }
 
-    // A click on an item of the open container takes it (one item with the split modifier).
+    // A click on an item of the open container takes it (one item with the split modifier); a
+    // move-click on an item of the player's grid puts the stack into the open container.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
     {
-        if (item == null || grid != m_containerGrid || m_currentContainer == null || Player.m_localPlayer == null)
+        if (item == null || m_currentContainer == null || Player.m_localPlayer == null)
         {
             return;
         }
-        Take(item, mod == InventoryGrid.Modifier.Split ? 1 : item.m_stack);
+        if (grid == m_playerGrid && mod == InventoryGrid.Modifier.Move)
+        {
+            Move(Player.m_localPlayer.GetInventory(), m_currentContainer.GetInventory(), item, item.m_stack);
+        }
+        else if (grid == m_containerGrid)
+        {
+            Take(item, mod == InventoryGrid.Modifier.Split ? 1 : item.m_stack);
+        }
     }
 
     // A right click on an item of the open container takes one of it.
@@ -117,14 +158,21 @@ public class InventoryGui : MonoBehaviour
         Take(item, 1);
     }
 
-    // Takes the slider's amount of the item being split.
+    // Moves the slider's amount of the item being split to the other side: out of the container
+    // into the player's inventory, or from the player's into the open container.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSplitOk()
     {
-        if (m_splitItem != null && m_splitInventory != null && Player.m_localPlayer != null
-            && m_splitInventory != Player.m_localPlayer.GetInventory())
+        if (m_splitItem != null && m_splitInventory != null && Player.m_localPlayer != null)
         {
-            Move(m_splitInventory, m_splitItem, (int)m_splitDialog.m_splitSlider.value);
+            if (m_splitInventory != Player.m_localPlayer.GetInventory())
+            {
+                Move(m_splitInventory, m_splitItem, (int)m_splitDialog.m_splitSlider.value);
+            }
+            else if (m_currentContainer != null)
+            {
+                Move(m_splitInventory, m_currentContainer.GetInventory(), m_splitItem, (int)m_splitDialog.m_splitSlider.value);
+            }
         }
         OnSplitCancel();
     }
@@ -157,6 +205,11 @@ public class InventoryGui : MonoBehaviour
 
     private static void Move(Inventory from, ItemDrop.ItemData item, int amount)
     {
+        Move(from, Player.m_localPlayer.GetInventory(), item, amount);
+    }
+
+    private static void Move(Inventory from, Inventory to, ItemDrop.ItemData item, int amount)
+    {
         amount = Math.Min(amount, item.m_stack);
         if (amount <= 0)
         {
@@ -164,11 +217,12 @@ public class InventoryGui : MonoBehaviour
         }
         ItemDrop.ItemData moved = item.Clone();
         moved.m_stack = amount;
-        // What did not fit stays behind in moved.m_stack.
-        Player.m_localPlayer.GetInventory().AddItem(moved);
-        if (amount - moved.m_stack > 0)
+        moved.m_equipped = false;
+        // All of it went in, or what did not fit stays behind in moved.m_stack.
+        int placed = to.AddItem(moved) ? amount : amount - moved.m_stack;
+        if (placed > 0)
         {
-            from.RemoveItem(item, amount - moved.m_stack);
+            from.RemoveItem(item, placed);
         }
     }
 }
@@ -450,6 +504,15 @@ public class Console : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        // The game's own commands for admins: random events round the player.
+        Commands["event"] = args => Print(args.Length > 0 && RandEventSystem.instance != null && Player.m_localPlayer != null
+            && RandEventSystem.instance.SetRandomEventByName(args[0], Player.m_localPlayer.transform.position)
+            ? "Event " + args[0] + " started" : "No event " + (args.Length > 0 ? args[0] : ""));
+        Commands["stopevent"] = args =>
+        {
+            RandEventSystem.instance?.ResetRandomEvent();
+            Print("Event stopped");
+        };
     }
 
     public void Print(string text)
@@ -535,11 +598,13 @@ public class MusicMan : MonoBehaviour
         instance = this;
     }
 
+    // What a player would hear, printed as a line: "[Music] <name>: <clip names>".
     public void TriggerMusic(string name)
     {
         if (m_musicHashes.TryGetValue(name.GetStableHashCode(), out NamedMusic music))
         {
             m_currentMusic = music;
+            System.Console.WriteLine("[Music] " + name + ": " + string.Join(", ", (music.m_clips ?? new AudioClip[0]).Where(c => c != null).Select(c => c.name)));
         }
     }
 }

@@ -219,34 +219,14 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return m_itemData.m_shared.m_name;
     }
 
-    // Picking up: the stack goes into the user's inventory and leaves the world.
+    // Picking up: the user picks the stack up (see Humanoid.Pickup).
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || user == null || user.GetInventory() == null)
         {
             return false;
         }
-        ItemData item = m_itemData.Clone();
-        if (!user.GetInventory().AddItem(item))
-        {
-            // What did not fit stays on the ground.
-            int before = m_itemData.m_stack;
-            m_itemData.m_stack = item.m_stack;
-            if (m_nview != null && m_nview.IsValid())
-            {
-                m_nview.GetZDO().Set("stack", m_itemData.m_stack);
-            }
-            return item.m_stack < before;
-        }
-        if (ZNetScene.instance != null)
-        {
-            ZNetScene.instance.Destroy(gameObject);
-        }
-        else
-        {
-            Destroy(gameObject);
-        }
-        return true;
+        return user.Pickup(gameObject);
     }
 
     public bool UseItem(Humanoid user, ItemData item)
@@ -418,7 +398,8 @@ public class Inventory
         return true;
     }
 
-    // A new stack of the prefab's item; nothing is added when it does not all fit.
+    // New stacks of the prefab's item, each at most the item's maximum; nothing is added when it
+    // does not all fit.
     public bool AddItem(GameObject prefab, int amount)
     {
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
@@ -426,11 +407,23 @@ public class Inventory
         {
             return false;
         }
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        item.m_stack = amount;
-        item.m_worldLevel = Game.m_worldLevel;
-        return CanAddItem(item) && AddItem(item);
+        int max = Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize);
+        ItemDrop.ItemData like = drop.m_itemData.Clone();
+        like.m_worldLevel = Game.m_worldLevel;
+        int room = GetEmptySlots() * max + m_inventory.Where(i => i.IsSameType(like)).Sum(i => Mathf.Max(0, max - i.m_stack));
+        if (room < amount)
+        {
+            return false;
+        }
+        for (int left = amount; left > 0; left -= max)
+        {
+            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_stack = Mathf.Min(left, max);
+            item.m_worldLevel = Game.m_worldLevel;
+            AddItem(item);
+        }
+        return true;
     }
 
     public bool RemoveItem(ItemDrop.ItemData item)
@@ -646,6 +639,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public Piece m_piece;
     public Inventory m_inventory;
     public uint m_lastRevision;
+    public byte[] m_lastData;
     public bool m_loading;
 
     public void Awake()
@@ -777,7 +771,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         ZPackage pkg = new ZPackage();
         m_inventory.Save(pkg);
         ZDO zdo = m_nview.GetZDO();
-        zdo.Set(ZDOVars.s_items, pkg.GetArray());
+        m_lastData = pkg.GetArray();
+        zdo.Set(ZDOVars.s_items, m_lastData);
         m_lastRevision = zdo.DataRevision;
     }
 
@@ -794,6 +789,13 @@ public class Container : MonoBehaviour, Hoverable, Interactable
             return;
         }
         byte[] data = zdo.GetByteArray(ZDOVars.s_items);
+        // Only other values of the ZDO changed: the items stay as they are.
+        if (data != null && m_lastData != null && data.SequenceEqual(m_lastData))
+        {
+            m_lastRevision = zdo.DataRevision;
+            return;
+        }
+        m_lastData = data;
         if (data != null)
         {
             m_loading = true;
@@ -807,6 +809,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
             }
         }
         m_lastRevision = zdo.DataRevision;
+    }
+
+    // Each frame: what another copy wrote into the ZDO is read in.
+    public void Update()
+    {
+        Load();
     }
 
     // The inventory changed: the owner writes it back.
@@ -1251,6 +1259,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
+    public float m_respawnTimeMinutes;
     public bool m_picked;
     public bool m_pickedLocal;
     public ZNetView m_nview;
@@ -1315,7 +1324,8 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         SetPicked(picked);
     }
 
-    // Picked or regrown; the owner keeps the state in the ZDO.
+    // Picked or regrown; the owner keeps the state in the ZDO. What does not grow again (no
+    // respawn time, as a crop) leaves the world once picked.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPicked(bool picked)
     {
@@ -1323,6 +1333,10 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
         {
             m_nview.GetZDO().Set("picked", picked);
+            if (picked && m_respawnTimeMinutes <= 0f && ZNetScene.instance != null)
+            {
+                ZNetScene.instance.Destroy(gameObject);
+            }
         }
     }
 }
@@ -1602,8 +1616,18 @@ public class Smelter : MonoBehaviour
     public int m_maxFuel;
 }
 
-public class Fermenter : MonoBehaviour
+// A fermenter: one item of a conversion goes in, ferments for m_fermentationDuration seconds of
+// server time, and is tapped as the conversion's products. What is inside, and since when, live in
+// the object's ZDO.
+public class Fermenter : MonoBehaviour, Hoverable, Interactable
 {
+    public enum Status
+    {
+        Empty,
+        Fermenting,
+        Ready,
+    }
+
     [Serializable]
     public class ItemConversion
     {
@@ -1612,8 +1636,125 @@ public class Fermenter : MonoBehaviour
         public int m_producedItems = 1;
     }
 
+    public string m_name = "Fermenter";
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public float m_fermentationDuration = 2400f;
+    public ZNetView m_nview;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    private ZDO Zdo => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
+
+    // The prefab name of the item fermenting, or "".
+    public string GetContent()
+    {
+        return Zdo != null ? Zdo.GetString("Content", "") : "";
+    }
+
+    public Status GetStatus()
+    {
+        if (GetContent() == "")
+        {
+            return Status.Empty;
+        }
+        double started = Zdo.GetLong("StartTime", 0L) / 1000d;
+        double now = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0d;
+        return now - started >= m_fermentationDuration ? Status.Ready : Status.Fermenting;
+    }
+
+    public ItemConversion GetItemConversion(string itemName)
+    {
+        return m_conversion.FirstOrDefault(c => c.m_from != null && c.m_from.gameObject.name == itemName);
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public string GetHoverText()
+    {
+        ItemConversion conversion = GetItemConversion(GetContent());
+        string content = conversion != null ? conversion.m_from.m_itemData.m_shared.m_name : GetContent();
+        string text;
+        switch (GetStatus())
+        {
+            case Status.Ready:
+                text = m_name + " (" + content + ", ready)\n[<color=yellow><b>$KEY_Use</b></color>] Tap";
+                break;
+            case Status.Fermenting:
+                double left = m_fermentationDuration - (ZNet.instance.GetTimeSeconds() - Zdo.GetLong("StartTime", 0L) / 1000d);
+                text = m_name + " (" + content + ", fermenting, " + Mathf.CeilToInt((float)left / 60f) + " min left)";
+                break;
+            default:
+                text = m_name + " (empty)\n[<color=yellow><b>$KEY_Use</b></color>] Add";
+                break;
+        }
+        return Localization.instance.Localize(text);
+    }
+
+    // Empty: the first item of the user's inventory that ferments here goes in. Ready: tapped.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || Zdo == null)
+        {
+            return false;
+        }
+        switch (GetStatus())
+        {
+            case Status.Ready:
+                Tap();
+                return true;
+            case Status.Empty:
+                ItemDrop.ItemData item = user.GetInventory().GetAllItems()
+                    .FirstOrDefault(i => i.m_dropPrefab != null && GetItemConversion(i.m_dropPrefab.name) != null);
+                if (item == null)
+                {
+                    user.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
+                    return false;
+                }
+                return AddItem(user, item);
+            default:
+                return false;
+        }
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return GetStatus() == Status.Empty && item != null && item.m_dropPrefab != null
+            && GetItemConversion(item.m_dropPrefab.name) != null && AddItem(user, item);
+    }
+
+    private bool AddItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        string prefab = item.m_dropPrefab.name;
+        if (!user.GetInventory().RemoveOneItem(item))
+        {
+            return false;
+        }
+        Zdo.Set("Content", prefab);
+        Zdo.Set("StartTime", (long)(ZNet.instance.GetTimeSeconds() * 1000d));
+        user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name);
+        return true;
+    }
+
+    // The products drop out at the fermenter, one stack of them, and it is empty again.
+    private void Tap()
+    {
+        ItemConversion conversion = GetItemConversion(GetContent());
+        Zdo.Set("Content", "");
+        Zdo.Set("StartTime", 0L);
+        if (conversion == null || conversion.m_to == null)
+        {
+            return;
+        }
+        ItemDrop.ItemData item = conversion.m_to.m_itemData.Clone();
+        item.m_dropPrefab = conversion.m_to.gameObject;
+        ItemDrop.DropItem(item, conversion.m_producedItems, transform.position + transform.forward + Vector3.up * 0.5f, Quaternion.identity);
+    }
 }
 
 public class CookingStation : MonoBehaviour

@@ -991,7 +991,8 @@ public class PlayerStats
 
 public class PlayerProfile
 {
-    public long m_playerID;
+    // The character's id, kept in its profile: the same at every start (the local player's).
+    public long m_playerID = 1;
     public string m_playerName = "";
     public PlayerStats[] m_playerStats = { new PlayerStats() };
 
@@ -1012,6 +1013,11 @@ public class Game : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        // The music of the game plays beside it.
+        if (MusicMan.instance == null)
+        {
+            gameObject.AddComponent<MusicMan>();
+        }
     }
 
     public void OnDestroy()
@@ -1093,6 +1099,15 @@ public class ZoneSystem : MonoBehaviour
         if (WorldGenerator.instance == null)
         {
             new WorldGenerator();
+        }
+        // The world's spawners and its random events go with the zones.
+        if (GetComponent<SpawnSystem>() == null)
+        {
+            gameObject.AddComponent<SpawnSystem>();
+        }
+        if (GetComponent<RandEventSystem>() == null)
+        {
+            gameObject.AddComponent<RandEventSystem>();
         }
     }
 
@@ -1244,6 +1259,19 @@ public class EnvMan : MonoBehaviour
         return IsNight() || GetDayFraction() >= 0.6f;
     }
 
+    // Sleeping through: the server time moves on to the next morning (0.3 of the next day's clock).
+    public void SkipToMorning()
+    {
+        if (ZNet.instance == null)
+        {
+            return;
+        }
+        long length = Math.Max(1L, m_dayLengthSec);
+        double now = ZNet.instance.GetTimeSeconds();
+        double morning = Math.Floor(now / length) * length + length * 0.3;
+        ZNet.instance.m_netTime = morning > now ? morning : morning + length;
+    }
+
     public int GetCurrentDay()
     {
         double time = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0d;
@@ -1299,19 +1327,79 @@ public class EnvMan : MonoBehaviour
 
 public class RandEventSystem : MonoBehaviour
 {
+    // An event: the creatures that come while it runs, for so many seconds.
+    public class RandomEvent
+    {
+        public string m_name = "";
+        public float m_duration = 120f;
+        public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
+    }
+
     public static RandEventSystem instance;
 
-    // The name of the running event; null when none runs.
+    // The events the world knows (the content table fills it).
+    public static readonly List<RandomEvent> s_events = new List<RandomEvent>();
+
+    // The name of the running event; null when none runs. Its centre and how long it has run.
     public string m_activeEvent;
+    public Vector3 m_activeEventPos;
+    public float m_eventTime;
 
     public void Awake()
     {
         instance = this;
     }
 
+    public void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    // The running event ends when its time is up.
+    public void Update()
+    {
+        RandomEvent active = GetActiveEvent();
+        if (active == null)
+        {
+            return;
+        }
+        m_eventTime += Time.deltaTime;
+        if (m_eventTime >= active.m_duration)
+        {
+            ResetRandomEvent();
+        }
+    }
+
     public static bool HaveActiveEvent()
     {
         return instance != null && !string.IsNullOrEmpty(instance.m_activeEvent);
+    }
+
+    public RandomEvent GetActiveEvent()
+    {
+        return string.IsNullOrEmpty(m_activeEvent) ? null : s_events.Find(e => e.m_name == m_activeEvent);
+    }
+
+    // Starts the named event round the point; false for an unknown name.
+    public bool SetRandomEventByName(string name, Vector3 pos)
+    {
+        if (!s_events.Exists(e => e.m_name == name))
+        {
+            return false;
+        }
+        m_activeEvent = name;
+        m_activeEventPos = pos;
+        m_eventTime = 0f;
+        return true;
+    }
+
+    public void ResetRandomEvent()
+    {
+        m_activeEvent = null;
+        m_eventTime = 0f;
     }
 }
 

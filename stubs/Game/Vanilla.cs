@@ -15,11 +15,17 @@ public static class Vanilla
         Player,
         Trader,
         Effect,
+        Location,
+        Recipe,
+        Pickable,
+        Spawner,
+        Event,
     }
 
     // Items: type, max stack, weight, value, food (health; stamina is half of it) and, in Extra,
     // the status effect a consumable gives. Pieces: features in Extra (see Build). Creatures:
-    // health in Food, features in Extra.
+    // health in Food, features in Extra. Locations: radius in Food. Recipes: the item made in
+    // Token, how many in Stack, cost=Item:n,.. in Extra.
     public sealed class Entry
     {
         public string Name;
@@ -112,6 +118,12 @@ public static class Vanilla
         It("NeckTail", "$item_necktail", T.Material, 20, 0.5f),
         It("DeerMeat", "$item_deer_meat", T.Material, 20, 1f),
         It("Honey", "$item_honey", T.Consumable, 50, 0.2f, 0, 8f),
+        It("Bloodbag", "$item_bloodbag", T.Material, 50, 0.1f),
+        It("FreezeGland", "$item_freezegland", T.Material, 50, 0.1f),
+        It("Sap", "$item_sap", T.Material, 50, 0.1f),
+        It("RoyalJelly", "$item_royaljelly", T.Material, 50, 0.1f),
+        It("WrithanRoots", "$item_writhanroots", T.Material, 50, 0.1f),
+        It("IceShard", "$item_iceshard", T.Material, 50, 0.1f),
         It("QueensJam", "$item_queensjam", T.Consumable, 10, 0.1f, 0, 14f),
         It("BarleyFlour", "$item_barleyflour", T.Material, 20, 0.5f),
         It("AmberPearl", "$item_amberpearl", T.Material, 50, 0.1f, 10),
@@ -159,17 +171,21 @@ public static class Vanilla
         Pc("woodwall", "$piece_woodwall", "cost=Wood:2"),
         Pc("stone_floor_2x2", "$piece_stonefloor2x2", "cost=Stone:6"),
         Pc("stone_pillar", "$piece_stonepillar", "cost=Stone:5"),
+        Pc("Karve", "$ship_karve", "cost=Wood:30,DeerHide:10 ship"),
 
-        Cr(Kind.Creature, "Boar", "$enemy_boar", 10f, "trophy=TrophyBoar"),
-        Cr(Kind.Creature, "Deer", "$enemy_deer", 10f, "trophy=TrophyDeer"),
-        Cr(Kind.Creature, "Wolf", "$enemy_wolf", 80f, "trophy=TrophyWolf"),
+        Cr(Kind.Effect, "sfx_levelup", "", 0f, "sound"),
+        Cr(Kind.Effect, "sfx_wolf_alerted", "", 0f, "sound"),
+        Cr(Kind.Effect, "sfx_eikthyr_alerted", "", 0f, "sound"),
+        Cr(Kind.Creature, "Boar", "$enemy_boar", 10f, "trophy=TrophyBoar tame"),
+        Cr(Kind.Creature, "Deer", "$enemy_deer", 10f, "trophy=TrophyDeer drop=DeerHide,DeerMeat"),
+        Cr(Kind.Creature, "Wolf", "$enemy_wolf", 80f, "trophy=TrophyWolf alert=sfx_wolf_alerted biome=Mountain"),
         Cr(Kind.Creature, "Neck", "$enemy_neck", 5f),
         Cr(Kind.Humanoid, "Greyling", "$enemy_greyling", 20f),
-        Cr(Kind.Humanoid, "Greydwarf", "$enemy_greydwarf", 40f, "trophy=TrophyGreydwarf"),
+        Cr(Kind.Humanoid, "Greydwarf", "$enemy_greydwarf", 40f, "trophy=TrophyGreydwarf objects"),
         Cr(Kind.Humanoid, "Skeleton", "$enemy_skeleton", 40f),
         Cr(Kind.Humanoid, "Troll", "$enemy_troll", 600f),
-        Cr(Kind.Creature, "Eikthyr", "$enemy_eikthyr", 500f, "trophy=TrophyEikthyr boss"),
-        Cr(Kind.Player, "Player", "$player", 25f),
+        Cr(Kind.Creature, "Eikthyr", "$enemy_eikthyr", 500f, "trophy=TrophyEikthyr boss=defeated_eikthyr alert=sfx_eikthyr_alerted"),
+        Cr(Kind.Player, "Player", "$player", 25f, "levelup=sfx_levelup"),
 
         Cr(Kind.Trader, "Haldor", "$npc_haldor", 0f),
         Cr(Kind.Trader, "Hildir", "$npc_hildir", 0f),
@@ -177,6 +193,20 @@ public static class Vanilla
         Cr(Kind.Effect, "sfx_lootspawn", "", 0f),
         Cr(Kind.Effect, "sfx_drink", "", 0f),
         Cr(Kind.Effect, "sfx_MeadBurp", "", 0f),
+        Cr(Kind.Effect, "Rested", "$se_rested_name", 0f, "status"),
+
+        Cr(Kind.Pickable, "Pickable_Carrot", "", 0f, "item=Carrot"),
+        Cr(Kind.Pickable, "Pickable_Flint", "", 0f, "item=Flint"),
+        Cr(Kind.Spawner, "Spawner_GreydwarfNest", "", 0f, "nest=Greydwarf"),
+        Cr(Kind.Spawner, "Spawner_Wolf", "", 0f, "creature=Wolf"),
+        Cr(Kind.Event, "army_eikthyr", "", 0f, "spawn=Boar,Neck"),
+
+        Cr(Kind.Location, "Crypt2", "$location_crypt", 12f),
+        Cr(Kind.Location, "Eikthyrnir", "$location_eikthyrnir", 20f),
+
+        Rc("Recipe_Torch", "Torch", 1, "cost=Wood:1,Resin:1"),
+        Rc("Recipe_ShieldWood", "ShieldWood", 1, "cost=Wood:10,Resin:4"),
+        Rc("Recipe_SwordBronze", "SwordBronze", 1, "cost=Bronze:8,Wood:2"),
     };
 
     // The inactive holder of the templates: its children stay asleep, and their copies (which
@@ -208,7 +238,7 @@ public static class Vanilla
         {
             foreach (Entry entry in Entries)
             {
-                if ((pass == Kind.Item) != (entry.Kind == Kind.Item) || Prefab(entry.Name) != null)
+                if ((pass == Kind.Item) != (entry.Kind == Kind.Item) || entry.Kind == Kind.Recipe || entry.Kind == Kind.Event || Prefab(entry.Name) != null)
                 {
                     continue;
                 }
@@ -216,9 +246,37 @@ public static class Vanilla
                 if (entry.Kind == Kind.Item)
                 {
                     ObjectDB.instance.m_items.Add(go);
+                    // The item's name in English, read from its prefab name: FineWood is "Fine wood".
+                    string word = entry.Token.TrimStart('$');
+                    if (!Localization.instance.m_translations.ContainsKey(word))
+                    {
+                        Localization.instance.AddWord(word, System.Text.RegularExpressions.Regex.Replace(entry.Name, "(?<=[a-z])(?=[A-Z0-9])", " ").ToLowerInvariant() is string words
+                            ? char.ToUpperInvariant(words[0]) + words.Substring(1) : entry.Name);
+                    }
                 }
                 ZNetScene.instance.m_prefabs.Add(go);
                 ZNetScene.instance.m_namedPrefabs[entry.Name.GetStableHashCode()] = go;
+                // The world's list of the locations it places.
+                if (entry.Kind == Kind.Location && ZoneSystem.instance != null)
+                {
+                    ZoneSystem.instance.m_locations.Add(new ZoneLocation { m_prefabName = entry.Name });
+                }
+            }
+        }
+        foreach (Entry entry in Entries)
+        {
+            if (entry.Kind == Kind.Recipe && !ObjectDB.instance.m_recipes.Exists(r => r.name == entry.Name))
+            {
+                ObjectDB.instance.m_recipes.Add(BuildRecipe(entry));
+            }
+            if (entry.Kind == Kind.Event && !RandEventSystem.s_events.Exists(e => e.m_name == entry.Name))
+            {
+                var randomEvent = new RandEventSystem.RandomEvent { m_name = entry.Name };
+                foreach (string creature in Features(entry.Extra)["spawn"].Split(','))
+                {
+                    randomEvent.m_spawn.Add(new SpawnSystem.SpawnData { m_name = creature, m_prefab = Prefab(creature), m_maxSpawned = 3 });
+                }
+                RandEventSystem.s_events.Add(randomEvent);
             }
         }
         ObjectDB.instance.UpdateRegisters();
@@ -227,6 +285,11 @@ public static class Vanilla
     private static Entry It(string name, string token, T type, int stack, float weight, int value = 0, float food = 0f, string effect = null)
     {
         return new Entry { Name = name, Kind = Kind.Item, Token = token, Type = type, Stack = stack, Weight = weight, Value = value, Food = food, Extra = effect };
+    }
+
+    private static Entry Rc(string name, string item, int amount, string features)
+    {
+        return new Entry { Name = name, Kind = Kind.Recipe, Token = item, Stack = amount, Extra = features };
     }
 
     private static Entry Pc(string name, string token, string features)
@@ -271,8 +334,12 @@ public static class Vanilla
     }
 
     // Piece features: cost=Item:n,..  station=range (with a base area)  ext=station prefab  chest=WxH
-    // comfort=n:Group  fire (with a heat area)  seat  stand  ward=radius  ferment=From>To;..  cook=From>To;..  sign.
-    // Creature features: trophy=item  boss.
+    // comfort=n:Group  fire (with a heat area)  seat  stand  ward=radius  ferment=From>To;..  cook=From>To;..  sign  ship.
+    // Creature features: trophy=item  boss[=global key its defeat sets]  tame  alert=effect (its alerted sound)  levelup=effect (the player's).
+    // Creature features also: biome=Biome (it spawns there)  drop=item,.. (each always, one)  objects (it strikes player pieces).
+    // Effect features: sound (a sound effect with one clip named after it).
+    // Pickables: item=item picked.  Spawners: nest=creature (a spawn area)  creature=creature (a spawn point).
+    // Events: spawn=creature,.. (what comes while it runs).
     private static GameObject Build(Entry entry)
     {
         var go = new GameObject(entry.Name);
@@ -298,17 +365,85 @@ public static class Vanilla
                 character.m_name = entry.Token;
                 character.m_health = entry.Food;
                 character.m_boss = f.ContainsKey("boss");
+                if (f.TryGetValue("boss", out string key) && key != "")
+                {
+                    character.m_defeatSetGlobalKey = key;
+                }
+                if (f.ContainsKey("tame"))
+                {
+                    go.AddComponent<Tameable>();
+                }
                 if (entry.Kind != Kind.Player)
                 {
                     go.AddComponent<MonsterAI>();
+                }
+                if (f.TryGetValue("alert", out string alert))
+                {
+                    go.GetComponent<BaseAI>().m_alertedEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab(alert) } };
+                }
+                if (f.TryGetValue("levelup", out string levelup))
+                {
+                    ((Player)character).m_skillLevelupEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab(levelup) } };
                 }
                 if (f.TryGetValue("trophy", out string trophy) && Prefab(trophy) != null)
                 {
                     go.AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = Prefab(trophy), m_chance = 0.1f });
                 }
+                if (f.TryGetValue("drop", out string drops))
+                {
+                    CharacterDrop loot = go.GetComponent<CharacterDrop>() ?? go.AddComponent<CharacterDrop>();
+                    foreach (string item in drops.Split(','))
+                    {
+                        loot.m_drops.Add(new CharacterDrop.Drop { m_prefab = Prefab(item) });
+                    }
+                }
+                if (f.ContainsKey("objects"))
+                {
+                    go.GetComponent<MonsterAI>().m_attackPlayerObjects = true;
+                }
+                if (f.TryGetValue("biome", out string biome))
+                {
+                    SpawnSystem.s_spawnList.Add(new SpawnSystem.SpawnData
+                    {
+                        m_name = entry.Name,
+                        m_prefab = go,
+                        m_maxLevel = 3,
+                        m_biome = (Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), biome),
+                    });
+                }
+                break;
+            case Kind.Pickable:
+                go.AddComponent<Pickable>().m_itemPrefab = Prefab(f["item"]);
+                break;
+            case Kind.Spawner:
+                if (f.TryGetValue("nest", out string nest))
+                {
+                    go.AddComponent<SpawnArea>().m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = Prefab(nest) });
+                }
+                if (f.TryGetValue("creature", out string creature))
+                {
+                    go.AddComponent<CreatureSpawner>().m_creaturePrefab = Prefab(creature);
+                }
                 break;
             case Kind.Trader:
                 go.AddComponent<Trader>().m_name = entry.Token;
+                break;
+            case Kind.Location:
+                go.AddComponent<Location>().m_exteriorRadius = entry.Food;
+                break;
+            case Kind.Effect:
+                if (f.ContainsKey("sound"))
+                {
+                    go.AddComponent<ZSFX>().m_audioClips = new[] { new AudioClip { name = entry.Name } };
+                }
+                if (f.ContainsKey("status"))
+                {
+                    // A status effect the game adds by its name's hash (Rested), kept by ObjectDB.
+                    SE_Rested status = ScriptableObject.CreateInstance<SE_Rested>();
+                    status.name = entry.Name;
+                    status.m_name = entry.Token;
+                    ObjectDB.instance.m_StatusEffects.Add(status);
+                }
                 break;
         }
         return go;
@@ -334,6 +469,10 @@ public static class Vanilla
             effect.name = entry.Extra;
             shared.m_consumeStatusEffect = effect;
             ObjectDB.instance.m_StatusEffects.Add(effect);
+        }
+        if (entry.Type == T.Fish)
+        {
+            go.AddComponent<Fish>().m_pickupItem = go;
         }
         if (entry.Type == T.Trophy)
         {
@@ -435,6 +574,10 @@ public static class Vanilla
         {
             go.AddComponent<Sign>();
         }
+        if (f.ContainsKey("ship"))
+        {
+            go.AddComponent<Ship>();
+        }
     }
 
     private static Collider Area(GameObject go, EffectArea.Type type, float radius)
@@ -445,6 +588,22 @@ public static class Vanilla
         sphere.isTrigger = true;
         holder.AddComponent<EffectArea>().m_type = type;
         return sphere;
+    }
+
+    private static Recipe BuildRecipe(Entry entry)
+    {
+        Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+        recipe.name = entry.Name;
+        recipe.m_item = ItemOf(entry.Token);
+        recipe.m_amount = entry.Stack;
+        var cost = new List<Piece.Requirement>();
+        foreach (string part in (Features(entry.Extra).TryGetValue("cost", out string costs) ? costs : "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+        {
+            string[] pair = part.Split(':');
+            cost.Add(new Piece.Requirement { m_resItem = ItemOf(pair[0]), m_amount = int.Parse(pair[1]) });
+        }
+        recipe.m_resources = cost.ToArray();
+        return recipe;
     }
 
     private static IEnumerable<string[]> Conversions(string list)

@@ -168,7 +168,8 @@ namespace UnityEngine
             s_behaviours.RemoveAll(b => b.m_engineDestroyed);
         }
 
-        // Sends OnApplicationQuit to every live script, as the engine does on shutdown.
+        // Sends OnApplicationQuit to every live script, as the engine does on shutdown, then
+        // destroys every object at the end of the frame (so each script's OnDestroy runs).
         public static void Quit()
         {
             foreach (MonoBehaviour behaviour in s_behaviours.ToArray())
@@ -177,6 +178,10 @@ namespace UnityEngine
                 {
                     Send(behaviour, Messages(behaviour.GetType()).OnApplicationQuit);
                 }
+            }
+            foreach (GameObject go in s_gameObjects.Where(g => g != null && g.transform.parent == null).ToArray())
+            {
+                Object.Destroy(go);
             }
         }
 
