@@ -169,8 +169,8 @@ namespace ValdeTra.Tavern
             // Counts everyone within 12 m, including the one raising the toast.
             if (Players().Count(p => Vector3.Distance(p.pos, position) <= 12f) < NeededGuests)
             {
-                TavernNet.Refuse(peer, Loc.Both($"Для тоста нужно хотя бы {NeededGuests} за столом (ближе {12f:0} м)",
-                    $"A toast needs at least {NeededGuests} at the table (within {12f:0} m)"));
+                TavernNet.Refuse(peer, Loc.Both($"Для тоста нужно хотя бы {NeededGuests} за столом (ближе 12 м)",
+                    $"A toast needs at least {NeededGuests} at the table (within 12 m)"));
                 return;
             }
             if (DishesOn(zdo).Count < 3)

@@ -67,6 +67,8 @@ namespace ValdeTra.Tests
             Assert.Contains("[ValdeTra_Banner] LEGEND SLAIN", _host.Run("hud"));
             Assert.Contains("Saga: day", death);
             Assert.DoesNotContain("Legend: Frostfang", _host.Run("map"));
+            // Without EpicLoot it leaves no enchanted loot under a beam.
+            Assert.DoesNotContain("beam of light", _host.Run("ground 10"));
             Assert.Contains("No legend is alive", _host.Run("lc_legend"));
             _host.Play("die", "respawn");
         }

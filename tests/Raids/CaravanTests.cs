@@ -150,6 +150,8 @@ namespace ValdeTra.Tests
                 foreach ((string want, int pack, int price, int limit) in new[]
                          { ("wood", 50, 10, 5), ("stone", 50, 8, 5), ("deer[ _]?hide", 10, 12, 3), ("trophy[ _]?deer", 1, 5, 5) })
                     Assert.Matches($@"(?i){want} ×{pack}\n\[Host\] you have \d+\n\[Host\] takes {limit}\n\[Host\] {price} coins", wants);
+                // Without EpicLoot nothing enchanted is offered.
+                Assert.DoesNotMatch(@"\b(Magic|Rare|Epic|Legendary)\b", goods);
                 // The world has opened tier 0 only: nothing of tier 1 is sold or bought.
                 foreach (string tier1 in new[] { "bronze", "ruby", "troll[ _]?hide", "greydwarf[ _]?eye" })
                     Assert.DoesNotMatch("(?i)" + tier1, goods + wants);
