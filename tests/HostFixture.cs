@@ -6,15 +6,20 @@ using Xunit;
 namespace ValdeTra.Tests
 {
     /// <summary>One host a test run: the plug-in is created and the world started the way the host does it.</summary>
-    public sealed class HostFixture
+    public class HostFixture
     {
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "valdetra-tests-" + Guid.NewGuid().ToString("N"));
 
         public string StartLog { get; }
 
-        public HostFixture()
+        public HostFixture() : this(new string[0])
         {
-            StartLog = Capture(() => GameHost.Start(Folder));
+        }
+
+        /// <summary>The host started with these optional mods' stand-ins loaded before the plug-in.</summary>
+        protected HostFixture(string[] mods)
+        {
+            StartLog = Capture(() => GameHost.Start(Folder, "Host", mods));
         }
 
         /// <summary>What a typed line prints.</summary>

@@ -1,31 +1,20 @@
-using System;
-using System.IO;
-using ValdeTra.Host;
 using Xunit;
 
 namespace ValdeTra.Tests.Mods
 {
     /// <summary>One host a test run, started as `--mods EpicLoot,SmartContainers,MultiUserChest,PathOfValheiman`
     /// does it: the four stand-ins load before the plug-in.</summary>
-    public sealed class ModsFixture
+    public sealed class ModsFixture : HostFixture
     {
-        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "valdetra-mods-" + Guid.NewGuid().ToString("N"));
-
-        public string StartLog { get; }
-
-        public ModsFixture()
+        public ModsFixture() : base(new[] { "EpicLoot", "SmartContainers", "MultiUserChest", "PathOfValheiman" })
         {
-            StartLog = Capture(() => GameHost.Start(Folder, "Host", "EpicLoot", "SmartContainers", "MultiUserChest", "PathOfValheiman"));
         }
-
-        /// <summary>What a typed line prints.</summary>
-        public string Run(string line) => Capture(() => GameHost.Handle(line));
 
         /// <summary>What the lines print, one after another.</summary>
         public string Run(params string[] lines)
         {
             var all = new System.Text.StringBuilder();
-            foreach (string line in lines) all.Append(Run(line));
+            foreach (string line in lines) all.Append(base.Run(line));
             return all.ToString();
         }
 
@@ -40,16 +29,6 @@ namespace ValdeTra.Tests.Mods
 
         /// <summary>Goes to (x, z), opens the nearest chest of that prefab there, then runs the lines.</summary>
         public string Open(int x, int z, string chest, params string[] then) => Run($"goto {x} {z}", "look " + chest, "use") + Run(then);
-
-        private static string Capture(Action action)
-        {
-            var log = new StringWriter();
-            TextWriter old = System.Console.Out;
-            System.Console.SetOut(log);
-            try { action(); }
-            finally { System.Console.SetOut(old); }
-            return log.ToString();
-        }
     }
 
     [CollectionDefinition("mods")]
