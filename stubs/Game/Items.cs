@@ -840,17 +840,11 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_OpenResponse(long uid, bool granted)
     {
-        Player player = Player.m_localPlayer;
+        Player player = Granted(granted);
         if (player == null)
         {
             return;
         }
-        if (!granted)
-        {
-            player.Message(MessageHud.MessageType.Center, "$msg_inuse");
-            return;
-        }
-        Load();
         SetInUse(true);
         if (InventoryGui.instance != null)
         {
@@ -868,17 +862,11 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_StackResponse(long uid, bool granted)
     {
-        Player player = Player.m_localPlayer;
+        Player player = Granted(granted);
         if (player == null)
         {
             return;
         }
-        if (!granted)
-        {
-            player.Message(MessageHud.MessageType.Center, "$msg_inuse");
-            return;
-        }
-        Load();
         Inventory from = player.GetInventory();
         int moved = 0;
         foreach (ItemDrop.ItemData item in from.GetAllItems().ToList())
@@ -917,18 +905,30 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_TakeAllResponse(long uid, bool granted)
     {
-        Player player = Player.m_localPlayer;
+        Player player = Granted(granted);
         if (player == null)
         {
             return;
         }
+        player.GetInventory().MoveAll(m_inventory);
+    }
+
+    // On the asker: the local player when the owner granted the chest, its items read afresh;
+    // a refusal is told, and null comes back for it as for no player.
+    private Player Granted(bool granted)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null)
+        {
+            return null;
+        }
         if (!granted)
         {
             player.Message(MessageHud.MessageType.Center, "$msg_inuse");
-            return;
+            return null;
         }
         Load();
-        player.GetInventory().MoveAll(m_inventory);
+        return player;
     }
 
     // On the owner: a chest that is free and open to the player is handed over to the asker.
