@@ -53,6 +53,27 @@ namespace ValdeTra.Host
                 .Where(go => go.activeInHierarchy && go.transform.parent == null && Utils.GetPrefabName(go) == name)
                 .OrderBy(go => Vector3.Distance(go.transform.position, Me.transform.position));
 
+        /// <summary>
+        /// One swing of the player at a creature, as the player's attack builds it: the weapon's
+        /// damage, the player as attacker, then the player's own status effects change the hit
+        /// before it lands through the game's own damage call. Returns the damage the hit carried.
+        /// </summary>
+        public static float Strike(Character target, float damage, Skills.SkillType skill = Skills.SkillType.Swords)
+        {
+            var hit = new HitData
+            {
+                m_point = target.GetCenterPoint(),
+                m_dir = (target.transform.position - Me.transform.position).normalized,
+                m_attacker = Me.m_nview.GetZDO().m_uid,
+                m_skill = skill,
+            };
+            hit.m_damage.m_slash = damage;
+            Me.GetSEMan().ModifyAttack(skill, ref hit);
+            float dealt = hit.GetTotalDamage();
+            target.Damage(hit);
+            return dealt;
+        }
+
         [Verb("help", "lists the verbs")]
         private static void Help(string[] args)
         {

@@ -19,19 +19,7 @@ namespace ValdeTra.Host
             if (target == null) { Say("nothing called that to hit"); return; }
             args = args.Skip(named - 1).ToArray();
             Skills.SkillType skill = args.Length > 2 && System.Enum.TryParse(args[2], true, out Skills.SkillType s) ? s : Skills.SkillType.Swords;
-            // As the player's attack builds it: the weapon's damage, the player as attacker, then
-            // the player's own status effects change the hit before it lands.
-            var hit = new HitData
-            {
-                m_point = target.GetCenterPoint(),
-                m_dir = (target.transform.position - Me.transform.position).normalized,
-                m_attacker = Me.m_nview.GetZDO().m_uid,
-                m_skill = skill,
-            };
-            hit.m_damage.m_slash = Float(args, 1, 10f);
-            Me.GetSEMan().ModifyAttack(skill, ref hit);
-            float dealt = hit.GetTotalDamage();
-            target.Damage(hit);
+            float dealt = Strike(target, Float(args, 1, 10f), skill);
             Me.GetComponent<Skills>()?.RaiseSkill(skill, 1f);
             Say(target == null || target.IsDead()
                 ? $"killed {Utils.GetPrefabName(target.gameObject)} ({dealt:0.#} damage)"

@@ -32,21 +32,6 @@ namespace ValdeTra.Host
             Verbs.Say(found.Count + " creature(s)");
         }
 
-        /// <summary>One hit of the player on the creature, through the game's own damage call.</summary>
-        private static void Strike(Character target, float damage)
-        {
-            var hit = new HitData
-            {
-                m_point = target.GetCenterPoint(),
-                m_dir = (target.transform.position - Verbs.Me.transform.position).normalized,
-                m_attacker = Verbs.Me.m_nview.GetZDO().m_uid,
-                m_skill = Skills.SkillType.Swords,
-            };
-            hit.m_damage.m_slash = damage;
-            Verbs.Me.GetSEMan().ModifyAttack(hit.m_skill, ref hit);
-            target.Damage(hit);
-        }
-
         [Verb("kill", "<creature|all> [damage]: hits the nearest creature of that name (or each one) within 50 m until it dies (default 50 damage a hit)")]
         private static void Kill(string[] args)
         {
@@ -62,7 +47,7 @@ namespace ValdeTra.Host
                 // A frame between two swings, so what the game does between them happens.
                 while (target != null && !target.IsDead() && hits < 1000)
                 {
-                    Strike(target, damage);
+                    Verbs.Strike(target, damage);
                     hits++;
                     GameHost.Frame();
                 }
