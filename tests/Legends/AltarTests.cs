@@ -13,6 +13,7 @@ namespace ValdeTra.Tests
         public AltarTests(HostFixture host)
         {
             _host = host;
+            _host.Calm();
             _host.Play("lc_altar reset", "wait 3");
         }
 

@@ -12,7 +12,7 @@ namespace ValdeTra.Tests
         public BloodMoonTests(HostFixture host)
         {
             _host = host;
-            _host.Play("lc_bloodmoon stop", "wait 6");
+            _host.Calm();
         }
 
         [Fact]

@@ -13,6 +13,7 @@ namespace ValdeTra.Tests
         public LegendTests(HostFixture host)
         {
             _host = host;
+            _host.Calm();
             _host.AddLegends();
             // A legend another test left roaming is slain first.
             Match roaming = Regex.Match(_host.Run("lc_legend"), "\"(.+)\" roams");
@@ -64,7 +65,8 @@ namespace ValdeTra.Tests
             string death = _host.Run("hit Frostfang 1000000");
             Assert.Contains("Legend slain: Frostfang: Slain by: Host. Rewards are waiting at the contract board", death);
             Assert.Contains("A legend has fallen: Frostfang", death);
-            Assert.Contains("[ValdeTra_Banner] LEGEND SLAIN", _host.Run("hud"));
+            // Its banner follows the one that told of its coming.
+            _host.Until("hud", "[ValdeTra_Banner] LEGEND SLAIN", "wait 0.5", 20);
             Assert.Contains("Saga: day", death);
             Assert.DoesNotContain("Legend: Frostfang", _host.Run("map"));
             // Without EpicLoot it leaves no enchanted loot under a beam.

@@ -9,7 +9,11 @@ namespace ValdeTra.Tests
     {
         private readonly HostFixture _host;
 
-        public WardTests(HostFixture host) => _host = host;
+        public WardTests(HostFixture host)
+        {
+            _host = host;
+            _host.Calm();
+        }
 
         /// <summary>Stands at x, with a lesser ward 5 m ahead (placed once, with the workbench it needs).</summary>
         private void AtWard(int x)
@@ -87,17 +91,21 @@ namespace ValdeTra.Tests
         public void EventCreaturesArePushedOutsideButStillComeIn()
         {
             AtWard(600);
+            // The event is centred on the ward, whose radius (90 m) holds all of the event's spawn band (40-80 m).
+            _host.Play("setting WardRadii 90,100,125,150", "goto 600 -3195");
             try
             {
                 Assert.Contains("Event army_eikthyr started", _host.Run("event army_eikthyr"));
-                // First seen beyond the 75 m of the ward 5 m ahead, less the metre it may have walked.
+                // First seen beyond the ward's 90 m, less the metre it may have walked.
                 string seen = _host.Until("creatures 200", "Neck level", "wait 0.2", 200);
-                Assert.True(float.Parse(Regex.Match(seen, @"Neck level .*\((\d+) m\)").Groups[1].Value) >= 76f, seen);
-                _host.Until("creatures 5", "Neck level", "wait 5", 10);
+                Match at = Regex.Match(seen, @"Neck level .* at \(([-0-9.]+), [-0-9.]+, ([-0-9.]+)\)");
+                float dx = float.Parse(at.Groups[1].Value) - 600f, dz = float.Parse(at.Groups[2].Value) + 3195f;
+                Assert.True(System.MathF.Sqrt(dx * dx + dz * dz) >= 91f, seen);
+                _host.Until("creatures 5", "Neck level", "wait 5", 15);
             }
             finally
             {
-                _host.Play("stopevent", "kill all 1000", "die", "respawn");
+                _host.Play("stopevent", "kill all 1000", "die", "respawn", "setting WardRadii 75,100,125,150");
             }
         }
     }

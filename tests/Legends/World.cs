@@ -49,6 +49,11 @@ namespace ValdeTra.Tests
             return seen;
         }
 
+        /// <summary>No blood moon or raid now or to come (none left over from another test), so sleep is allowed
+        /// at night and creatures hit as they do on a quiet day.</summary>
+        internal static void Calm(this HostFixture host) =>
+            host.Play("setting BloodMoonChance 0", "setting InvasionChance 0", "lc_bloodmoon stop", "lc_invasion stop", "wait 6");
+
         /// <summary>The user adds two legends to legends.yaml in the config folder and reloads it.</summary>
         internal static string AddLegends(this HostFixture host)
         {
