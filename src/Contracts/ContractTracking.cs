@@ -316,6 +316,50 @@ namespace ValdeTra.Contracts
                 .Sum(i => i.m_stack);
         }
 
+        // ------------------ из сундука ------------------
+
+        /// <summary>
+        /// What the player took out of storage, so the take-and-return guard can write it off
+        /// against a hand-in soon after.
+        /// </summary>
+        internal static void Withdrawn(Player player, string prefab, int amount)
+        {
+            if (Tracking && player != null && amount > 0)
+            {
+                ContractNet.SendEvent(For(player, GameEventKind.Withdraw, prefab, amount));
+            }
+        }
+
+        /// <summary>Every way the chest screen takes items out of the open chest: counted before and after.</summary>
+        [HarmonyPatch]
+        private static class ChestTake
+        {
+            private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods() =>
+                new[] { nameof(InventoryGui.OnSelectedItem), nameof(InventoryGui.OnRightClickItem), nameof(InventoryGui.OnSplitOk), nameof(InventoryGui.OnTakeAll) }
+                    .Select(name => AccessTools.Method(typeof(InventoryGui), name));
+
+            private static void Prefix(InventoryGui __instance, out (Inventory Chest, System.Collections.Generic.Dictionary<string, int> Before) __state)
+            {
+                var chest = Tracking ? __instance.m_currentContainer?.GetInventory() : null;
+                __state = (chest, chest != null ? Counts(chest) : null);
+            }
+
+            private static void Postfix((Inventory Chest, System.Collections.Generic.Dictionary<string, int> Before) __state)
+            {
+                if (__state.Chest == null) return;
+                var after = Counts(__state.Chest);
+                foreach (var kv in __state.Before)
+                {
+                    after.TryGetValue(kv.Key, out var left);
+                    Withdrawn(Player.m_localPlayer, kv.Key, kv.Value - left);
+                }
+            }
+
+            private static System.Collections.Generic.Dictionary<string, int> Counts(Inventory inventory) =>
+                inventory.GetAllItems().Where(i => i.m_dropPrefab != null)
+                    .GroupBy(i => i.m_dropPrefab.name).ToDictionary(g => g.Key, g => g.Sum(i => i.m_stack));
+        }
+
         // ------------------ подбор ------------------
 
         [HarmonyPatch(typeof(ItemDrop), nameof(ItemDrop.DropItem)), HarmonyPostfix]

@@ -796,6 +796,7 @@ namespace ValdeTra.Storage
                     ItemDrop.DropItem(own, own.m_stack,
                         player.transform.position + player.transform.forward + Vector3.up, Quaternion.identity);
             }
+            ValdeTra.Contracts.ContractTracking.Withdrawn(player, prefab, given);
             /* the chests changed: open windows refresh */
             Revision++;
             StorageWindow.AfterTake(prefab, given);
