@@ -280,8 +280,14 @@ namespace ValdeTra.Contracts
             var row = Ui.Row(box, 8f, TextAnchor.MiddleLeft);
             Ui.Icon(row.transform, ContractIcons.For(c), 36f);
             Ui.Layout(Ui.Label(row.transform, Loc.Render(c.Title), 17).gameObject, -1f, -1f, 1f);
-            string rune = c.Runestone != null ? Loc.T(", шанс: ", ", chance of ") + ItemNames.Get(c.Runestone) : "";
-            Ui.Label(box, Loc.T("Награда: ", "Reward: ") + Stacks(c.Coins, c.Materials) + rune, 14, Ui.Muted);
+            // What the game lacks is paid as coins at the tier's rate (ContractServer.Pay), so it shows as coins.
+            var catalog = ContractCatalog.Current;
+            float rate = catalog == null ? 0f : ContractCatalog.CoinsPerMaterial(catalog, catalog.Tiers.FirstOrDefault(t => t.Id == c.Tier));
+            var gone = c.Materials.Where(s => !ContractCatalog.ItemExists(s.Prefab)).ToList();
+            int coins = c.Coins + gone.Sum(s => Mathf.RoundToInt(s.Amount * rate));
+            string rune = c.Runestone != null ? Loc.T(", шанс: ", ", chance of ") + (ContractCatalog.ItemExists(c.Runestone) ? ItemNames.Get(c.Runestone)
+                : Stacks(Mathf.RoundToInt(ContractServer.RuneMaterials * rate), new List<RewardStack>())) : "";
+            Ui.Label(box, Loc.T("Награда: ", "Reward: ") + Stacks(coins, c.Materials.Except(gone).ToList()) + rune, 14, Ui.Muted);
             if (!underWay) return row.transform;
             // The amount is floored at 1 so the bar fraction never divides by zero.
             Ui.ProgressBar(box, a.Progress / (float)Mathf.Max(1, c.Amount), $"{a.Progress} / {c.Amount}");

@@ -22,7 +22,7 @@ namespace ValdeTra.Contracts
         internal const int StaleChainDays = 3;
         private const int StaleUnset = int.MinValue;
         internal const string ResumeMark = "@";
-        private const int RuneMaterials = 5;
+        internal const int RuneMaterials = 5;
 
         private BoardState _state = new BoardState();
         private readonly System.Random _random = new System.Random();

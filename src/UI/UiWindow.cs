@@ -30,6 +30,7 @@ namespace ValdeTra.UI
 
         GameObject _panel;
         Text _title;
+        Text _close;
         Transform _tabs;
         RectTransform _header;
         RectTransform _scrollRoot;
@@ -118,6 +119,7 @@ namespace ValdeTra.UI
 
             GameObject close = GUIManager.Instance.CreateButton(Loc.T("Закрыть", "Close"), _panel.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 32f), 180f, 40f);
             close.GetComponent<Button>().onClick.AddListener(Close);
+            _close = close.GetComponentInChildren<Text>();
 
             // Lays out header, scroll view and body with no header. The panel starts hidden, so
             // only Show turns on input blocking.
@@ -219,6 +221,9 @@ namespace ValdeTra.UI
             {
                 return;
             }
+            // Set on every Show, so a language picked since the panel was built shows here too.
+            _title.text = Title;
+            _close.text = Loc.T("Закрыть", "Close");
             // Input is blocked only on the hidden-to-shown change, and _blocking keeps
             // BlockInput(true) and BlockInput(false) paired one to one.
             if (!_panel.activeSelf)
