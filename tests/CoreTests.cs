@@ -92,6 +92,29 @@ namespace ValdeTra.Tests
         }
 
         [Fact]
+        public void AWindowReopenedAfterALanguageChangeShowsItsTitleAndCloseInTheNewLanguage()
+        {
+            try
+            {
+                _host.Run("language English");
+                _host.Run("goto -5200 300");
+                _host.Run("place piece_workbench 6");
+                Assert.Contains("placed LC_ContractBoard", _host.Run("place LC_ContractBoard"));
+                _host.Run("look LC_ContractBoard");
+                _host.Run("use");
+                Assert.Contains("[Host] Contract board\n", _host.Run("window"));
+                Assert.Contains("clicked Close", _host.Run("click Close"));
+                _host.Run("language Russian");
+                _host.Run("use");
+                string window = _host.Run("window");
+                Assert.Contains("[Host] Доска контрактов\n", window);
+                Assert.Contains("[button] Закрыть", window);
+                Assert.Contains("clicked Закрыть", _host.Run("click Закрыть"));
+            }
+            finally { _host.Run("language English"); }
+        }
+
+        [Fact]
         public void CleanupRemovesOnlyPiecesHangingHighAndOnlyForAdmins()
         {
             _host.Run("goto -5000 0");

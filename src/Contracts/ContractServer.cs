@@ -702,7 +702,8 @@ namespace ValdeTra.Contracts
                 int fit = 0;
                 if (contract != null && !contract.IsDone && contract.Contract.Targets.Contains(prefab))
                 {
-                    fit = Mathf.Min(CreditableDeposit(player.PlayerId, prefab, amount), contract.Contract.Amount - contract.Progress);
+                    // What is written off goes back to the player, still taken from storage: it stays remembered.
+                    fit = Mathf.Min(CreditableDeposit(player.PlayerId, prefab, amount, false), contract.Contract.Amount - contract.Progress);
                     if (fit > 0)
                     {
                         var deposit = new GameEvent { Kind = GameEventKind.Deposit, PlayerId = player.PlayerId,
@@ -996,7 +997,7 @@ namespace ValdeTra.Contracts
             list.Add((Time.time, prefab, amount));
         }
 
-        private int CreditableDeposit(long playerId, string prefab, int amount)
+        private int CreditableDeposit(long playerId, string prefab, int amount, bool writeOff = true)
         {
             if (!_withdrawals.TryGetValue(playerId, out var list)) return amount;
             float window = PackConfig.DepositCooldownMinutes.Value * 60f;
@@ -1006,7 +1007,7 @@ namespace ValdeTra.Contracts
                 if (list[i].prefab != prefab) continue;
                 int eaten = Mathf.Min(amount, list[i].amount);
                 amount -= eaten;
-                list[i] = (list[i].time, prefab, list[i].amount - eaten);
+                if (writeOff) list[i] = (list[i].time, prefab, list[i].amount - eaten);
             }
             list.RemoveAll(w => w.amount <= 0);
             return amount;

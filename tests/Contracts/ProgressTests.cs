@@ -140,6 +140,33 @@ namespace ValdeTra.Tests
         }
 
         [Fact]
+        public void WoodTakenFromAChestAndHandedInWithinTheGuardsWindowIsHandedBackAndCountsOnlyAfterIt()
+        {
+            Play.Do(_host, "setting DepositCooldownMinutes 1");
+            try
+            {
+                Play.Fresh(_host, Play.Yaml(Play.T("guard_wood", "deliver", "Wood", 10, scope: "personal")), -1400, -900);
+                Play.Tab(_host, "Personal");
+                Play.Tab(_host, "guard_wood / Take");
+                Inventory inventory = Player.m_localPlayer.GetInventory();
+                inventory.RemoveItem("$item_wood", inventory.CountItems("$item_wood"));
+                Play.Do(_host, "place piece_chest 3", "give Wood 5", "look piece_chest", "use", "put Wood 5", "take Wood 5", "close");
+
+                Play.Open(_host, -1400, -900);
+                Play.Tab(_host, "Personal");
+                Assert.Contains("Handed back: Wood ×5", _host.Run("press guard_wood / Hand in"));
+                // Handed in again, it is still what was taken out.
+                Assert.Contains("Handed back: Wood ×5", Play.Do(_host, "wait 1", "press guard_wood / Hand in"));
+                // Wood not taken from storage counts.
+                Assert.Contains("Handed back: Wood ×5", Play.Do(_host, "give Wood 3", "wait 1", "press guard_wood / Hand in"));
+                Assert.Equal("3 / 10", Play.Progress(Play.Tab(_host, "Personal"), "guard_wood"));
+                Play.Do(_host, "wait 61", "press guard_wood / Hand in");
+                Assert.Equal("8 / 10", Play.Progress(Play.Tab(_host, "Personal"), "guard_wood"));
+            }
+            finally { Play.Do(_host, "setting DepositCooldownMinutes 0"); }
+        }
+
+        [Fact]
         public void TheServerRotatesTheWeeklyContractAndTopsTheBoardUp()
         {
             Play.Do(_host, "setting WeeklyLengthDays 3", "setting GroupContractsOnBoard 2");
