@@ -861,8 +861,8 @@ public class ZNetScene : MonoBehaviour
     }
 
     // Builds the objects of ZDOs made without one (in the active area of the local player; an
-    // object destroyed without ZNetScene.Destroy is not built again) and
-    // keeps the ZDOs of this process's objects where the objects stand.
+    // object destroyed without ZNetScene.Destroy is not built again), gives the ownerless ZDOs of
+    // that area to this session and keeps the ZDOs of this process's objects where the objects stand.
     public void Update()
     {
         if (ZDOMan.instance == null)
@@ -883,7 +883,15 @@ public class ZNetScene : MonoBehaviour
         Vector3 center = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
         foreach (ZDO zdo in new List<ZDO>(ZDOMan.instance.m_objectsByID.Values))
         {
-            if (!zdo.IsValid() || zdo.m_hadInstance || !InActiveArea(zdo.GetPosition(), center))
+            if (!zdo.IsValid() || !InActiveArea(zdo.GetPosition(), center))
+            {
+                continue;
+            }
+            if (!zdo.HasOwner())
+            {
+                zdo.SetOwner(ZDOMan.GetSessionID());
+            }
+            if (zdo.m_hadInstance)
             {
                 continue;
             }

@@ -66,7 +66,8 @@ namespace ValdeTra.Tests
                 Assert.Contains("The caravan is at the base", arrival);
                 Assert.Contains("[pin Icon3] Merchant caravan, leaves in 60 min", _host.Run("map"));
                 Vector3 merchant = RaidsWorld.At(_host.Run("look LC_CaravanMerchant"));
-                Assert.InRange(Vector3.Distance(merchant, new Vector3(3000f, 32f, 3101f)), 5f, 20f);
+                // Made 10 m off the table with no owner, he is handed to the player near him and settles on open ground 9 m off.
+                Assert.Equal(9f, Vector3.Distance(merchant, new Vector3(3000f, 32f, 3101f)), 1);
                 string hover = _host.Run("hover");
                 Assert.Contains("Caravan merchant", hover);
                 Assert.Contains("] Trade", hover);
