@@ -47,6 +47,9 @@ namespace ValdeTra.Host
             GUIManager.CreateCustomGUI();
 
             var body = new GameObject("Player");
+            // The player starts on the ground at the world's centre.
+            ZoneSystem.instance.GetGroundHeight(Vector3.zero, out float ground);
+            body.transform.position = new Vector3(0f, ground, 0f);
             body.AddComponent<ZNetView>();
             body.AddComponent<Skills>();
             var player = body.AddComponent<Player>();
