@@ -1,6 +1,6 @@
 // The example host's verbs for legends, the altar, blood moons and wards: striking a creature once
 // (as a swing does, through Character.Damage with the player as attacker), reading health, the
-// status effects and skills, the items on the ground and the sky's colours, and going to bed.
+// status effects (with the values set on them) and skills, the items on the ground and the sky's colours, and going to bed.
 using System.Linq;
 using UnityEngine;
 using static ValdeTra.Host.Verbs;
@@ -77,19 +77,34 @@ namespace ValdeTra.Host
                 Say("nothing called that");
         }
 
-        [Verb("effects", ": the status effects on the player, with their time left, and the skills")]
+        [Verb("effects", ": the status effects on the player, with their time left and the values set on them, the map's explore radius, and the skills")]
         private static void Effects(string[] args)
         {
             foreach (StatusEffect effect in Me.GetSEMan().GetStatusEffects())
             {
                 string left = effect.m_ttl > 0f ? $", {effect.GetRemaningTime() / 60f:0.#} min left" : "";
-                Say($"{Localization.instance.Localize(effect.m_name)} ({effect.name}){left}");
+                Say($"{Localization.instance.Localize(effect.m_name)} ({effect.name}){left}{Values(effect)}");
             }
+            Say($"map explore radius {Minimap.instance.m_exploreRadius:0.#}");
             Skills skills = Me.GetComponent<Skills>();
             if (skills != null)
                 foreach (Skills.SkillType type in System.Enum.GetValues(typeof(Skills.SkillType)))
                     if (type != Skills.SkillType.None && type != Skills.SkillType.All && skills.GetSkillLevel(type) > 0f)
                         Say($"skill {type} {skills.GetSkillLevel(type):0.##}");
+        }
+
+        /// <summary>The fields of the effect's own kinds (stats and up) that differ from a new one's: what src set on it.</summary>
+        private static string Values(StatusEffect effect)
+        {
+            object blank = System.Activator.CreateInstance(effect.GetType(), true);
+            var set = effect.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+                .Where(f => f.DeclaringType != typeof(StatusEffect) && f.DeclaringType.IsSubclassOf(typeof(StatusEffect)))
+                .Select(f => (f.Name, value: f.GetValue(effect) is System.Collections.Generic.List<HitData.DamageModPair> mods
+                    ? string.Join(" ", mods.Select(m => $"{m.m_type}={m.m_modifier}"))
+                    : Equals(f.GetValue(effect), f.GetValue(blank)) ? "" : f.GetValue(effect) is float number
+                        ? number.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) : f.GetValue(effect).ToString()))
+                .Where(v => v.value != "").Select(v => v.Name + " " + v.value).ToList();
+            return set.Count > 0 ? ": " + string.Join(", ", set) : "";
         }
 
         [Verb("sleep", ": goes to bed; sleeps until morning when sleeping is allowed")]

@@ -70,7 +70,7 @@ namespace ValdeTra.Tests
             Assert.Matches(@"Thor accepts the offering: .+ ×10 \(\+160\)", given);
             Assert.Contains("[Unlock] Thor blesses you: For 30 min:", given);
             _host.Run("wait 3");
-            Assert.Contains("Blessing of Thor (LC_Blessing_thor), 29.9 min left", _host.Run("effects"));
+            Assert.Contains("Blessing of Thor (LC_Blessing_thor), 29.9 min left: Lightning 0.1, Melee 0.15, m_addArmor 5, m_mods Lightning=Resistant", _host.Run("effects"));
             Assert.Contains("Blessing: Thor", _host.Play("look LC_GodsAltar", "hover"));
             Assert.Contains("thor: 50, blessing for 30 more min", _host.Run("lc_altar"));
             Assert.Contains("Nothing in your inventory this god accepts.", _host.Run("window"));
@@ -99,6 +99,7 @@ namespace ValdeTra.Tests
         [InlineData("thor", "spawn Troll 1 3|hit Troll 10", "hit Troll for 12.7")]
         [InlineData("freyr", "self", "carry weight 350")]
         [InlineData("skadi", "effects", "skill Sneak 10")]
+        [InlineData("odin", "effects", "map explore radius 150")]
         public void BlessingsChangeThePlayerWhileTheyLast(string god, string lines, string effect)
         {
             _host.Run("goto -700 -3200");

@@ -31,7 +31,7 @@ namespace ValdeTra.Tests
             {
                 _host.Run("setting MeadMinutes 5");
                 _host.Run("drink LC_Mead_Meadows");
-                Assert.Contains("Honey ale (LC_MeadEffect_Meadows), 5 min left", _host.Run("effects"));
+                Assert.Contains("Honey ale (LC_MeadEffect_Meadows), 5 min left: Drunkenness 1, m_staminaRegenMultiplier 1.15", _host.Run("effects"));
                 _host.Do("give LC_Mead_Plains 1", "drink LC_Mead_Plains");
                 string effects = _host.Run("effects");
                 Assert.Contains("Barley beer", effects);
