@@ -181,8 +181,8 @@ namespace ValdeTra.Host
         private static void Click(string[] args)
         {
             string label = string.Join(" ", args);
-            Button button = Screen().OfType<Button>().FirstOrDefault(b => Label(b) == label)
-                ?? Screen().OfType<Button>().FirstOrDefault(b => Label(b).StartsWith(label, StringComparison.OrdinalIgnoreCase));
+            Button button = Screen().OfType<Button>().FirstOrDefault(b => Words(Label(b)) == label)
+                ?? Screen().OfType<Button>().FirstOrDefault(b => Words(Label(b)).StartsWith(label, StringComparison.OrdinalIgnoreCase));
             if (button == null) { Say("no button " + label); return; }
             if (!button.interactable) { Say("disabled: " + label); return; }
             // The label is read first: a click may rebuild the window and its texts with it.
@@ -215,5 +215,8 @@ namespace ValdeTra.Host
 
         public static string Label(Button button) =>
             string.Join(" ", button.GetComponentsInChildren<Text>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));
+
+        /// <summary>A label's words alone, without the rich-text tags (colours) it is drawn with.</summary>
+        public static string Words(string label) => System.Text.RegularExpressions.Regex.Replace(label, "<[^>]*>", "");
     }
 }

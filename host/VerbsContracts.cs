@@ -69,7 +69,7 @@ namespace ValdeTra.Host
                 for (Transform box = shown.transform.parent; box != null && depth < nearest; box = box.parent, depth++)
                 {
                     var button = box.GetComponentsInChildren<UnityEngine.UI.Button>(false)
-                        .FirstOrDefault(b => Verbs.Label(b).StartsWith(label, StringComparison.OrdinalIgnoreCase));
+                        .FirstOrDefault(b => Verbs.Words(Verbs.Label(b)).StartsWith(label, StringComparison.OrdinalIgnoreCase));
                     if (button == null) continue;
                     found = button;
                     nearest = depth;

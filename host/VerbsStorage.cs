@@ -151,8 +151,8 @@ namespace ValdeTra.Host
             if (nth > 1 || (words.Count > 1 && words[words.Count - 1] == "1")) words.RemoveAt(words.Count - 1);
             string label = string.Join(" ", words);
             var all = Clickables().Where(c => c.kind == kind).ToList();
-            var hit = all.Where(c => c.label == label).Skip(nth - 1).FirstOrDefault();
-            if (hit.go == null) hit = all.Where(c => c.label.StartsWith(label, System.StringComparison.OrdinalIgnoreCase)).Skip(nth - 1).FirstOrDefault();
+            var hit = all.Where(c => Verbs.Words(c.label) == label).Skip(nth - 1).FirstOrDefault();
+            if (hit.go == null) hit = all.Where(c => Verbs.Words(c.label).StartsWith(label, System.StringComparison.OrdinalIgnoreCase)).Skip(nth - 1).FirstOrDefault();
             if (hit.go == null) { Verbs.Say("no " + kind + " " + label); return; }
             var click = new PointerEventData { button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left };
             foreach (IPointerClickHandler handler in hit.go.GetComponents<IPointerClickHandler>()) handler.OnPointerClick(click);

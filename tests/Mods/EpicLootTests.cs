@@ -47,7 +47,7 @@ namespace ValdeTra.Tests.Mods
             hello.Invoke(server, new object[] { 555L, false });
             Assert.Equal(0, trade.Invoke(server, new object[] { 555L, key, true, Member(line, "Prefab"), 1, Member(line, "Pack"), Member(line, "Price"), Member(line, "Magic") }));
 
-            Assert.Contains("Bought: " + name, _m.Run("click Buy"));
+            Assert.Contains("Bought: " + name, _m.Run($"press {name} / Buy"));
             Assert.Matches(@"ShieldWood at [^:]*: <color=#\w+>" + rarity + " " + name + @"</color> \| • \w+", _m.Run("tooltip ShieldWood"));
             _m.Run("click Close");
         }

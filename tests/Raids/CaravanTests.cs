@@ -73,10 +73,10 @@ namespace ValdeTra.Tests
                 Assert.Contains("] Trade", hover);
 
                 Assert.Contains("used: True", _host.Run("use"));
-                // The window opens on the tab it had: the first click may only switch to Buy.
+                // The tab first (drawn in colour once it is open); a good's own button by its row.
                 _host.Run("click Buy");
                 // Buying without a coin: the button does nothing.
-                Assert.Contains("disabled: Buy", _host.Run("click Buy"));
+                Assert.Contains("disabled: Buy", _host.Run("press Amber / Buy"));
                 string window = _host.Run("window");
                 Assert.Contains("Merchant caravan", window);
                 Assert.Contains("Your coins: 0", window);
@@ -86,7 +86,7 @@ namespace ValdeTra.Tests
 
                 _host.Run("click Sell");
                 Assert.Contains("The merchant has 300 coins left", _host.Run("window"));
-                Assert.Matches(@"Sold: (?i)\S*wood ×50 for 10 coins", _host.Run("click Sell"));
+                Assert.Matches(@"Sold: (?i)\S*wood ×50 for 10 coins", _host.Run("press Wood / Sell"));
                 Assert.Matches(@"Sold: (?i)\S*wood ×100 for 20 coins", _host.Run("click All"));
                 window = _host.Run("window");
                 Assert.Contains("The merchant has 270 coins left", window);
@@ -97,7 +97,7 @@ namespace ValdeTra.Tests
                 window = _host.Run("window");
                 int amberLeft = Left(window, "amber"), flintLeft = Left(window, "flint");
                 // Amber is the first thing never found; once bought it is known and goes down the list.
-                Assert.Matches(@"Bought: \S*(?i)amber ×1 for 30 coins", _host.Run("click Buy"));
+                Assert.Matches(@"Bought: \S*(?i)amber ×1 for 30 coins", _host.Run("press Amber / Buy"));
                 Assert.Matches($@"Bought: \S*(?i)flint ×{flintLeft * 10} for {flintLeft * 20} coins", _host.Run("click ×5"));
                 window = _host.Run("window");
                 Assert.Contains("Your coins: " + (100 - flintLeft * 20), window);

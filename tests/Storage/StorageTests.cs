@@ -157,7 +157,7 @@ namespace ValdeTra.Tests
             Assert.Contains("Category renamed", Run("click Rename", "type Lamps", "click Save", "wait 1"));
             Assert.Contains("Lamps", Run("window"));
             Assert.Contains("Category icon changed", Run("click Icon", "type Resin", "wait 1", "cell Resin", "wait 1"));
-            Assert.Contains("Category deleted", Run("click Delete", "click <color=#e06a5a>Delete</color>", "wait 1"));
+            Assert.Contains("Category deleted", Run("click Delete", "press Delete \"Lamps\" / Delete", "wait 1"));
             Assert.Contains("The world's own categories: 0 of 20", Run("window"));
             Run("click Close");
         }
