@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace BepInEx.Bootstrap
 {
     /// <summary>
-    /// Plug-ins list themselves when constructed; the host adds entries for other plug-ins it
-    /// pretends are installed.
+    /// Plug-ins list themselves when constructed: the plug-in and the optional mods' stand-ins the
+    /// host loads (--mods).
     /// </summary>
     public static class Chainloader
     {

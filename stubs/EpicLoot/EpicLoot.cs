@@ -63,7 +63,7 @@ namespace EpicLoot
 
     public static class ItemDataExtensions
     {
-        private static readonly string[] RarityColors = { "#78c7f4", "#e7be55", "#b26cf0", "#ff762b", "#ff4d6d", "#4fe0c8" };
+        private static readonly string[] RarityColors = { "#6699ff", "#ffcc33", "#aa66ff", "#ff8833", "#ff3355", "#33ddbb" };
 
         public static MagicItem GetMagicItem(this ItemDrop.ItemData item) =>
             item != null && item.m_customData != null && item.m_customData.TryGetValue(MagicItem.DataKey, out string data) ? MagicItem.Parse(data) : null;
@@ -91,11 +91,10 @@ namespace EpicLoot
 
     public static class API
     {
-        /// <summary>The effects an enchantment rolls from.</summary>
+        /// <summary>The effects an enchantment rolls from: names only, shown on the tooltip; none changes the item.</summary>
         public static readonly string[] EffectNames =
         {
-            "ModifyDamage", "ModifyDurability", "ModifyMovementSpeed", "ModifyStaminaUse", "AddFireDamage",
-            "AddFrostDamage", "ModifyBlockPower", "ModifyArmor", "AddHealthRegen", "Indestructible",
+            "Effect1", "Effect2", "Effect3", "Effect4", "Effect5", "Effect6", "Effect7", "Effect8", "Effect9", "Effect10",
         };
 
         private static readonly Random Dice = new Random();

@@ -32,29 +32,30 @@ namespace PassiveTree
         public void Update() => CreatureStars.LookAtNew();
     }
 
-    /// <summary>The modifiers a starred creature carries, one bit each.</summary>
+    /// <summary>The modifiers a starred creature carries, one bit each: the seven the plug-in takes off
+    /// a legend by name, between plain ones of the stand-in's own.</summary>
     [Flags]
     public enum RarityMod : long
     {
         None = 0,
         Splitting = 1L << 0,
-        Swift = 1L << 1,
+        ModA = 1L << 1,
         Unbreakable = 1L << 2,
-        Armored = 1L << 3,
+        ModB = 1L << 3,
         Heir = 1L << 4,
-        Vampiric = 1L << 5,
+        ModC = 1L << 5,
         Mirror = 1L << 6,
-        Burning = 1L << 7,
+        ModD = 1L << 7,
         Bound = 1L << 8,
-        Frost = 1L << 9,
+        ModE = 1L << 9,
         Blink = 1L << 10,
-        Venomous = 1L << 11,
+        ModF = 1L << 11,
         Runecarver = 1L << 12,
     }
 
     public static class RarityMods
     {
-        public const string ModsKey = "pt.crar.mods";
+        public const string ModsKey = "creature.mods";
         public const string StarsFlag = "pt.crar.stars";
         public const string ManualFlag = "pt.crar.manual";
 

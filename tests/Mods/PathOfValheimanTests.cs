@@ -36,7 +36,7 @@ namespace ValdeTra.Tests.Mods
             Assert.Contains(raiders, r => r.Groups[1].Value == "Boar" && int.Parse(r.Groups[2].Value) >= 7);
             // PathOfValheiman gave one modifier a star, the banned among them first; those are gone, the rest stay.
             Assert.All(raiders, r => Assert.DoesNotMatch("Splitting|Unbreakable|Heir|Mirror|Bound|Blink|Runecarver", r.Groups[3].Value));
-            Assert.All(raiders, r => Assert.StartsWith("Swift, Armored", r.Groups[3].Value));
+            Assert.All(raiders, r => Assert.StartsWith("ModA, ModB", r.Groups[3].Value));
         }
     }
 }
