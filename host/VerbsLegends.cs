@@ -1,6 +1,7 @@
 // The example host's verbs for legends, the altar, blood moons and wards: striking a creature once
 // (as a swing does, through Character.Damage with the player as attacker), reading health, the
-// status effects (with the values set on them) and skills, the items on the ground and the sky's colours, and going to bed.
+// status effects (with the values set on them) and skills, the items on the ground and the sky's
+// colours, and going to bed.
 using System.Linq;
 using UnityEngine;
 using static ValdeTra.Host.Verbs;
@@ -97,13 +98,16 @@ namespace ValdeTra.Host
         private static string Values(StatusEffect effect)
         {
             object blank = System.Activator.CreateInstance(effect.GetType(), true);
-            var set = effect.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
-                .Where(f => f.DeclaringType != typeof(StatusEffect) && f.DeclaringType.IsSubclassOf(typeof(StatusEffect)))
-                .Select(f => (f.Name, value: f.GetValue(effect) is System.Collections.Generic.List<HitData.DamageModPair> mods
-                    ? string.Join(" ", mods.Select(m => $"{m.m_type}={m.m_modifier}"))
-                    : Equals(f.GetValue(effect), f.GetValue(blank)) ? "" : f.GetValue(effect) is float number
-                        ? number.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) : f.GetValue(effect).ToString()))
-                .Where(v => v.value != "").Select(v => v.Name + " " + v.value).ToList();
+            var set = new System.Collections.Generic.List<string>();
+            foreach (var field in effect.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+                         .Where(f => f.DeclaringType != typeof(StatusEffect) && f.DeclaringType.IsSubclassOf(typeof(StatusEffect))))
+            {
+                object value = field.GetValue(effect);
+                string shown = value is System.Collections.Generic.List<HitData.DamageModPair> mods ? string.Join(" ", mods.Select(m => $"{m.m_type}={m.m_modifier}"))
+                    : Equals(value, field.GetValue(blank)) ? ""
+                    : value is float number ? number.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) : value.ToString();
+                if (shown != "") set.Add(field.Name + " " + shown);
+            }
             return set.Count > 0 ? ": " + string.Join(", ", set) : "";
         }
 
