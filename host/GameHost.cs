@@ -55,7 +55,15 @@ namespace ValdeTra.Host
             Frame();
         }
 
-        public static void Frame(float seconds = FrameSeconds) => EngineLoop.Tick(seconds);
+        /// <summary>One frame; the world ticks in this process, so what it sends goes from this process's peer, inside `as` too.</summary>
+        public static void Frame(float seconds = FrameSeconds)
+        {
+            ZRoutedRpc rpc = ZRoutedRpc.instance;
+            long sender = rpc != null ? rpc.m_sender : 0L;
+            if (rpc != null) rpc.m_sender = rpc.m_id;
+            try { EngineLoop.Tick(seconds); }
+            finally { if (rpc != null) rpc.m_sender = sender; }
+        }
 
         /// <summary>Runs frames for that many seconds of game time.</summary>
         public static void Wait(float seconds)

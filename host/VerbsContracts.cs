@@ -36,7 +36,7 @@ namespace ValdeTra.Host
             GameHost.Frame();
         }
 
-        [Verb("join", "<name> [x z]: a second player of that name joins the world and stands beside the player (or there)")]
+        [Verb("join", "<name> [x z]: a second player of that name joins the world on a peer of their own (played in this process) and stands beside the player (or there)")]
         private static void Join(string[] args)
         {
             string name = args.Length > 0 ? args[0] : "Friend";
@@ -98,15 +98,19 @@ namespace ValdeTra.Host
             GameHost.Frame();
         }
 
-        [Verb("as", "<player> <line>: the named player (one who joined) does what the line says, as on their own computer (for example: as Bob hit Boar 30)")]
+        [Verb("as", "<player> <line>: the named player (one who joined) does what the line says, as on their own computer, their calls sent from their peer (for example: as Bob hit Boar 30)")]
         private static void As(string[] args)
         {
             Player other = args.Length > 1 ? Player.GetAllPlayers().FirstOrDefault(p => p.GetPlayerName() == args[0]) : null;
             if (other == null) { Say("no player " + (args.Length > 0 ? args[0] : "")); return; }
             Player me = Player.m_localPlayer;
+            long sender = ZRoutedRpc.instance.m_sender;
+            // Their calls go with their own peer's id.
+            ZNetPeer peer = ZNet.instance.m_peers.FirstOrDefault(p => p.m_characterID == other.m_nview.GetZDO().m_uid);
             Player.m_localPlayer = other;
+            ZRoutedRpc.instance.m_sender = peer != null ? peer.m_uid : ZRoutedRpc.instance.m_id;
             try { GameHost.Handle(string.Join(" ", args.Skip(1))); }
-            finally { Player.m_localPlayer = me; }
+            finally { Player.m_localPlayer = me; ZRoutedRpc.instance.m_sender = sender; }
             GameHost.Frame();
         }
 

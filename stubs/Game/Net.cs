@@ -526,11 +526,14 @@ public class ZRoutedRpc
 
     // This process's peer id: it is both the server and the local client.
     public long m_id;
+    // The peer whose calls are sent: this process's, or a joined player's while the host plays them.
+    public long m_sender;
     public readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
 
     public ZRoutedRpc(long id)
     {
         m_id = id;
+        m_sender = id;
         instance = this;
     }
 
@@ -580,11 +583,15 @@ public class ZRoutedRpc
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
     }
 
-    // Delivered at once. Only this process's peer exists, so calls to it or to Everybody run
-    // here and calls to any other peer are dropped. Arguments go through a package, as on the wire.
+    // Delivered at once, with the sender's id. The joined players play in this process too: a call
+    // to this process's peer (or to Everybody) runs here as its player, a call to a joined player's
+    // peer runs here as that player (the local player and the sender are theirs while it runs);
+    // calls to any other peer are dropped. Arguments go through a package, as on the wire.
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
-        if (targetPeerID != Everybody && targetPeerID != m_id)
+        long target = targetPeerID == Everybody ? m_id : targetPeerID;
+        Player player = PlayerOf(target);
+        if (target != m_id && player == null)
         {
             return;
         }
@@ -594,25 +601,51 @@ public class ZRoutedRpc
             pkg.WriteObject(parameter);
         }
         pkg = new ZPackage(pkg.GetArray());
+        long sender = m_sender;
+        Player local = Player.m_localPlayer;
+        bool elsewhere = target != sender;
+        if (elsewhere)
+        {
+            m_sender = target;
+            Player.m_localPlayer = player;
+        }
         try
         {
             if (targetZDO == ZDOID.None)
             {
                 if (m_functions.TryGetValue(methodName.GetStableHashCode(), out Action<long, ZPackage> f))
                 {
-                    f(m_id, pkg);
+                    f(sender, pkg);
                 }
             }
             else
             {
                 ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(targetZDO) : null;
-                view?.HandleRPC(methodName, m_id, pkg);
+                view?.HandleRPC(methodName, sender, pkg);
             }
         }
         catch (Exception e)
         {
             System.Console.WriteLine("[RPC] " + methodName + " failed: " + e);
         }
+        finally
+        {
+            if (elsewhere)
+            {
+                m_sender = sender;
+                Player.m_localPlayer = local;
+            }
+        }
+    }
+
+    // The player of a peer: a joined player's character, or for this process's peer the player
+    // who is no joined player's.
+    private static Player PlayerOf(long peer)
+    {
+        List<ZNetPeer> peers = ZNet.instance != null ? ZNet.instance.m_peers : new List<ZNetPeer>();
+        ZNetPeer joined = peers.Find(p => p.m_uid == peer);
+        return Player.GetAllPlayers().Find(player => player.m_nview != null && player.m_nview.GetZDO() is ZDO zdo
+            && (joined != null ? zdo.m_uid == joined.m_characterID : !peers.Exists(p => p.m_characterID == zdo.m_uid)));
     }
 }
 

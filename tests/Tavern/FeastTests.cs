@@ -84,8 +84,6 @@ namespace ValdeTra.Tests
             }
         }
 
-        /// <summary>A second guest's cup reaches the server from another client, which this host has not:
-        /// the server is told of it as that client's message would tell it.</summary>
         [Theory]
         [InlineData(false, 3, 14)]
         [InlineData(true, 3, 20)]
@@ -102,21 +100,42 @@ namespace ValdeTra.Tests
             {
                 if (friend)
                 {
-                    _host.Run("join Sven");
-                    Player sven = Player.GetAllPlayers().First(p => p.GetPlayerName() == "Sven");
-                    ZNetPeer peer = ZNet.instance.GetPeer(sven.GetPlayerID() + 1);
-                    ZDOID table = Player.m_localPlayer.m_hovering.GetComponent<ZNetView>().GetZDO().m_uid;
-                    object server = TavernWorld.Internal("TavernServer").GetProperty("Instance", TavernWorld.Any).GetValue(null);
-                    server.GetType().GetMethod("OnRaise", TavernWorld.Any).Invoke(server, new object[]
-                        { peer.m_uid, table, Player.m_localPlayer.m_hovering.transform.position, 3, sven.GetPlayerID(), "Sven", (0, 0, "") });
-                    _host.Run("wait 1");
+                    // Sven raises his cup on his own computer first.
+                    _host.Do("join Sven", "as Sven give LC_Mead_Plains 1", "as Sven look LC_FeastTable");
+                    Assert.Contains("Sven raises a cup!", _host.Run("as Sven altuse"));
+                    // The client's toast state is kept once a process, so Sven's raised cup would
+                    // read as the host's own: the host's screen knows only its own.
+                    ((System.Collections.Generic.HashSet<ZDOID>)TavernWorld.Internal("TavernNet").GetField("Joined", TavernWorld.Any).GetValue(null)).Clear();
                 }
                 Assert.Contains("You raise your cup!", _host.Run("altuse"));
                 string feast = _host.Run("wait 11");
                 Assert.Contains(friend ? "2 at the table" : "Sigrun raised a cup with you", feast);
                 Assert.Contains($"{dishes} dishes. For 40 min: Comfort +3, +{bonus} health and stamina", feast);
+                if (friend) Assert.Contains("Feast (LC_Feast), 40 min left", _host.Run("as Sven effects"));
             }
             finally { Leave("Sven"); }
+        }
+
+        [Fact]
+        public void AJoinedPlayersToastAloneGivesThatPlayerTheFeast()
+        {
+            TavernWorld.EmptyBag();
+            _host.NextDay();
+            _host.Tavern(5500, 5000, 3);
+            _host.Lay(Dishes);
+            try
+            {
+                _host.Do("join Bob", "as Bob give LC_Mead_Plains 1", "as Bob look LC_FeastTable");
+                string toast = _host.Run("as Bob altuse");
+                Assert.Contains("Bob raises a cup!", toast);
+                Assert.Contains("You raise your cup!", toast);
+                Assert.DoesNotContain("LC_Mead_Plains", _host.Run("as Bob items"));
+                Assert.Contains("Sigrun raised a cup with you, 3 dishes", _host.Run("wait 11"));
+                Assert.Contains("Feast (LC_Feast), 40 min left", _host.Run("as Bob effects"));
+                // A feast of the player's own from an earlier day would have less time left.
+                Assert.DoesNotContain("Feast (LC_Feast), 40 min left", _host.Run("effects"));
+            }
+            finally { Leave("Bob"); }
         }
 
         [Fact]
