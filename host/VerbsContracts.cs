@@ -109,9 +109,9 @@ namespace ValdeTra.Host
             ZNetPeer peer = ZNet.instance.m_peers.FirstOrDefault(p => p.m_characterID == other.m_nview.GetZDO().m_uid);
             Player.m_localPlayer = other;
             ZRoutedRpc.instance.m_sender = peer != null ? peer.m_uid : ZRoutedRpc.instance.m_id;
-            try { GameHost.Handle(string.Join(" ", args.Skip(1))); }
+            // The line's frame is theirs too: their screen shows what their own client was sent.
+            try { GameHost.Handle(string.Join(" ", args.Skip(1))); GameHost.Frame(); }
             finally { Player.m_localPlayer = me; ZRoutedRpc.instance.m_sender = sender; }
-            GameHost.Frame();
         }
 
         [Verb("die", ": the player dies")]
