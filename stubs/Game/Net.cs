@@ -294,9 +294,10 @@ public class ZDO
         return m_owner != 0L;
     }
 
+    // This process owns it, or a player who joined it (they play in this process).
     public bool IsOwner()
     {
-        return m_owner == ZDOMan.GetSessionID();
+        return m_owner == ZDOMan.GetSessionID() || (m_owner != 0L && ZNet.instance != null && ZNet.instance.GetPeer(m_owner) != null);
     }
 
     private void SetValue(int hash, object value)

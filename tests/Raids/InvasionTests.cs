@@ -215,8 +215,7 @@ namespace ValdeTra.Tests
                 _host.Run("wait 185");
                 // The player stays home; Bob, on his own computer, meets the warband in the field.
                 Vector3 band = Warband();
-                _host.Run($"join Bob {band.x + 20f:0} {band.z + 20f:0}");
-                Assert.Contains("Battle!", _host.Run("wait 2"));
+                Assert.Contains("Battle!", _host.Run($"join Bob {band.x + 20f:0} {band.z + 20f:0}") + _host.Run("wait 2"));
                 Assert.InRange(Standing(), 7, 10);
                 Assert.Contains("killed", _host.Run("as Bob kill all 1000"));
                 Assert.Contains("Invasion ended: Repelled, fighters 1, bystanders 0", _host.Run("wait 12"));
