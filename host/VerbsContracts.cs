@@ -92,10 +92,10 @@ namespace ValdeTra.Host
         {
             Player other = args.Length > 0 ? Player.GetAllPlayers().FirstOrDefault(p => p != Me && p.GetPlayerName() == args[0]) : null;
             if (other == null) { Say("no player " + (args.Length > 0 ? args[0] : "")); return; }
-            ZNetPeer peer = ZNet.instance.m_peers.FirstOrDefault(p => p.m_playerName == args[0]);
+            long uid = ZNet.instance.m_peers.Where(p => p.m_playerName == args[0]).Select(p => p.m_uid).FirstOrDefault();
             ZNet.instance.m_peers.RemoveAll(p => p.m_playerName == args[0]);
             // What they owned (a chest they opened) is this process's again.
-            foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values.Where(z => peer != null && z.GetOwner() == peer.m_uid))
+            foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values.Where(z => uid != 0L && z.GetOwner() == uid))
                 zdo.SetOwner(ZDOMan.GetSessionID());
             ZNetScene.instance.Destroy(other.gameObject);
             Say(args[0] + " left");

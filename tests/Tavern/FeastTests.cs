@@ -103,8 +103,8 @@ namespace ValdeTra.Tests
                     // Sven raises his cup on his own computer first.
                     _host.Do("join Sven", "as Sven give LC_Mead_Plains 1", "as Sven look LC_FeastTable");
                     Assert.Contains("Sven raises a cup!", _host.Run("as Sven altuse"));
-                    // The client's toast state is kept once a process, so Sven's raised cup would
-                    // read as the host's own: the host's screen knows only its own.
+                    // The plug-in keeps a client's raised cups once a process (README), so Sven's
+                    // would read as the player's own: forgotten, as the player's computer never knew it.
                     ((System.Collections.Generic.HashSet<ZDOID>)TavernWorld.Internal("TavernNet").GetField("Joined", TavernWorld.Any).GetValue(null)).Clear();
                 }
                 Assert.Contains("You raise your cup!", _host.Run("altuse"));
