@@ -36,7 +36,7 @@ namespace ValdeTra.Host
             GameHost.Frame();
         }
 
-        [Verb("join", "<name> [x z]: a second player of that name joins the world and stands beside the player (or there)")]
+        [Verb("join", "<name> [x z]: a second player of that name joins the world on a peer of their own (played in this process) and stands beside the player (or there)")]
         private static void Join(string[] args)
         {
             string name = args.Length > 0 ? args[0] : "Friend";
@@ -92,22 +92,30 @@ namespace ValdeTra.Host
         {
             Player other = args.Length > 0 ? Player.GetAllPlayers().FirstOrDefault(p => p != Me && p.GetPlayerName() == args[0]) : null;
             if (other == null) { Say("no player " + (args.Length > 0 ? args[0] : "")); return; }
+            long uid = ZNet.instance.m_peers.Where(p => p.m_playerName == args[0]).Select(p => p.m_uid).FirstOrDefault();
             ZNet.instance.m_peers.RemoveAll(p => p.m_playerName == args[0]);
+            // What they owned (a chest they opened) is this process's again.
+            foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values.Where(z => uid != 0L && z.GetOwner() == uid))
+                zdo.SetOwner(ZDOMan.GetSessionID());
             ZNetScene.instance.Destroy(other.gameObject);
             Say(args[0] + " left");
             GameHost.Frame();
         }
 
-        [Verb("as", "<player> <line>: the named player (one who joined) does what the line says, as on their own computer (for example: as Bob hit Boar 30)")]
+        [Verb("as", "<player> <line>: the named player (one who joined) does what the line says, as on their own computer, their calls sent from their peer (for example: as Bob hit Boar 30)")]
         private static void As(string[] args)
         {
             Player other = args.Length > 1 ? Player.GetAllPlayers().FirstOrDefault(p => p.GetPlayerName() == args[0]) : null;
             if (other == null) { Say("no player " + (args.Length > 0 ? args[0] : "")); return; }
             Player me = Player.m_localPlayer;
+            long sender = ZRoutedRpc.instance.m_sender;
+            // Their calls go with their own peer's id.
+            ZNetPeer peer = ZNet.instance.m_peers.FirstOrDefault(p => p.m_characterID == other.m_nview.GetZDO().m_uid);
             Player.m_localPlayer = other;
-            try { GameHost.Handle(string.Join(" ", args.Skip(1))); }
-            finally { Player.m_localPlayer = me; }
-            GameHost.Frame();
+            ZRoutedRpc.instance.m_sender = peer != null ? peer.m_uid : ZRoutedRpc.instance.m_id;
+            // The line's frame is theirs too: their screen shows what their own client was sent.
+            try { GameHost.Handle(string.Join(" ", args.Skip(1))); GameHost.Frame(); }
+            finally { Player.m_localPlayer = me; ZRoutedRpc.instance.m_sender = sender; }
         }
 
         [Verb("die", ": the player dies")]
