@@ -99,7 +99,9 @@ namespace ValdeTra.Tests
             Assert.Contains("vote_kill", window);
             Assert.Contains("disabled: Decline 1/2", _host.Run("press vote_kill / Decline"));
             // Bob, at the board on his own computer, gives the second vote.
-            Play.Do(_host, "as Bob look LC_ContractBoard", "as Bob use", "as Bob press vote_kill / Decline", "wait 2");
+            Play.Do(_host, "as Bob look LC_ContractBoard", "as Bob use", "as Bob wait 2");
+            Assert.Contains("clicked Decline 1/2", _host.Run("as Bob press vote_kill / Decline"));
+            _host.Run("wait 2");
             Assert.DoesNotContain("vote_kill", _host.Run("window"));
             Play.Do(_host, "leave Bob", "leave Cid");
         }
