@@ -668,7 +668,8 @@ namespace ValdeTra.Contracts
                     Apply(new GameEvent
                     {
                         Kind = GameEventKind.Boss, PlayerId = memberId, PlayerName = bits[1],
-                        Prefab = e.Prefab, Position = e.Position
+                        Prefab = e.Prefab, Position = e.Position, Amount = e.Amount,
+                        Night = e.Night, Skill = e.Skill, Stars = e.Stars
                     }, finished);
                 }
                 foreach (KeyValuePair<ActiveContract, PlayerContracts> pair in finished)
