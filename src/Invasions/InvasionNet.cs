@@ -338,6 +338,11 @@ internal static class InvasionNet
     /// so the host can watch them without owning them.
     private static void RPC_Spawn(long sender, ZPackage pkg)
     {
+        if (sender != ZRoutedRpc.instance.GetServerPeerID())
+        {
+            return;
+        }
+
         var key = pkg.ReadString();
         var request = pkg.ReadInt();
         var tier = pkg.ReadInt();
