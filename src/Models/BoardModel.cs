@@ -61,7 +61,7 @@ namespace ValdeTra.Models
             // A roof over the structure, two slanted planes meeting at a ridge over the beam:
             for (int side = -1; side <= 1; side += 2)
             {
-                GameObject roof = Kitbash.CopyVisual("wood_floor_1x1", model.transform, side < 0 ? "RoofBack" : "RoofFront");
+                Transform roof = Kitbash.CopyVisual("wood_floor_1x1", model.transform, side < 0 ? "RoofBack" : "RoofFront");
                 Kitbash.Fit(roof, new Vector3(0f, RoofY, side * 0.2f), new Vector3(2.9f, 0.05f, 0.48f));
                 // Tilts each plane 28 degrees about its own center, front and back in opposite
                 // directions, so they meet as a ridge.
