@@ -300,7 +300,21 @@ namespace ValdeTra.Storage
             foreach (float radius in _wards.Values) { reach = Mathf.Max(reach, radius); }
 
             WardTemp.Clear();
-            Near(point, reach + 1f, WardTemp, z => _wards.ContainsKey(z.GetPrefab()));
+            if (ZDOMan.instance != null && ZoneSystem.instance != null)
+            {
+                Vector2s zone = ZoneSystem.GetZone(point);
+                int zones = Mathf.CeilToInt((reach + 1f) / ZoneSystem.instance.m_zoneSize) + 1;
+                Visited.Clear();
+                for (int x = zone.x - zones; x <= zone.x + zones; x++)
+                {
+                    for (int y = zone.y - zones; y <= zone.y + zones; y++)
+                    {
+                        ZDOMan.instance.FindObjects(new Vector2s(x, y), WardTemp, Visited);
+                    }
+                }
+                // Height is not filtered here; each ward's own XZ radius is checked below.
+                WardTemp.RemoveAll(z => z == null || !z.IsValid() || !_wards.ContainsKey(z.GetPrefab()));
+            }
             bool denied = false;
             foreach (ZDO ward in WardTemp)
             {
