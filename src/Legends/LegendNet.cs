@@ -36,7 +36,9 @@ namespace ValdeTra.Legends
         {
             var znet = ZRoutedRpc.instance;
             znet.Register<ZPackage>(SpawnRpc, (sender, pkg) =>
-                LegendSpawner.Spawn(pkg.ReadString(), pkg.ReadString()));
+            {
+                if (sender == ZRoutedRpc.instance.GetServerPeerID()) LegendSpawner.Spawn(pkg.ReadString(), pkg.ReadString());
+            });
             znet.Register<ZPackage>(NoticeRpc, RPC_Notice);
             if (ZNet.instance.IsServer())
             {
