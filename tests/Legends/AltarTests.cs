@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ValdeTra.Tests
 {
-    /// <summary>J11 lc_altar and J24 the gods' altar, its window, offerings and blessings.</summary>
+    /// <summary>lc_altar and the gods' altar, its window, offerings and blessings.</summary>
     [Collection("host")]
     public sealed class AltarTests
     {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ValdeTra.Tests
 {
-    /// <summary>J12 lc_bloodmoon and J26 blood moons.</summary>
+    /// <summary>lc_bloodmoon and blood moons.</summary>
     [Collection("host")]
     public sealed class BloodMoonTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ValdeTra.Tests
 {
-    /// <summary>J10 lc_legend and J23 legends, at z = -3200 (mountains; plains from x = 2400).</summary>
+    /// <summary>lc_legend and legends, at z = -3200 (mountains; plains from x = 2400).</summary>
     [Collection("host")]
     public sealed class LegendTests
     {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ValdeTra.Tests
 {
-    /// <summary>J25 wards: lesser wards (75 m) at x = 600, 1000 and 1300 on the test line, places without one beside them.</summary>
+    /// <summary>Wards: lesser wards (75 m) at x = 600, 1000 and 1300 on the test line, places without one beside them.</summary>
     [Collection("host")]
     public sealed class WardTests
     {

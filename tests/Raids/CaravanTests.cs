@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ValdeTra.Tests
 {
-    /// <summary>The merchant caravan (J8, J21), each test at its own base around z = 3000..3300.</summary>
+    /// <summary>The merchant caravan, each test at its own base around z = 3000..3300.</summary>
     [Collection("host")]
     public sealed class CaravanTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ValdeTra.Tests
 {
-    /// <summary>Invasions (J9, J22), each test at its own base around z = 3000..3400.</summary>
+    /// <summary>Invasions, each test at its own base around z = 3000..3400.</summary>
     [Collection("host")]
     public sealed class InvasionTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ValdeTra.Tests
 {
-    /// <summary>J29: the feast table, its toasts and feasts, and the celebrations.</summary>
+    /// <summary>The feast table, its toasts and feasts, and the celebrations.</summary>
     [Collection("host")]
     public sealed class FeastTests
     {

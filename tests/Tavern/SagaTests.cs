@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ValdeTra.Tests
 {
-    /// <summary>J30: the saga's counts, its titles and what wearing one shows.</summary>
+    /// <summary>The saga's counts, its titles and what wearing one shows.</summary>
     [Collection("host")]
     public sealed class SagaTests
     {

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace ValdeTra.Tests
 {
-    /// <summary>J27 and J28: the counter, barrel, hearth and meads, drunkenness and hangover, and Sigrun.</summary>
+    /// <summary>The counter, barrel, hearth and meads, drunkenness and hangover, and Sigrun.</summary>
     [Collection("host")]
     public sealed class TavernTests
     {
