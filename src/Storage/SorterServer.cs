@@ -310,7 +310,7 @@ namespace ValdeTra.Storage
                         }
                     }
                 }
-                table.Level = Mathf.Clamp(level, 1, 5);
+                table.Level = Mathf.Clamp(level, 1, StorageLevels.MaxLevel);
                 table.Radius = StorageLevels.Radius(table.Level);
                 // Only levels with a sorter keep one and have their chests listed.
                 if (!StorageLevels.HasSorter(table.Level))
@@ -1446,7 +1446,7 @@ namespace ValdeTra.Storage
                 name = ItemOverrides.CleanName(name);
                 if (name == null)
                 {
-                    SorterNet.SendMsg(peer, SorterNet.Msg.CustomBadName, 24);
+                    SorterNet.SendMsg(peer, SorterNet.Msg.CustomBadName, ItemOverrides.MaxNameLength);
                     return;
                 }
                 if (ItemOverrides.NameTaken(name, op == SorterNet.CustomOp.Rename ? id : null))
@@ -1467,7 +1467,7 @@ namespace ValdeTra.Storage
                     id = ItemOverrides.Create(name, icon);
                     if (id == null)
                     {
-                        SorterNet.SendMsg(peer, SorterNet.Msg.CustomLimit, 20);
+                        SorterNet.SendMsg(peer, SorterNet.Msg.CustomLimit, ItemOverrides.MaxCustom);
                         return;
                     }
                     Plugin.Log.LogInfo($"Storage: {playerName} ({playerId}) created the category {id} \"{name}\" ({icon})");
