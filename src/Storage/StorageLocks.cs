@@ -50,7 +50,7 @@ namespace ValdeTra.Storage
     /// </summary>
     [HarmonyPatch(typeof(Container), nameof(Container.RPC_OpenResponse)), HarmonyPrefix, HarmonyPriority(Priority.First)]
     private static void BeforeOpenResponse(Container __instance, ref bool granted)
-        => _refused = Granted(__instance, ref granted);
+        => _refused = RevokeIfLocked(__instance, ref granted);
 
     // The message is placed after whatever Valheim does once a chest's open is
     // answered, which would otherwise bury it.
@@ -66,17 +66,17 @@ namespace ValdeTra.Storage
 
     [HarmonyPatch(typeof(Container), nameof(Container.RPC_StackResponse)), HarmonyPrefix, HarmonyPriority(Priority.First)]
     private static void BeforeStackResponse(Container __instance, ref bool granted)
-        => Granted(__instance, ref granted);
+        => RevokeIfLocked(__instance, ref granted);
 
     [HarmonyPatch(typeof(Container), nameof(Container.RPC_TakeAllResponse)), HarmonyPrefix, HarmonyPriority(Priority.First)]
     private static void BeforeTakeAllResponse(Container __instance, ref bool granted)
-        => Granted(__instance, ref granted);
+        => RevokeIfLocked(__instance, ref granted);
 
     /// <summary>
     /// Returns true only when a lock turned a grant into a refusal. A response that was already
     /// refused, or a chest that is not valid, is left as it is.
     /// </summary>
-    private static bool Granted(Container container, ref bool granted)
+    private static bool RevokeIfLocked(Container container, ref bool granted)
     {
       if (!granted || container == null || container.m_nview == null || !container.m_nview.IsValid())
         return false;
