@@ -140,8 +140,8 @@ namespace ValdeTra.Storage
 
     private void TrackOpenSorter()
     {
-      var inventory = InventoryGui.instance;
-      var open = inventory != null && InventoryGui.IsVisible() ? inventory.m_currentContainer : null;
+      var gui = InventoryGui.instance;
+      var open = gui != null && InventoryGui.IsVisible() ? gui.m_currentContainer : null;
       if (open == _open) return;
       // The snapshot makes everything already in the chest when it is opened count as seen, so
       // only what is added later is sent.

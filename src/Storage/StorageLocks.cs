@@ -155,11 +155,11 @@ namespace ValdeTra.Storage
     /// </summary>
     internal static void CloseLocked()
     {
-      var inventory = InventoryGui.instance;
-      var open = inventory != null && InventoryGui.IsVisible() ? inventory.m_currentContainer : null;
+      var gui = InventoryGui.instance;
+      var open = gui != null && InventoryGui.IsVisible() ? gui.m_currentContainer : null;
       if (open == null || !IsLocked(open)) return;
       // Closes only the chest, not the whole inventory.
-      inventory.CloseContainer();
+      gui.CloseContainer();
       Player.m_localPlayer?.Message(MessageHud.MessageType.Center,
           Loc.T("Сундук закрыт: распределитель перекладывает в нём вещи",
                 "Chest closed: the sorter is moving things in it"));
