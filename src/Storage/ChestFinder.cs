@@ -221,11 +221,11 @@ namespace ValdeTra.Storage
                 return;
             }
 
-            bool hud = UiState.AnyOpen || UiState.GameMenuOpen
+            bool hidden = UiState.AnyOpen || UiState.GameMenuOpen
                 || (Hud.instance != null && (Hud.IsUserHidden() || !Hud.instance.IsVisible()));
             // Fades in or out over a quarter second whenever the inventory, menus or hidden HUD
             // cover the view.
-            _alpha = Mathf.MoveTowards(_alpha, hud ? 0f : 1f, Time.unscaledDeltaTime * 4f);
+            _alpha = Mathf.MoveTowards(_alpha, hidden ? 0f : 1f, Time.unscaledDeltaTime * 4f);
             // The last 1.5 s of the 30 s fade out linearly. At elapsed 29.25 the factor is 0.5.
             float shown = _alpha * Mathf.Clamp01((Seconds - elapsed) / FadeOut);
             _group.alpha = shown;
