@@ -2576,11 +2576,11 @@ namespace ValdeTra.Storage
             return movedItems.Count;
         }
 
-        private static void Track(Chest from, Chest to, int placed, ItemDrop.ItemData item, HashSet<ItemDrop.ItemData> movedFrom)
+        private static void Track(Chest from, Chest to, int placed, ItemDrop.ItemData item, HashSet<ItemDrop.ItemData> movedItems)
         {
             if (placed > 0 && from != to)
             {
-                movedFrom.Add(item);
+                movedItems.Add(item);
             }
         }
 
