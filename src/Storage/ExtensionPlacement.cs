@@ -27,15 +27,15 @@ namespace ValdeTra.Storage
             // checks in charge.
             if (!ghost.activeSelf || !PackConfig.Enabled.Value) { piece.HideConnection(); return; }
 
-            bool overridden;
-            StorageTable table = StorageLevels.TableFor(piece.Grants, ghost.transform.position, out overridden);
+            bool duplicate;
+            StorageTable table = StorageLevels.TableFor(piece.Grants, ghost.transform.position, out duplicate);
             if (table != null) piece.ShowConnection(table.ConnectionPoint, 1f);
             else piece.HideConnection();
 
             // Already blocked for another reason — the game says so itself.
             if (__instance.m_placementStatus != Player.PlacementStatus.Valid) return;
             if (table == null) { __instance.m_placementStatus = Player.PlacementStatus.ExtensionMissingStation; _block = Block.NoTable; }
-            else if (overridden) { __instance.m_placementStatus = Player.PlacementStatus.MoreSpace; _block = Block.Duplicate; }
+            else if (duplicate) { __instance.m_placementStatus = Player.PlacementStatus.MoreSpace; _block = Block.Duplicate; }
             else return;
             // Kept so the message can name the extension after the ghost has moved on.
             _blockedLevel = piece.Grants;

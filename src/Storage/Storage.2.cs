@@ -232,9 +232,9 @@ namespace ValdeTra.Storage
         // workbench's build range, and the look is borrowed from its marker.
         private static void AddAreaMarker(GameObject prefab)
         {
-            CraftingStation furnace = PrefabManager.Instance.GetPrefab(MarkerSource)
+            CraftingStation workbench = PrefabManager.Instance.GetPrefab(MarkerSource)
                 ?.GetComponent<CraftingStation>();
-            GameObject source = furnace?.m_areaMarker;
+            GameObject source = workbench?.m_areaMarker;
             // Without a workbench marker that has a CircleProjector, the table simply gets no
             // ring.
             if (source == null || source.GetComponent<CircleProjector>() == null) return;
@@ -243,7 +243,7 @@ namespace ValdeTra.Storage
             marker.name = "StorageRadius";
             marker.transform.localPosition = Vector3.zero;
             // The ring's size is the workbench's build range, not the storage radius setting.
-            marker.GetComponent<CircleProjector>().m_radius = furnace.m_rangeBuild;
+            marker.GetComponent<CircleProjector>().m_radius = workbench.m_rangeBuild;
             // The ring starts hidden.
             marker.SetActive(false);
         }
