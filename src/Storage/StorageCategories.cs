@@ -379,15 +379,15 @@ namespace ValdeTra.Storage
                 // Only categories whose mod is loaded, or that name no mod, are checked. A mod set
                 // is checked only when both its category's mod and its own mod are loaded. Only
                 // icons take "|" alternatives, so an item entry containing "|" is always reported.
-                bool with = ModLoaded(category.Mod);
-                if (with)
+                bool modLoaded = ModLoaded(category.Mod);
+                if (modLoaded)
                 {
                     gone.AddRange(category.Items);
                     if (!string.IsNullOrEmpty(category.Icon) && IconPrefab(category.Icon) == null)
                         gone.Add(category.Icon);
                 }
                 foreach (var set in category.Mods)
-                    if (with && ModLoaded(set.Mod))
+                    if (modLoaded && ModLoaded(set.Mod))
                         gone.AddRange(set.Items);
             }
             return gone.Where(p => !string.IsNullOrEmpty(p))
@@ -582,8 +582,8 @@ namespace ValdeTra.Storage
                 // Groups exist only for roles in InferDefaults. Every group + "_input"/"_output"
                 // built below must therefore be such a role, or the lookup throws and the catch
                 // loses the whole inference.
-                foreach (string sink in InferDefaults.Keys)
-                    groups[sink] = new List<ItemDrop>();
+                foreach (string role in InferDefaults.Keys)
+                    groups[role] = new List<ItemDrop>();
 
                 foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
                 {
@@ -641,12 +641,12 @@ namespace ValdeTra.Storage
                 // A role with no existing category is skipped, so its items stay free for later
                 // roles. An item keeps the first role that claims it. Keys are prefab object
                 // names, the same names Resolve looks up.
-                foreach (string sink in InferDefaults.Keys)
-                    if (InferIds.TryGetValue(sink, out string id))
+                foreach (string role in InferDefaults.Keys)
+                    if (InferIds.TryGetValue(role, out string id))
                         // Первый выигрывает.
-                        foreach (ItemDrop conversion in groups[sink])
-                            if (conversion != null && !InferredByUse.ContainsKey(conversion.gameObject.name))
-                                InferredByUse[conversion.gameObject.name] = id;
+                        foreach (ItemDrop drop in groups[role])
+                            if (drop != null && !InferredByUse.ContainsKey(drop.gameObject.name))
+                                InferredByUse[drop.gameObject.name] = id;
 
                 Plugin.Log.LogInfo($"Storage categories: {InferredByUse.Count} items placed by how the game uses them");
             }
