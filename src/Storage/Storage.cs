@@ -488,7 +488,7 @@ namespace ValdeTra.Storage
                         ReservedOnDay = package.ReadInt()
                     };
                     int lineCount = package.ReadInt();
-                    for (int linei = 0; linei < lineCount; linei++)
+                    for (int lineIndex = 0; lineIndex < lineCount; lineIndex++)
                     {
                         entry.Lines.Add(new RequestLine
                         {
@@ -571,13 +571,13 @@ namespace ValdeTra.Storage
                 {
                     continue;
                 }
-                string english = Localization.instance.Localize(item.m_itemData.m_shared.m_name);
-                _names[prefab.name] = english;
+                string localized = Localization.instance.Localize(item.m_itemData.m_shared.m_name);
+                _names[prefab.name] = localized;
                 // Only stackable items whose name was translated, leaving no "$" token, can be
                 // requested.
-                if (item.m_itemData.m_shared.m_maxStackSize > 1 && !english.StartsWith("$"))
+                if (item.m_itemData.m_shared.m_maxStackSize > 1 && !localized.StartsWith("$"))
                 {
-                    _requestable.Add(new KeyValuePair<string, string>(prefab.name, english));
+                    _requestable.Add(new KeyValuePair<string, string>(prefab.name, localized));
                 }
             }
             // Sorted by name first; the stable OrderBy on length in Search then puts shorter names
