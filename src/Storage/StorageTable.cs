@@ -257,14 +257,14 @@ namespace ValdeTra.Storage
 
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
-            if (hold || !PackConfig.Enabled.Value || user != (Humanoid)Player.m_localPlayer)
+            if (hold || !PackConfig.Enabled.Value || user != Player.m_localPlayer)
             {
                 return false;
             }
             if (!PackConfig.SummaryEnabled.Value && !PackConfig.SearchEnabled.Value &&
                 !PackConfig.RequestsEnabled.Value)
             {
-                ((Character)user).Message(MessageHud.MessageType.Center,
+                user.Message(MessageHud.MessageType.Center,
                     Loc.T("Функции склада выключены в настройках", "Storage features are disabled in the settings"));
                 return false;
             }
@@ -405,7 +405,7 @@ namespace ValdeTra.Storage
                             RequestLine line = target.Lines.FirstOrDefault(l => l.Prefab == prefab);
                             if (line != null)
                             {
-                                line.Reserved = (int)Mathf.Clamp(amount, 0, line.Needed);
+                                line.Reserved = Mathf.Clamp(amount, 0, line.Needed);
                             }
                         }
                         target.ReservedOnDay = reserveDay;
