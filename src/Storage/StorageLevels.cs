@@ -59,7 +59,7 @@ internal static class StorageLevels
         // Only kinds 2..5 count. Parts are taken nearest first, so the first part seen of each
         // kind is the nearest one.
         foreach (var ext in StorageExtension.Loaded
-            .Where(e => e != null && e.IsValid && e.Grants >= 2 && e.Grants <= 5)
+            .Where(e => e != null && e.IsValid && e.Grants >= 2 && e.Grants <= MaxLevel)
             .Select(e => (e, d: Vector3.Distance(e.transform.position, tablePosition)))
             .Where(x => x.d <= range)
             .OrderBy(x => x.d).Select(x => x.e))

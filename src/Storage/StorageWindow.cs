@@ -1142,7 +1142,7 @@ namespace ValdeTra.Storage
             {
                 abilities.Add(Loc.T("распределитель и выдача", "sorting and taking"));
             }
-            Ui.Label(banner, Loc.T($"Уровень стола {level} из {5}", $"Table level {level} of {5}")
+            Ui.Label(banner, Loc.T($"Уровень стола {level} из {StorageLevels.MaxLevel}", $"Table level {level} of {StorageLevels.MaxLevel}")
                 + "  <size=15><color=#b8b2a6>— " + string.Join(", ", abilities) + "</color></size>", 19, Ui.Orange);
             // With every extension in place only the level line is shown.
             List<int> missing = StorageLevels.MissingExtensions(_table.transform.position);
@@ -1394,9 +1394,9 @@ namespace ValdeTra.Storage
             Transform box = Ui.Box(Content, new Color(0.30f, 0.20f, 0.06f, 0.35f)).transform;
             GameObject head = Ui.Row(box, 8f);
             List<StorageCategory> custom = StorageCategories.Custom;
-            Ui.Layout(Ui.Label(head.transform, Loc.T($"Свои категории мира: {custom.Count} из {20}", $"The world's own categories: {custom.Count} of {20}"), 18, Ui.Orange).gameObject, flexWidth: 1f);
+            Ui.Layout(Ui.Label(head.transform, Loc.T($"Свои категории мира: {custom.Count} из {ItemOverrides.MaxCustom}", $"The world's own categories: {custom.Count} of {ItemOverrides.MaxCustom}"), 18, Ui.Orange).gameObject, flexWidth: 1f);
             // Creating is disabled at 20 custom categories.
-            Ui.Button(head.transform, Loc.T("Новая категория", "New category"), 220f, OpenCreateCategory, interactable: custom.Count < 20);
+            Ui.Button(head.transform, Loc.T("Новая категория", "New category"), 220f, OpenCreateCategory, interactable: custom.Count < ItemOverrides.MaxCustom);
             if (custom.Count == 0)
             {
                 Ui.Label(box, Loc.T("Пока нет. Своя категория работает как встроенные: в неё можно отправить предметы (вкладка «Склад») и закрепить за ней сундуки. Встроенные категории меняются только в файле хоста.", "None yet. A custom category works like the built-in ones: send items to it (Storage tab) and fix chests to it. Built-in categories are changed only in the host's file."), 14, Ui.Muted);
@@ -1430,7 +1430,7 @@ namespace ValdeTra.Storage
             GameObject name = Ui.Row(box, 8f);
             Ui.Layout(Ui.Label(name.transform, Loc.T("Название:", "Name:"), 17).gameObject, width: 120f);
             // The name is capped at 24 characters and trimmed on Create.
-            Ui.Input(name.transform, Loc.T("например, «Стрелы»", "e.g. \"Arrows\""), 0f, "", v => _newName = v, InputField.ContentType.Standard, 24);
+            Ui.Input(name.transform, Loc.T("например, «Стрелы»", "e.g. \"Arrows\""), 0f, "", v => _newName = v, InputField.ContentType.Standard, ItemOverrides.MaxNameLength);
             IconSearch(box, icon =>
             {
                 _pickedIcon = icon;
@@ -1518,7 +1518,7 @@ namespace ValdeTra.Storage
                 return;
             }
             _newName = name;
-            Ui.Input(box, Loc.T("новое название", "new name"), 0f, name, v => _newName = v, InputField.ContentType.Standard, 24);
+            Ui.Input(box, Loc.T("новое название", "new name"), 0f, name, v => _newName = v, InputField.ContentType.Standard, ItemOverrides.MaxNameLength);
             GameObject buttons = Ui.Row(box, 10f, TextAnchor.MiddleCenter);
             Ui.Button(buttons.transform, Loc.T("Сохранить", "Save"), 180f, () =>
             {
