@@ -89,7 +89,7 @@ namespace ValdeTra.Contracts
 
         public List<PlayerContracts> Players = new List<PlayerContracts>();
         public List<PendingReward> Pending = new List<PendingReward>();
-        public int CatalogVersion = -1;
+        public int CatalogVersion = UnknownCatalog;
         public List<string> DefeatedBosses = new List<string>();
         public List<ActiveContract> QueuedRequests = new List<ActiveContract>();
 

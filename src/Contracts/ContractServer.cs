@@ -81,7 +81,7 @@ namespace ValdeTra.Contracts
         {
             if (ContractCatalog.Current == null) return;
             int version = ContractCatalog.Current.Version;
-            if (_state.CatalogVersion == -1)
+            if (_state.CatalogVersion == BoardState.UnknownCatalog)
                 _state.CatalogVersion = ContractCatalog.UpgradedThisLaunch ? 0 : version;
             bool upgraded = _state.CatalogVersion < version;
             if (_state.CatalogVersion != version)
@@ -115,7 +115,7 @@ namespace ValdeTra.Contracts
             if (_state.Weekly != null && Gone(_state.Weekly))
             {
                 _state.Weekly = null;
-                _state.WeeklyStartDay = -1000000L;
+                _state.WeeklyStartDay = BoardState.NoWeeklyYet;
                 removed++;
             }
             if (removed > 0)
@@ -431,7 +431,7 @@ namespace ValdeTra.Contracts
 
         private bool ExpirePending()
         {
-            long oldest = BoardState.NowSeconds - 30L * 24 * 3600;     // a month unclaimed
+            long oldest = BoardState.NowSeconds - PendingKeepDays * 24L * 3600;     // a month unclaimed
             var dropped = _state.Pending.Where(r => r.Created < oldest).ToList();
             if (dropped.Count == 0) return false;
             _state.Pending.RemoveAll(dropped.Contains);
@@ -755,7 +755,7 @@ namespace ValdeTra.Contracts
             if (shared == null || !shared.Declines.Add(player.PlayerId)) return false;
             if (shared.Declines.Count < DeclineVotesNeeded(ZNet.instance.GetNrOfPlayers())) return true;
             _state.Declined.Add(shared.Contract.TargetId);
-            if (shared == _state.Weekly) { _state.Weekly = null; _state.WeeklyStartDay = -1000000L; }
+            if (shared == _state.Weekly) { _state.Weekly = null; _state.WeeklyStartDay = BoardState.NoWeeklyYet; }
             else _state.Group.Remove(shared);
             ContractNotices.Send(NoticeKind.Failed, shared.Contributions.Keys, shared,
                 Loc.Both("Группа отказалась — на доске появится другой", "The group declined it — another one will take its place"));
