@@ -316,9 +316,8 @@ namespace ValdeTra.Caravan
             }
             visit.Offer = MakeOffer(visit);
             visit.Phase = CaravanPhase.Here;
-            // CheckSeconds doubles as seconds per minute: 30 minutes gives 1800 s, of which the
-            // last 600 are Leaving.
-            visit.Seconds = PackConfig.CaravanStayMinutes.Value * CheckSeconds;
+            // 30 minutes gives 1800 s, of which the last 600 are Leaving.
+            visit.Seconds = PackConfig.CaravanStayMinutes.Value * 60f;
             // The interval counts from the day of arrival, not from the announcement.
             _lastArrivalDay = Today;
             SpawnMerchant(visit);
@@ -751,7 +750,7 @@ namespace ValdeTra.Caravan
                     ? Loc.T("Каравана нет; он приедет, как только будут игроки онлайн", "No caravan; it comes as soon as players are on")
                     : Loc.T($"Каравана нет; следующий — на {NextDay}-й игровой день (сейчас {Today}-й)", $"No caravan; the next one on in-game day {NextDay} (today is {Today})");
             }
-            return Loc.T($"Караван: {_visit.Phase}, у {_visit.Position:F0}, осталось {_visit.Seconds / CheckSeconds:0.0} мин", $"Caravan: {_visit.Phase}, at {_visit.Position:F0}, {_visit.Seconds / CheckSeconds:0.0} min left");
+            return Loc.T($"Караван: {_visit.Phase}, у {_visit.Position:F0}, осталось {_visit.Seconds / 60f:0.0} мин", $"Caravan: {_visit.Phase}, at {_visit.Position:F0}, {_visit.Seconds / 60f:0.0} min left");
         }
 
         // ----------------------------------------------------------------- saving
@@ -857,7 +856,7 @@ namespace ValdeTra.Caravan
                 }
                 if (_visit != null)
                 {
-                    Plugin.Log.LogInfo($"Caravan: the visit goes on, {_visit.Seconds / CheckSeconds:0} min left");
+                    Plugin.Log.LogInfo($"Caravan: the visit goes on, {_visit.Seconds / 60f:0} min left");
                 }
             }
             catch (Exception ex)

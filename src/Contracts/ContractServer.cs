@@ -254,7 +254,7 @@ namespace ValdeTra.Contracts
 
         private void Drop(long sender, string what, string why)
         {
-            if (_dropLogged.TryGetValue(sender, out float last) && Time.time - last < TogetherRadius) return;
+            if (_dropLogged.TryGetValue(sender, out float last) && Time.time - last < 60f) return;
             _dropLogged[sender] = Time.time;
             Plugin.Log.LogWarning($"Contract board: ignored {what} from peer {sender}: {why}");
         }
