@@ -570,13 +570,13 @@ namespace ValdeTra.Contracts
             var name = pkg.ReadString();
             int id = pkg.ReadInt();
             var text = pkg.ReadString();
-            long onWire = SenderPlayer(sender);
-            if (onWire == 0L || onWire != playerId)
+            long own = SenderPlayer(sender);
+            if (own == 0L || own != playerId)
             {
                 Drop(sender, $"action {action} for {playerId}",
-                     onWire == 0L ? "its character is not known yet" : $"it plays {onWire}");
+                     own == 0L ? "its character is not known yet" : $"it plays {own}");
                 if (action == BoardAction.HandIn) HandBackAll(sender, text);   // items were spent to make this
-                if (action == BoardAction.Hello && onWire == 0L) _helloRetry[sender] = (playerId, name);
+                if (action == BoardAction.Hello && own == 0L) _helloRetry[sender] = (playerId, name);
                 return;
             }
             if (action == BoardAction.Hello) { Hello(sender, playerId, name); return; }
@@ -691,8 +691,8 @@ namespace ValdeTra.Contracts
         {
             bool credited = false;
             text = text ?? "";
-            bool oneItem = text.StartsWith("!");
-            if (oneItem) text = text.Substring(1);
+            bool allOrNothing = text.StartsWith("!");
+            if (allOrNothing) text = text.Substring(1);
             var contract = ContractsFor(player).FirstOrDefault(c => c.Id == id && c.Contract.Kind == "deliver");
             foreach (var part in text.Split(new[] { ';' }))
             {
@@ -715,7 +715,7 @@ namespace ValdeTra.Contracts
                 }
                 int back = amount - fit;
                 // Whatever was not credited goes back, unless the hand-in was all-or-nothing.
-                if (back > 0 && !oneItem)
+                if (back > 0 && !allOrNothing)
                     ZRoutedRpc.instance.InvokeRoutedRPC(sender, "LC_ContractHandBack", prefab, back);
             }
             return credited;
