@@ -172,8 +172,8 @@ namespace ValdeTra.Caravan
                     point.y = ground;
                     if (Physics.Raycast(point + Vector3.up * 30f, Vector3.down, out var hit, 40f, ZoneSystem.instance.m_solidRayMask)
                         && hit.point.y > ground + 0.3f) continue; // a roof or a building overhead
-                    Vector3 out1 = (point - table); out1.y = 0f;
-                    Vector3 beside = point + out1.normalized * 2.6f; // where the cart will stand
+                    Vector3 outward = (point - table); outward.y = 0f;
+                    Vector3 beside = point + outward.normalized * 2.6f; // where the cart will stand
                     if (Collides(point + Vector3.up * 1.2f, 1.2f, mask)) continue;
                     if (Collides(beside + Vector3.up * 1.2f, 2f, mask)) continue;
                     return point;

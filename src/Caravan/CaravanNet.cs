@@ -420,12 +420,12 @@ namespace ValdeTra.Caravan
             }
             else
             {
-                var prefab = ItemName(line.Prefab);
-                if (prefab == null || inventory.CountItems(prefab, -1, false) < line.Pack * packs)
+                var item = ItemName(line.Prefab);
+                if (item == null || inventory.CountItems(item, -1, false) < line.Pack * packs)
                 {
                     return false;
                 }
-                inventory.RemoveItem(prefab, line.Pack * packs, -1, false);
+                inventory.RemoveItem(item, line.Pack * packs, -1, false);
             }
 
             // The field order must match the reads in RPC_Trade.
@@ -492,7 +492,7 @@ namespace ValdeTra.Caravan
             // server did not grant are handed back here. Buying 5 packs at 20 coins with 3 granted
             // refunds 2 × 20 = 40 coins; selling 5 packs of 10 with 3 granted pays 60 coins and
             // returns 20 items.
-            var sold = asked - granted;
+            var notGranted = asked - granted;
             if (buy)
             {
                 // A magic line hands over one item per granted pack with its rarity, not granted ×
@@ -505,9 +505,9 @@ namespace ValdeTra.Caravan
                 {
                     ContractNet.GiveOrKeep(prefab, granted * pack, -1);
                 }
-                if (sold > 0)
+                if (notGranted > 0)
                 {
-                    ContractNet.GiveOrKeep("Coins", sold * price, -1);
+                    ContractNet.GiveOrKeep("Coins", notGranted * price, -1);
                 }
             }
             else
@@ -516,9 +516,9 @@ namespace ValdeTra.Caravan
                 {
                     ContractNet.GiveOrKeep("Coins", granted * price, -1);
                 }
-                if (sold > 0)
+                if (notGranted > 0)
                 {
-                    ContractNet.GiveOrKeep(prefab, sold * pack, -1);
+                    ContractNet.GiveOrKeep(prefab, notGranted * pack, -1);
                 }
             }
 

@@ -589,12 +589,12 @@ namespace ValdeTra.Caravan
         private static double Weight(CaravanGood good, int top, Visit visit)
         {
             var reach = good.Tier == top ? 3.0 : good.Tier == top - 1 ? 2.0 : 1.0;
-            var refused = visit.Answers > 0 && visit.Unknown.TryGetValue(good.Prefab, out var n)
+            var unknownShare = visit.Answers > 0 && visit.Unknown.TryGetValue(good.Prefab, out var n)
                 ? (double)n / visit.Answers
                 : 0.0;
             // A weight runs from 1 to 12. For example, a top-tier good that 2 of 4 answers did not
             // know gets 3 × (1 + 3 × 0.5) = 7.5.
-            return reach * (1 + 3 * refused);
+            return reach * (1 + 3 * unknownShare);
         }
 
         internal void OnKnown(string key, List<bool> known)
