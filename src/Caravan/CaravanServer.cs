@@ -316,9 +316,8 @@ namespace ValdeTra.Caravan
             }
             visit.Offer = MakeOffer(visit);
             visit.Phase = CaravanPhase.Here;
-            // CheckSeconds doubles as seconds per minute: 30 minutes gives 1800 s, of which the
-            // last 600 are Leaving.
-            visit.Seconds = PackConfig.CaravanStayMinutes.Value * CheckSeconds;
+            // 30 minutes gives 1800 s, of which the last 600 are Leaving.
+            visit.Seconds = PackConfig.CaravanStayMinutes.Value * 60f;
             // The interval counts from the day of arrival, not from the announcement.
             _lastArrivalDay = Today;
             SpawnMerchant(visit);
@@ -590,12 +589,12 @@ namespace ValdeTra.Caravan
         private static double Weight(CaravanGood good, int top, Visit visit)
         {
             var reach = good.Tier == top ? 3.0 : good.Tier == top - 1 ? 2.0 : 1.0;
-            var refused = visit.Answers > 0 && visit.Unknown.TryGetValue(good.Prefab, out var n)
+            var unknownShare = visit.Answers > 0 && visit.Unknown.TryGetValue(good.Prefab, out var n)
                 ? (double)n / visit.Answers
                 : 0.0;
             // A weight runs from 1 to 12. For example, a top-tier good that 2 of 4 answers did not
             // know gets 3 × (1 + 3 × 0.5) = 7.5.
-            return reach * (1 + 3 * refused);
+            return reach * (1 + 3 * unknownShare);
         }
 
         internal void OnKnown(string key, List<bool> known)
@@ -751,7 +750,7 @@ namespace ValdeTra.Caravan
                     ? Loc.T("Каравана нет; он приедет, как только будут игроки онлайн", "No caravan; it comes as soon as players are on")
                     : Loc.T($"Каравана нет; следующий — на {NextDay}-й игровой день (сейчас {Today}-й)", $"No caravan; the next one on in-game day {NextDay} (today is {Today})");
             }
-            return Loc.T($"Караван: {_visit.Phase}, у {_visit.Position:F0}, осталось {_visit.Seconds / CheckSeconds:0.0} мин", $"Caravan: {_visit.Phase}, at {_visit.Position:F0}, {_visit.Seconds / CheckSeconds:0.0} min left");
+            return Loc.T($"Караван: {_visit.Phase}, у {_visit.Position:F0}, осталось {_visit.Seconds / 60f:0.0} мин", $"Caravan: {_visit.Phase}, at {_visit.Position:F0}, {_visit.Seconds / 60f:0.0} min left");
         }
 
         // ----------------------------------------------------------------- saving
@@ -857,7 +856,7 @@ namespace ValdeTra.Caravan
                 }
                 if (_visit != null)
                 {
-                    Plugin.Log.LogInfo($"Caravan: the visit goes on, {_visit.Seconds / CheckSeconds:0} min left");
+                    Plugin.Log.LogInfo($"Caravan: the visit goes on, {_visit.Seconds / 60f:0} min left");
                 }
             }
             catch (Exception ex)

@@ -81,7 +81,7 @@ namespace ValdeTra.Contracts
         {
             if (ContractCatalog.Current == null) return;
             int version = ContractCatalog.Current.Version;
-            if (_state.CatalogVersion == -1)
+            if (_state.CatalogVersion == BoardState.UnknownCatalog)
                 _state.CatalogVersion = ContractCatalog.UpgradedThisLaunch ? 0 : version;
             bool upgraded = _state.CatalogVersion < version;
             if (_state.CatalogVersion != version)
@@ -115,7 +115,7 @@ namespace ValdeTra.Contracts
             if (_state.Weekly != null && Gone(_state.Weekly))
             {
                 _state.Weekly = null;
-                _state.WeeklyStartDay = -1000000L;
+                _state.WeeklyStartDay = BoardState.NoWeeklyYet;
                 removed++;
             }
             if (removed > 0)
@@ -254,7 +254,7 @@ namespace ValdeTra.Contracts
 
         private void Drop(long sender, string what, string why)
         {
-            if (_dropLogged.TryGetValue(sender, out float last) && Time.time - last < TogetherRadius) return;
+            if (_dropLogged.TryGetValue(sender, out float last) && Time.time - last < 60f) return;
             _dropLogged[sender] = Time.time;
             Plugin.Log.LogWarning($"Contract board: ignored {what} from peer {sender}: {why}");
         }
@@ -431,7 +431,7 @@ namespace ValdeTra.Contracts
 
         private bool ExpirePending()
         {
-            long oldest = BoardState.NowSeconds - 30L * 24 * 3600;     // a month unclaimed
+            long oldest = BoardState.NowSeconds - PendingKeepDays * 24L * 3600;     // a month unclaimed
             var dropped = _state.Pending.Where(r => r.Created < oldest).ToList();
             if (dropped.Count == 0) return false;
             _state.Pending.RemoveAll(dropped.Contains);
@@ -570,13 +570,13 @@ namespace ValdeTra.Contracts
             var name = pkg.ReadString();
             int id = pkg.ReadInt();
             var text = pkg.ReadString();
-            long onWire = SenderPlayer(sender);
-            if (onWire == 0L || onWire != playerId)
+            long own = SenderPlayer(sender);
+            if (own == 0L || own != playerId)
             {
                 Drop(sender, $"action {action} for {playerId}",
-                     onWire == 0L ? "its character is not known yet" : $"it plays {onWire}");
+                     own == 0L ? "its character is not known yet" : $"it plays {own}");
                 if (action == BoardAction.HandIn) HandBackAll(sender, text);   // items were spent to make this
-                if (action == BoardAction.Hello && onWire == 0L) _helloRetry[sender] = (playerId, name);
+                if (action == BoardAction.Hello && own == 0L) _helloRetry[sender] = (playerId, name);
                 return;
             }
             if (action == BoardAction.Hello) { Hello(sender, playerId, name); return; }
@@ -691,8 +691,8 @@ namespace ValdeTra.Contracts
         {
             bool credited = false;
             text = text ?? "";
-            bool oneItem = text.StartsWith("!");
-            if (oneItem) text = text.Substring(1);
+            bool allOrNothing = text.StartsWith("!");
+            if (allOrNothing) text = text.Substring(1);
             var contract = ContractsFor(player).FirstOrDefault(c => c.Id == id && c.Contract.Kind == "deliver");
             foreach (var part in text.Split(new[] { ';' }))
             {
@@ -715,7 +715,7 @@ namespace ValdeTra.Contracts
                 }
                 int back = amount - fit;
                 // Whatever was not credited goes back, unless the hand-in was all-or-nothing.
-                if (back > 0 && !oneItem)
+                if (back > 0 && !allOrNothing)
                     ZRoutedRpc.instance.InvokeRoutedRPC(sender, "LC_ContractHandBack", prefab, back);
             }
             return credited;
@@ -755,7 +755,7 @@ namespace ValdeTra.Contracts
             if (shared == null || !shared.Declines.Add(player.PlayerId)) return false;
             if (shared.Declines.Count < DeclineVotesNeeded(ZNet.instance.GetNrOfPlayers())) return true;
             _state.Declined.Add(shared.Contract.TargetId);
-            if (shared == _state.Weekly) { _state.Weekly = null; _state.WeeklyStartDay = -1000000L; }
+            if (shared == _state.Weekly) { _state.Weekly = null; _state.WeeklyStartDay = BoardState.NoWeeklyYet; }
             else _state.Group.Remove(shared);
             ContractNotices.Send(NoticeKind.Failed, shared.Contributions.Keys, shared,
                 Loc.Both("Группа отказалась — на доске появится другой", "The group declined it — another one will take its place"));
