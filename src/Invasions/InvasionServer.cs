@@ -272,7 +272,7 @@ namespace ValdeTra.Invasions
                 if (ZDOMan.instance == null) yield break;
                 foreach (ZDO zdo in found)
                 {
-                    string key = zdo.GetString("LC_Invader", "");
+                    string key = zdo.GetString(InvasionNet.ZdoInvader, "");
                     // Only creatures tagged with an invasion key are removed, and never those of
                     // the raid under way.
                     if (string.IsNullOrEmpty(key) || (_current != null && key == _current.Key)) continue;
@@ -554,7 +554,7 @@ namespace ValdeTra.Invasions
                 ZDO zdo = ZDOMan.instance.GetZDO(_orphans[i].Item1);
                 // A ZDO that has not reached the server yet is retried every OrphanRetrySeconds
                 // until OrphanForgetSeconds pass.
-                if (zdo != null && !string.IsNullOrEmpty(zdo.GetString("LC_Invader", "")))
+                if (zdo != null && !string.IsNullOrEmpty(zdo.GetString(InvasionNet.ZdoInvader, "")))
                 {
                     zdo.SetOwner(ZDOMan.GetSessionID());
                     ZDOMan.instance.DestroyZDO(zdo);
@@ -583,7 +583,7 @@ namespace ValdeTra.Invasions
             int alive = 0;
             leaderAlive = false;
             foreach (ZDOID zdo in inv.Spawned)
-                if (ZDOMan.instance.GetZDO(zdo) is ZDO z) { alive++; if (z.GetBool("LC_InvaderLeader", false)) leaderAlive = true; }
+                if (ZDOMan.instance.GetZDO(zdo) is ZDO z) { alive++; if (z.GetBool(InvasionNet.ZdoLeader, false)) leaderAlive = true; }
             return alive;
         }
 

@@ -58,7 +58,7 @@ namespace ValdeTra.Legends
                 // one star).
                 escort?.SetLevel(Random.Range(1, 3));
                 if (escort != null && escort.m_nview != null && escort.m_nview.IsValid())
-                    escort.m_nview.GetZDO().Set("LC_LegendKey", key);
+                    escort.m_nview.GetZDO().Set(LegendNet.ZdoKey, key);
             }
 
             // Reported only after the escorts exist, with the legend's ZDO id so others can find
@@ -80,8 +80,8 @@ namespace ValdeTra.Legends
             var view = netView.GetZDO();
             // The id is written before SetLevel and SetupMaxHealth below, because the Health
             // postfix looks the legend up by this value.
-            view.Set("LC_Legend", legend.Id);
-            view.Set("LC_LegendKey", key);
+            view.Set(LegendNet.ZdoLegend, legend.Id);
+            view.Set(LegendNet.ZdoKey, key);
             // The player count is frozen at spawn: with LegendHealthPerPlayer 0.5 and 3 players
             // the factor is 1 + 0.5 * 2 = 2.
             int nrOfPlayers = ZNet.instance != null ? Mathf.Max(1, ZNet.instance.GetNrOfPlayers()) : 1;
@@ -134,7 +134,7 @@ namespace ValdeTra.Legends
             // An empty "LC_Legend" value marks an ordinary creature; every patch below returns
             // early on null.
             if (c == null || c.m_nview == null || !c.m_nview.IsValid()) return null;
-            var id = c.m_nview.GetZDO().GetString("LC_Legend", "");
+            var id = c.m_nview.GetZDO().GetString(LegendNet.ZdoLegend, "");
             return string.IsNullOrEmpty(id) ? null : LegendCatalog.Get(id);
         }
 
@@ -226,7 +226,7 @@ namespace ValdeTra.Legends
             var legend = LegendOf(__instance);
             // Only the owner reports and drops loot, so a kill is counted and looted once.
             if (legend == null || !__instance.m_nview.IsOwner()) return;
-            var key = __instance.m_nview.GetZDO().GetString("LC_LegendKey", "");
+            var key = __instance.m_nview.GetZDO().GetString(LegendNet.ZdoKey, "");
 
             // The credit belongs to everyone who damaged it, not only to whoever the game counts.
             var credits = Contracts.ContractTracking.DamageBy(__instance);

@@ -371,8 +371,8 @@ namespace ValdeTra.Ward
             var zdo = c.m_nview.GetZDO();
             // Any non-empty LC_Invader or LC_Legend tag counts, whatever its value.
             return zdo.GetBool(ZDOVars.s_eventCreature, false)
-                   || !string.IsNullOrEmpty(zdo.GetString("LC_Invader", ""))
-                   || !string.IsNullOrEmpty(zdo.GetString("LC_Legend", ""));
+                   || !string.IsNullOrEmpty(zdo.GetString(Invasions.InvasionNet.ZdoInvader, ""))
+                   || !string.IsNullOrEmpty(zdo.GetString(Legends.LegendNet.ZdoLegend, ""));
         }
 
         // ---- No spawns inside the radius ---------

@@ -51,7 +51,7 @@ namespace ValdeTra.Ward
                     continue;
                 // Creatures tagged as invaders are not reported.
                 if (character.m_nview != null && character.m_nview.IsValid() &&
-                    !string.IsNullOrEmpty(character.m_nview.GetZDO().GetString("LC_Invader", "")))
+                    !string.IsNullOrEmpty(character.m_nview.GetZDO().GetString(Invasions.InvasionNet.ZdoInvader, "")))
                     continue;
                 // Each creature is reported once, keyed by its instance ID.
                 if (_seen.Add(character.GetInstanceID()))
