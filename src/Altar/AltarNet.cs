@@ -169,7 +169,7 @@ namespace ValdeTra.Altar
         }
 
         internal static void Blessed(string godId, float seconds)
-            => ZRoutedRpc.instance.InvokeRoutedRPC(0, BlessedRpc, godId, seconds);
+            => ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, BlessedRpc, godId, seconds);
 
         private static void RPC_Hello(long sender) => AltarServer.Instance?.OnHello(sender);
 

@@ -123,7 +123,7 @@ namespace ValdeTra.Altar
         {
             if (ZRoutedRpc.instance != null)
             {
-                AltarNet.SendState(0, this, _fileChanged);
+                AltarNet.SendState(ZRoutedRpc.Everybody, this, _fileChanged);
                 _fileChanged = false;
             }
         }

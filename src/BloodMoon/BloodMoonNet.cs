@@ -58,7 +58,7 @@ namespace ValdeTra.BloodMoon
 
         internal static void Notice(MoonPhase before, MoonPhase after)
         { 
-            ZRoutedRpc.instance?.InvokeRoutedRPC(0L, NoticeRpc, (int)before, (int)after);
+            ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, NoticeRpc, (int)before, (int)after);
         }
 
         private static void RPC_Notice(long sender, int before, int after)

@@ -146,7 +146,7 @@ namespace ValdeTra.BloodMoon
         private void Broadcast()
         { 
             _nextRefresh = Time.time + RefreshSeconds;
-            BloodMoonNet.SendState(0L, _phase);
+            BloodMoonNet.SendState(ZRoutedRpc.Everybody, _phase);
         }
 
         internal void OnHello(long peer) { BloodMoonNet.SendState(peer, _phase); }
