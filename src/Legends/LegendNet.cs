@@ -66,15 +66,15 @@ namespace ValdeTra.Legends
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), SpawnedRpc, pkg);
         }
 
-        internal static void ReportKilled(string key, Dictionary<long, (string peer, float score)> damagers)
+        internal static void ReportKilled(string key, Dictionary<long, (string name, float score)> damagers)
         {
             ZPackage pkg = new();
             pkg.Write(key);
             pkg.Write(damagers.Count);
-            foreach (KeyValuePair<long, (string peer, float score)> d in damagers)
+            foreach (KeyValuePair<long, (string name, float score)> d in damagers)
             {
                 pkg.Write(d.Key);
-                pkg.Write(d.Value.peer ?? "");
+                pkg.Write(d.Value.name ?? "");
                 pkg.Write(d.Value.score);
             }
 
@@ -95,7 +95,7 @@ namespace ValdeTra.Legends
         {
             string key = pkg.ReadString();
             int count = pkg.ReadInt();
-            Dictionary<long, (string peer, float score)> damagers = new();
+            Dictionary<long, (string name, float score)> damagers = new();
             for (int i = 0; i < count; i++)
                 damagers[pkg.ReadLong()] = (pkg.ReadString(), pkg.ReadSingle());
             LegendServer.Instance?.OnKilled(key, damagers);

@@ -208,7 +208,7 @@ namespace ValdeTra.Legends
                 radius, "");
         }
 
-        internal void OnKilled(string key, Dictionary<long, (string peer, float score)> damagers)
+        internal void OnKilled(string key, Dictionary<long, (string name, float score)> damagers)
         {
             if (_active == null || _active.Key != key) return;
             LegendDef legend = LegendCatalog.Get(_active.Id);
@@ -217,7 +217,7 @@ namespace ValdeTra.Legends
             if (legend == null) return;
 
             // Сага запоминает всех, кто её бил; они же делят награду.
-            SagaServer.Instance?.LegendSlain(legend, damagers.Select(d => (d.Key, d.Value.peer)));
+            SagaServer.Instance?.LegendSlain(legend, damagers.Select(d => (d.Key, d.Value.name)));
             if (damagers.Count == 0)
             {
                 LegendNet.Announce(LegendNotice.Killed, legend, key, Vector3.zero, 0f,
@@ -231,7 +231,7 @@ namespace ValdeTra.Legends
                 damagers, true);
 
             string names = string.Join(", ", damagers.OrderByDescending(d => d.Value.score)
-                .Take(3).Select(d => d.Value.peer));
+                .Take(3).Select(d => d.Value.name));
             LegendNet.Announce(LegendNotice.Killed, legend, key, Vector3.zero, 0f,
                 Loc.Both("Её одолели: " + names + ". Награда ждёт у доски контрактов",
                          "Slain by: " + names + ". Rewards are waiting at the contract board"), 0);
