@@ -131,9 +131,9 @@ namespace ValdeTra.Legends
             if (_pendingKey != null)
                 return Loc.T("Легенда уже появляется", "A legend is already appearing");
 
-            List<(long, Vector3)> candidates = Candidates();
+            List<(long peer, Vector3 pos)> candidates = Candidates();
             if (forcedPeer.HasValue) // отладка: именно этот игрок, если он есть в списке
-                candidates = candidates.Where(p => p.Item1 == forcedPeer.Value).ToList();
+                candidates = candidates.Where(p => p.peer == forcedPeer.Value).ToList();
             if (candidates.Count == 0) return Loc.T("Нет игроков", "No players");
 
             // Потолок тиров — по прогрессу этого мира.
@@ -165,9 +165,9 @@ namespace ValdeTra.Legends
             return Loc.T("Ни один игрок не стоит в биоме с доступной легендой", "No player stands in a biome with an available legend");
         }
 
-        private static List<(long, Vector3)> Candidates()
+        private static List<(long peer, Vector3 pos)> Candidates()
         {
-            List<(long, Vector3)> peers = ZNet.instance.GetPeers()
+            List<(long peer, Vector3 pos)> peers = ZNet.instance.GetPeers()
                 .Where(p => p.IsReady()).Select(p => (p.m_uid, p.m_refPos)).ToList();
             // На сервере он сам ещё и игрок — иначе одиночный мир лишился бы легенды.
             if (!ZNet.instance.IsDedicated() && Player.m_localPlayer != null)
