@@ -30,7 +30,7 @@ namespace ValdeTra.Legends
             Instance._savePath = Path.Combine(Paths.ConfigPath, "ValdeTra", "boards",
                 $"legends_{fileName}_{znet.GetWorldUID()}.bin");
             Instance.Load();
-            Instance._nextCheck = Time.time + LateForgetSeconds;
+            Instance._nextCheck = Time.time + FirstCheckDelaySeconds;
         }
 
         private void OnDestroy()
@@ -45,7 +45,7 @@ namespace ValdeTra.Legends
         private readonly Random _random = new();
         private string _savePath;
         private const float LateRetrySeconds = 5f;
-        private const float LateForgetSeconds = 60f;
+        private const float FirstCheckDelaySeconds = 60f;
         // Появилась, когда сервер уже перестал ждать ответа на спавн: убираем её вместе с охраной.
         private IEnumerator RemoveLate(LegendDef legend, string key, ZDOID id)
         {
