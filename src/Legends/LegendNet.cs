@@ -34,17 +34,17 @@ namespace ValdeTra.Legends
 
         internal static void Register()
         {
-            var znet = ZRoutedRpc.instance;
-            znet.Register<ZPackage>(SpawnRpc, (sender, pkg) =>
+            var routed = ZRoutedRpc.instance;
+            routed.Register<ZPackage>(SpawnRpc, (sender, pkg) =>
             {
                 if (sender == ZRoutedRpc.instance.GetServerPeerID()) LegendSpawner.Spawn(pkg.ReadString(), pkg.ReadString());
             });
-            znet.Register<ZPackage>(NoticeRpc, RPC_Notice);
+            routed.Register<ZPackage>(NoticeRpc, RPC_Notice);
             if (ZNet.instance.IsServer())
             {
-                znet.Register<ZPackage>(SpawnedRpc, RPC_Spawned);
-                znet.Register<ZPackage>(KilledRpc, RPC_Killed);
-                znet.Register(HelloRpc, sender => LegendServer.Instance?.SendCurrentTo(sender));
+                routed.Register<ZPackage>(SpawnedRpc, RPC_Spawned);
+                routed.Register<ZPackage>(KilledRpc, RPC_Killed);
+                routed.Register(HelloRpc, sender => LegendServer.Instance?.SendCurrentTo(sender));
             }
 
             Pins.Clear();

@@ -37,7 +37,7 @@ namespace ValdeTra.Legends
             // their own.
             var character = SpawnAt(legend, spot, key, legend.Stars);
             if (character == null) { LegendNet.ReportSpawned(key, false, id, Vector3.zero, ZDOID.None); return; }
-            var view = character.m_nview.GetZDO();
+            var zdo = character.m_nview.GetZDO();
 
             // Unmodified escorts. They carry the key, so killing them counts toward the legend.
             int escorts = legend.Minions.Count == 0 ? 0
@@ -63,7 +63,7 @@ namespace ValdeTra.Legends
 
             // Reported only after the escorts exist, with the legend's ZDO id so others can find
             // it.
-            LegendNet.ReportSpawned(key, true, id, spot, view.m_uid);
+            LegendNet.ReportSpawned(key, true, id, spot, zdo.m_uid);
         }
 
         // Builds one legend. The stars are in vanilla terms: level = star count + 1.
@@ -77,15 +77,15 @@ namespace ValdeTra.Legends
             if (character == null || netView == null || !netView.IsValid()) return null;
 
             // "LC_Legend" is set before anything else looks at the creature.
-            var view = netView.GetZDO();
+            var zdo = netView.GetZDO();
             // The id is written before SetLevel and SetupMaxHealth below, because the Health
             // postfix looks the legend up by this value.
-            view.Set(LegendNet.ZdoLegend, legend.Id);
-            view.Set(LegendNet.ZdoKey, key);
+            zdo.Set(LegendNet.ZdoLegend, legend.Id);
+            zdo.Set(LegendNet.ZdoKey, key);
             // The player count is frozen at spawn: with LegendHealthPerPlayer 0.5 and 3 players
             // the factor is 1 + 0.5 * 2 = 2.
             int nrOfPlayers = ZNet.instance != null ? Mathf.Max(1, ZNet.instance.GetNrOfPlayers()) : 1;
-            view.Set(GroupHealthKey, 1f + PackConfig.LegendHealthPerPlayer.Value * (nrOfPlayers - 1));
+            zdo.Set(GroupHealthKey, 1f + PackConfig.LegendHealthPerPlayer.Value * (nrOfPlayers - 1));
 
             character.SetLevel(Mathf.Max(1, legend.Level));
             // SetupMaxHealth triggers the Health postfix, which multiplies in Health, LegendPower
@@ -233,7 +233,7 @@ namespace ValdeTra.Legends
             var names = PlayerNames();
             // Attackers with zero damage get no share; players not loaded here are named through
             // ContractNet's client state.
-            var killer = credits.Where(kv => kv.Value > 0f)
+            var shares = credits.Where(kv => kv.Value > 0f)
                 .ToDictionary(kv => kv.Key,
                               kv => (name: names.TryGetValue(kv.Key, out var n) ? n : Contracts.ContractNet.ClientState.NameOf(kv.Key), share: 1f));
 
@@ -242,13 +242,13 @@ namespace ValdeTra.Legends
             foreach (var player in Player.GetAllPlayers())
             {
                 if (player == null || player.GetPlayerID() == 0) continue;
-                if (killer.ContainsKey(player.GetPlayerID())) continue;
+                if (shares.ContainsKey(player.GetPlayerID())) continue;
                 // Players more than 60 m from the body get nothing unless they dealt damage.
                 if (Vector3.Distance(player.transform.position, __instance.transform.position) > ShareRadius) continue;
-                killer[player.GetPlayerID()] = (player.GetPlayerName(), 1f);
+                shares[player.GetPlayerID()] = (player.GetPlayerName(), 1f);
             }
 
-            LegendNet.ReportKilled(key, killer);
+            LegendNet.ReportKilled(key, shares);
             LegendLoot.Drop(__instance, legend);
         }
         private const float ShareRadius = 60f;

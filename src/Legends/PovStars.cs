@@ -46,13 +46,13 @@ namespace ValdeTra.Legends
             // from SetLevel in SpawnAt.
             if (legend == null || stars <= 0 || legend.m_nview == null || !legend.m_nview.IsValid() || !legend.m_nview.IsOwner()) yield break;
 
-            var view = legend.m_nview.GetZDO();
+            var zdo = legend.m_nview.GetZDO();
             if (PovInstalled)
             {
                 // Flags are set before SetLevel so PathOfValheiman sees them when it reacts to the
                 // new level.
-                view.Set(StarsFlag, true);
-                view.Set(ManualFlag, true); // PoV leaves the level alone from now on
+                zdo.Set(StarsFlag, true);
+                zdo.Set(ManualFlag, true); // PoV leaves the level alone from now on
             }
             legend.SetLevel(stars + 1);
             // Another frame passes, so PathOfValheiman's modifiers exist before they are stripped.
