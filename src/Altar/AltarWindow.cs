@@ -87,12 +87,12 @@ namespace ValdeTra.Altar
         /// </summary>
         private static int InventoryStamp()
         {
-            var inv = Player.m_localPlayer;
-            if (inv == null) return 0;
+            var player = Player.m_localPlayer;
+            if (player == null) return 0;
             unchecked
             {
                 int h = 17;
-                foreach (var it in inv.GetInventory().GetAllItems())
+                foreach (var it in player.GetInventory().GetAllItems())
                     h = h * 31 + it.m_stack * 7 + it.m_shared.m_name.GetHashCode();
                 return h;
             }
@@ -155,12 +155,12 @@ namespace ValdeTra.Altar
         {
             var file = AltarCatalog.Current;
             Ui.Label(Content, Loc.T($"{god.LocalName} принимает из вашего инвентаря:", $"{god.LocalName} accepts from your inventory:"), 17, Ui.Orange);
-            var inv = Player.m_localPlayer;
+            var player = Player.m_localPlayer;
             // Stacks are grouped by drop prefab, so split stacks count as one row; items the god
             // values at 0 are left out and rows are ordered by total points held.
-            var held = inv == null
+            var held = player == null
                 ? new List<(string prefab, int count, float points)>()
-                : inv.GetInventory().GetAllItems()
+                : player.GetInventory().GetAllItems()
                     .Where(i => i.m_dropPrefab != null)
                     .GroupBy(i => i.m_dropPrefab.name)
                     .Select(g => (prefab: g.Key, count: g.Sum(i => i.m_stack), points: file.PointsOf(god, g.Key)))

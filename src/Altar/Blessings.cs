@@ -114,23 +114,23 @@ namespace ValdeTra.Altar
             {
                 double left = SecondsLeft(god.Id);
                 int hash = SeName(god.Id).GetStableHashCode();
-                var has = sem.GetStatusEffect(hash);
+                var effect = sem.GetStatusEffect(hash);
                 if (left <= 0)
                 {
                     // An expired blessing is removed from the player as soon as its time runs out.
-                    if (has != null) sem.RemoveStatusEffect(hash, true);
+                    if (effect != null) sem.RemoveStatusEffect(hash, true);
                     continue;
                 }
-                if (has == null)
+                if (effect == null)
                 {
-                    has = sem.AddStatusEffect(Make(god));
+                    effect = sem.AddStatusEffect(Make(god));
                     // If the status effect manager refuses the effect, this god is skipped and
                     // tried again on the next check.
-                    if (has == null) continue;
+                    if (effect == null) continue;
                 }
                 // The effect's lifetime is pushed to the remaining time on every check, so the
                 // running effect never ends on its own before the shared timer does.
-                has.m_ttl = has.m_time + (float)left;
+                effect.m_ttl = effect.m_time + (float)left;
             }
             // map reveal: scale the minimap's own explore radius from its base value
             if (Minimap.instance != null)

@@ -40,7 +40,7 @@ namespace ValdeTra.Altar
             // Unsubscribe first so a later raise of the event cannot register a duplicate piece.
             PrefabManager.OnVanillaPrefabsAvailable -= AddPiece;
 
-            var name = new PieceConfig
+            var config = new PieceConfig
             {
                 Name = Loc.T("Алтарь богов", "Gods' altar"),
                 Description = Loc.T(
@@ -55,7 +55,7 @@ namespace ValdeTra.Altar
 
             // Clones the vanilla workbench; if that prefab is missing the piece is invalid and
             // nothing is registered.
-            var piece = new CustomPiece(PrefabName, BasePrefab, name);
+            var piece = new CustomPiece(PrefabName, BasePrefab, config);
             if (!piece.IsValid())
             {
                 Plugin.Log.LogError("Could not create the gods' altar from piece_table");
@@ -69,10 +69,10 @@ namespace ValdeTra.Altar
             AltarModel.Build(prefab);
 
             // иконка — как у трофея Эйкфюра
-            var eikIcon = PrefabManager.Instance.GetPrefab("TrophyEikthyr")?.GetComponent<ItemDrop>();
+            var trophy = PrefabManager.Instance.GetPrefab("TrophyEikthyr")?.GetComponent<ItemDrop>();
             // Falls back to the cloned icon when the trophy is absent or has no icons.
-            if (eikIcon != null && eikIcon.m_itemData.m_shared.m_icons.Length > 0)
-                piece.Piece.m_icon = eikIcon.m_itemData.m_shared.m_icons[0];
+            if (trophy != null && trophy.m_itemData.m_shared.m_icons.Length > 0)
+                piece.Piece.m_icon = trophy.m_itemData.m_shared.m_icons[0];
 
             prefab.AddComponent<GodsAltar>();
             // Renders the icon after the model and component are in place.
