@@ -107,7 +107,7 @@ namespace ValdeTra.Altar
             if (hold || user != Player.m_localPlayer || !PackConfig.Enabled.Value) return false;
             if (!PackConfig.AltarEnabled.Value)
             {
-                ((Character)user).Message(MessageHud.MessageType.Center, Loc.T(
+                user.Message(MessageHud.MessageType.Center, Loc.T(
                     "Алтарь выключен в настройках", "The altar is disabled in the settings"));
                 return false;
             }
