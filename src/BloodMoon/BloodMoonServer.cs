@@ -67,10 +67,10 @@ namespace ValdeTra.BloodMoon
                 return;
             }
 
-            var (day, night) = Clock();
+            var (day, dayFraction) = Clock();
 
             // The day is rolled once, in the evening before its night, and only with players online.
-            if (_scheduledDay < 0 && day != _rolledDay && night >= AnnounceFrom && night < NightFrom
+            if (_scheduledDay < 0 && day != _rolledDay && dayFraction >= AnnounceFrom && dayFraction < NightFrom
                 && ZNet.instance.GetNrOfPlayers() > 0)
             { 
                 _rolledDay = day;
@@ -85,12 +85,12 @@ namespace ValdeTra.BloodMoon
             var phase = MoonPhase.None;
             if (_scheduledDay >= 0)
             { 
-                var tonight = day == _scheduledDay && night >= NightFrom;
+                var tonight = day == _scheduledDay && dayFraction >= NightFrom;
                 // The night started on the scheduled day ends after midnight on the next day,
                 // before fraction 0.25.
-                var dawn = day == _scheduledDay + 1 && night < NightUntil;
+                var dawn = day == _scheduledDay + 1 && dayFraction < NightUntil;
                 if (tonight || dawn) phase = MoonPhase.Risen;
-                else if (day == _scheduledDay && night < NightFrom) phase = MoonPhase.Announced;
+                else if (day == _scheduledDay && dayFraction < NightFrom) phase = MoonPhase.Announced;
                 else
                 { 
                     // A night missed entirely (server down through it) counts as spent.
@@ -107,7 +107,7 @@ namespace ValdeTra.BloodMoon
         }
 
         // Night runs through midnight: the day fraction wraps where EnvMan's own clock does.
-        private static (int day, float night) Clock()
+        private static (int day, float dayFraction) Clock()
         { 
             var seconds = ZNet.instance.GetTimeSeconds();
             // The day length is at least 1 second, so the modulo and division never divide by
@@ -154,10 +154,10 @@ namespace ValdeTra.BloodMoon
         // GM levers: tonight is always possible; a cancelled night counts as the last one.
         internal string ForceTonight()
         { 
-            var (day, night) = Clock();
+            var (day, dayFraction) = Clock();
             // Before 0.25 the current night belongs to the previous day, so scheduling for that
             // day makes it Risen straight away.
-            Schedule(night < NightUntil ? day - 1 : day);  // after midnight it is this morning's night
+            Schedule(dayFraction < NightUntil ? day - 1 : day);  // after midnight it is this morning's night
             // The next tick runs now, so the new phase goes out without waiting up to five
             // seconds.
             _nextTick = 0f;
