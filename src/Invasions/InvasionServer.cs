@@ -206,7 +206,7 @@ namespace ValdeTra.Invasions
             if (bases.Count == 0) return Loc.T("В мире нет ни одного стола склада — вторгаться некуда", "There is no storage table in the world — nothing to invade");
             Warband pack = InvasionCatalog.ForTier(forcedTier ?? ContractGenerator.ForCurrentWorld(new System.Random(), null).TopTier);
             if (pack == null) return Loc.T("В invasions.yaml нет отрядов", "invasions.yaml has no warbands");
-            LegendDef leader = LegendFor(pack.Tier);
+            LegendDef legend = LegendFor(pack.Tier);
             // На каждого кроме первого прибавка размера. SizeFactor растёт — растёт и награда,
             // оно уже есть в стоимости набега; отдельной выгоды здесь нет, иначе дважды.
             int players = Mathf.Max(1, ZNet.instance.GetNrOfPlayers());
@@ -230,9 +230,9 @@ namespace ValdeTra.Invasions
                 Phase = InvasionPhase.Announced,
                 PhaseSince = Time.time,
                 SizeFactor = 1f + PackConfig.InvasionSizePerPlayer.Value * (players - 1),
-                LegendId = leader == null ? null : leader.Id,
+                LegendId = legend == null ? null : legend.Id,
                 Total = Mathf.RoundToInt(pack.Units.Sum(u => (u.Count.ElementAtOrDefault(0) + u.Count.ElementAtOrDefault(1)) / 2f) * (1f + PackConfig.InvasionSizePerPlayer.Value * (players - 1)))
-                    + (pack.Leader != null ? 1 : 0) + (leader != null ? 1 : 0)
+                    + (pack.Leader != null ? 1 : 0) + (legend != null ? 1 : 0)
             };
             _nextBroadcast = 0f;
             // Сохраняется сразу: началось вторжение — кулдаун уже отсчитывается, даже если сервер рестартанёт до конца драки.
@@ -599,10 +599,10 @@ namespace ValdeTra.Invasions
             if (outcome == InvasionPhase.Repelled && (inv.Fighters.Count > 0 || inv.Present.Count > 0))
             {
                 Warband pack = InvasionCatalog.ForTier(inv.Tier);
-                LegendDef leader = LegendCatalog.Get(inv.LegendId ?? "");
+                LegendDef legend = LegendCatalog.Get(inv.LegendId ?? "");
                 // Example: 100 points, SizeFactor 1.5, legend 50 and multiplier 1 give (150 + 50)
                 // × 1 = 200. A missing warband counts as 100 points.
-                float value = ((pack?.Points ?? 100f) * Mathf.Max(1f, inv.SizeFactor) + (leader?.Points ?? 0f))
+                float value = ((pack?.Points ?? 100f) * Mathf.Max(1f, inv.SizeFactor) + (legend?.Points ?? 0f))
                     * PackConfig.InvasionRewardMultiplier.Value;
                 // Fighters take a full share. Bystanders take BystanderShare only if someone
                 // fought; otherwise everyone present shares equally.
