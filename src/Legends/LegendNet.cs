@@ -34,17 +34,17 @@ namespace ValdeTra.Legends
 
         internal static void Register()
         {
-            var znet = ZRoutedRpc.instance;
-            znet.Register<ZPackage>(SpawnRpc, (sender, pkg) =>
+            var routed = ZRoutedRpc.instance;
+            routed.Register<ZPackage>(SpawnRpc, (sender, pkg) =>
             {
                 if (sender == ZRoutedRpc.instance.GetServerPeerID()) LegendSpawner.Spawn(pkg.ReadString(), pkg.ReadString());
             });
-            znet.Register<ZPackage>(NoticeRpc, RPC_Notice);
+            routed.Register<ZPackage>(NoticeRpc, RPC_Notice);
             if (ZNet.instance.IsServer())
             {
-                znet.Register<ZPackage>(SpawnedRpc, RPC_Spawned);
-                znet.Register<ZPackage>(KilledRpc, RPC_Killed);
-                znet.Register(HelloRpc, sender => LegendServer.Instance?.SendCurrentTo(sender));
+                routed.Register<ZPackage>(SpawnedRpc, RPC_Spawned);
+                routed.Register<ZPackage>(KilledRpc, RPC_Killed);
+                routed.Register(HelloRpc, sender => LegendServer.Instance?.SendCurrentTo(sender));
             }
 
             Pins.Clear();
@@ -66,15 +66,15 @@ namespace ValdeTra.Legends
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), SpawnedRpc, pkg);
         }
 
-        internal static void ReportKilled(string key, Dictionary<long, (string peer, float score)> damagers)
+        internal static void ReportKilled(string key, Dictionary<long, (string name, float score)> damagers)
         {
             ZPackage pkg = new();
             pkg.Write(key);
             pkg.Write(damagers.Count);
-            foreach (KeyValuePair<long, (string peer, float score)> d in damagers)
+            foreach (KeyValuePair<long, (string name, float score)> d in damagers)
             {
                 pkg.Write(d.Key);
-                pkg.Write(d.Value.peer ?? "");
+                pkg.Write(d.Value.name ?? "");
                 pkg.Write(d.Value.score);
             }
 
@@ -95,7 +95,7 @@ namespace ValdeTra.Legends
         {
             string key = pkg.ReadString();
             int count = pkg.ReadInt();
-            Dictionary<long, (string peer, float score)> damagers = new();
+            Dictionary<long, (string name, float score)> damagers = new();
             for (int i = 0; i < count; i++)
                 damagers[pkg.ReadLong()] = (pkg.ReadString(), pkg.ReadSingle());
             LegendServer.Instance?.OnKilled(key, damagers);

@@ -30,7 +30,7 @@ namespace ValdeTra.Legends
             Instance._savePath = Path.Combine(Paths.ConfigPath, "ValdeTra", "boards",
                 $"legends_{fileName}_{znet.GetWorldUID()}.bin");
             Instance.Load();
-            Instance._nextCheck = Time.time + LateForgetSeconds;
+            Instance._nextCheck = Time.time + FirstCheckDelaySeconds;
         }
 
         private void OnDestroy()
@@ -45,7 +45,7 @@ namespace ValdeTra.Legends
         private readonly Random _random = new();
         private string _savePath;
         private const float LateRetrySeconds = 5f;
-        private const float LateForgetSeconds = 60f;
+        private const float FirstCheckDelaySeconds = 60f;
         // Появилась, когда сервер уже перестал ждать ответа на спавн: убираем её вместе с охраной.
         private IEnumerator RemoveLate(LegendDef legend, string key, ZDOID id)
         {
@@ -131,9 +131,9 @@ namespace ValdeTra.Legends
             if (_pendingKey != null)
                 return Loc.T("Легенда уже появляется", "A legend is already appearing");
 
-            List<(long, Vector3)> candidates = Candidates();
+            List<(long peer, Vector3 pos)> candidates = Candidates();
             if (forcedPeer.HasValue) // отладка: именно этот игрок, если он есть в списке
-                candidates = candidates.Where(p => p.Item1 == forcedPeer.Value).ToList();
+                candidates = candidates.Where(p => p.peer == forcedPeer.Value).ToList();
             if (candidates.Count == 0) return Loc.T("Нет игроков", "No players");
 
             // Потолок тиров — по прогрессу этого мира.
@@ -165,9 +165,9 @@ namespace ValdeTra.Legends
             return Loc.T("Ни один игрок не стоит в биоме с доступной легендой", "No player stands in a biome with an available legend");
         }
 
-        private static List<(long, Vector3)> Candidates()
+        private static List<(long peer, Vector3 pos)> Candidates()
         {
-            List<(long, Vector3)> peers = ZNet.instance.GetPeers()
+            List<(long peer, Vector3 pos)> peers = ZNet.instance.GetPeers()
                 .Where(p => p.IsReady()).Select(p => (p.m_uid, p.m_refPos)).ToList();
             // На сервере он сам ещё и игрок — иначе одиночный мир лишился бы легенды.
             if (!ZNet.instance.IsDedicated() && Player.m_localPlayer != null)
@@ -208,7 +208,7 @@ namespace ValdeTra.Legends
                 radius, "");
         }
 
-        internal void OnKilled(string key, Dictionary<long, (string peer, float score)> damagers)
+        internal void OnKilled(string key, Dictionary<long, (string name, float score)> damagers)
         {
             if (_active == null || _active.Key != key) return;
             LegendDef legend = LegendCatalog.Get(_active.Id);
@@ -217,7 +217,7 @@ namespace ValdeTra.Legends
             if (legend == null) return;
 
             // Сага запоминает всех, кто её бил; они же делят награду.
-            SagaServer.Instance?.LegendSlain(legend, damagers.Select(d => (d.Key, d.Value.peer)));
+            SagaServer.Instance?.LegendSlain(legend, damagers.Select(d => (d.Key, d.Value.name)));
             if (damagers.Count == 0)
             {
                 LegendNet.Announce(LegendNotice.Killed, legend, key, Vector3.zero, 0f,
@@ -231,7 +231,7 @@ namespace ValdeTra.Legends
                 damagers, true);
 
             string names = string.Join(", ", damagers.OrderByDescending(d => d.Value.score)
-                .Take(3).Select(d => d.Value.peer));
+                .Take(3).Select(d => d.Value.name));
             LegendNet.Announce(LegendNotice.Killed, legend, key, Vector3.zero, 0f,
                 Loc.Both("Её одолели: " + names + ". Награда ждёт у доски контрактов",
                          "Slain by: " + names + ". Rewards are waiting at the contract board"), 0);
