@@ -329,7 +329,7 @@ internal sealed class FeastTable : MonoBehaviour
     {
         // Layers are 2 cm bands of vertex height; the top layer must cover at least 80 % of the
         // largest mesh's footprint.
-        const float teaspoon = 0.02f, byArea = 0.8f;
+        const float bandHeight = 0.02f, byArea = 0.8f;
         Matrix4x4 toObject = prefab.transform.worldToLocalMatrix;
         List<Vector3> best = null;
         float bestFootprint = 0f;
@@ -355,7 +355,7 @@ internal sealed class FeastTable : MonoBehaviour
         // Only vertices above half the top height count, so legs and feet cannot pass as the
         // tabletop; bands are tried from the highest down.
         foreach (var layer in best.Where(p => p.y > top / 2f)
-            .GroupBy(p => Mathf.FloorToInt(p.y / teaspoon))
+            .GroupBy(p => Mathf.FloorToInt(p.y / bandHeight))
             .OrderByDescending(g => g.Key))
         {
             var points = layer.ToList();

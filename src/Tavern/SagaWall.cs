@@ -374,13 +374,13 @@ namespace ValdeTra.Tavern
             int lo = e.x <= e.y && e.x <= e.z ? 0 : (e.z <= e.y ? 2 : 1);
             Vector3 axis = lo == 0 ? Vector3.right : (lo == 2 ? Vector3.forward : Vector3.up);
             // This is the side of the centre the attach point lies on along that axis; zero counts
-            // as positive. With the attach point at −z, hub is back and the turn onto +Z is half a
+            // as positive. With the attach point at −z, facing is back and the turn onto +Z is half a
             // revolution.
             float towards = Mathf.Sign(Vector3.Dot(toFace - b.center, axis));
-            Vector3 hub = axis * (towards == 0 ? 1f : towards);
-            Quaternion orient = lo == 1 ? Quaternion.identity : Quaternion.FromToRotation(hub, Vector3.forward);
+            Vector3 facing = axis * (towards == 0 ? 1f : towards);
+            Quaternion orient = lo == 1 ? Quaternion.identity : Quaternion.FromToRotation(facing, Vector3.forward);
             _standRotation = orient * lean;
-            Plugin.Log.LogInfo($"Saga wall: item stand faces {hub} (plaque {e}), turned onto +Z");
+            Plugin.Log.LogInfo($"Saga wall: item stand faces {facing} (plaque {e}), turned onto +Z");
             return _standRotation.Value;
         }
 

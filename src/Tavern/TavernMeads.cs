@@ -148,13 +148,13 @@ namespace ValdeTra.Tavern
             }
             string itemName = "LC_Mead_" + def.Id;
             string baseName = "LC_MeadBase_" + def.Id;
-            string look = def.Effect();
+            string effectText = def.Effect();
             // The same drunkenness line goes into the description and the tooltip.
-            string glass = Loc.T($"Хмель +{def.Drunkenness}", $"Drunkenness +{def.Drunkenness}");
+            string drunkennessText = Loc.T($"Хмель +{def.Drunkenness}", $"Drunkenness +{def.Drunkenness}");
             var clone = new CustomItem(itemName, meadSource, new ItemConfig
             {
                 Name = def.Name(),
-                Description = Loc.T($"Хмельная медовуха таверны. {look}. {glass}.", $"A tavern mead. {look}. {glass}."),
+                Description = Loc.T($"Хмельная медовуха таверны. {effectText}. {drunkennessText}.", $"A tavern mead. {effectText}. {drunkennessText}."),
             });
             // Only the mead is checked here; when the base clone fails later, the mead is already
             // registered.
@@ -171,7 +171,7 @@ namespace ValdeTra.Tavern
             status.m_category = Category;
             // Read after RenderIcon, so the rendered icon is used when it succeeded.
             status.m_icon = shared.m_icons.Length > 0 ? shared.m_icons[0] : null;
-            status.m_tooltip = look + "\n" + glass;
+            status.m_tooltip = effectText + "\n" + drunkennessText;
             // The configured minutes turned into seconds: 30 minutes gives 1800.
             status.m_ttl = PackConfig.MeadMinutes.Value * 60f;
             status.Drunkenness = def.Drunkenness;
@@ -188,7 +188,7 @@ namespace ValdeTra.Tavern
             ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(status, false));
             ItemManager.Instance.AddItem(clone);
             // the base, shown with the mead's tooltip
-            var tavern = new CustomItem(baseName, baseSource, new ItemConfig
+            var baseItem = new CustomItem(baseName, baseSource, new ItemConfig
             {
                 Name = def.BaseName(),
                 Description = Loc.T("Сварена у стойки трактирщика. Поставьте в ферментер — выйдет 6 медовух.",
@@ -198,12 +198,12 @@ namespace ValdeTra.Tavern
                 MinStationLevel = def.Level,
                 Requirements = requirements.ToArray()
             });
-            if (!tavern.IsValid()) { Plugin.Log.LogError($"Tavern mead {def.Id}: could not clone {baseSource}"); return false; }
+            if (!baseItem.IsValid()) { Plugin.Log.LogError($"Tavern mead {def.Id}: could not clone {baseSource}"); return false; }
             // The base's tooltip then shows the mead it turns into.
-            tavern.ItemDrop.m_itemData.m_shared.m_appendToolTip = clone.ItemDrop;
-            Tint(tavern.ItemPrefab, def.Color, 0.5f);
-            RenderIcon(tavern.ItemPrefab, tavern.ItemDrop.m_itemData.m_shared);
-            ItemManager.Instance.AddItem(tavern);
+            baseItem.ItemDrop.m_itemData.m_shared.m_appendToolTip = clone.ItemDrop;
+            Tint(baseItem.ItemPrefab, def.Color, 0.5f);
+            RenderIcon(baseItem.ItemPrefab, baseItem.ItemDrop.m_itemData.m_shared);
+            ItemManager.Instance.AddItem(baseItem);
             ItemManager.Instance.AddItemConversion(new CustomItemConversion(new FermenterConversionConfig
             {
                 FromItem = baseName,

@@ -95,32 +95,32 @@ namespace ValdeTra.Tavern
                 CraftingStation = CraftingStations.Workbench,
                 Requirements = StoragePieces.ParseRecipe(PackConfig.CounterRecipe.Value)
             };
-            var cask = new CustomPiece("LC_TavernCounter", StationSource, config);
+            var piece = new CustomPiece("LC_TavernCounter", StationSource, config);
             // An invalid piece or a source prefab with no CraftingStation both end in the error
             // below.
-            var station = cask.IsValid() ? cask.PiecePrefab.GetComponent<CraftingStation>() : null;
+            var station = piece.IsValid() ? piece.PiecePrefab.GetComponent<CraftingStation>() : null;
             if (station == null)
             {
                 Plugin.Log.LogError("Could not create the innkeeper's counter from piece_workbench");
                 return null;
             }
 
-            var prefab = cask.PiecePrefab;
+            var prefab = piece.PiecePrefab;
 
             // Lift the station's working parts out of the bench while the counter's
             // model is built, then put them back on the prefab.
-            var grave = new GameObject("LC_StationParts");
+            var partsHolder = new GameObject("LC_StationParts");
             // The holder stays inactive, so the lifted parts do nothing while they sit outside the
             // prefab.
-            grave.SetActive(false);
-            var keeps = LiftStationParts(prefab, station, grave.transform);
+            partsHolder.SetActive(false);
+            var keeps = LiftStationParts(prefab, station, partsHolder.transform);
 
             // The parts are lifted before this call so that building the model cannot remove them.
             var model = TavernModels.BuildCounter(prefab);
             // SetParent with true keeps each part's world position, so the parts return to where
             // they stood on the bench.
             foreach (var keep in keeps) keep.SetParent(prefab.transform, true);
-            UnityEngine.Object.DestroyImmediate(grave);
+            UnityEngine.Object.DestroyImmediate(partsHolder);
 
             // Effect areas left without a collider of their own are removed.
             foreach (var area in prefab.GetComponentsInChildren<EffectArea>(true)
@@ -157,11 +157,11 @@ namespace ValdeTra.Tavern
                 station.m_useAnimation = effects.m_useAnimation;
             }
 
-            PieceUtil.RenderIcon(cask.Piece);
+            PieceUtil.RenderIcon(piece.Piece);
             // The station's icon is taken from the freshly rendered piece icon, so it must come
             // after RenderIcon.
-            station.m_icon = cask.Piece.m_icon;
-            PieceManager.Instance.AddPiece(cask);
+            station.m_icon = piece.Piece.m_icon;
+            PieceManager.Instance.AddPiece(piece);
             return station;
         }
 
