@@ -123,10 +123,10 @@ internal sealed class FeastTable : MonoBehaviour
         => PieceUtil.ApplyRecipe("LC_FeastTable", PackConfig.FeastTableRecipe.Value, Description);
 
     private static string Description => Loc.T(
-        $"Стол на {Slots} блюд и {8} мест. Разложите {MinDishes} и больше разных блюд у таверны " +
+        $"Стол на {Slots} блюд и {Seats} мест. Разложите {MinDishes} и больше разных блюд у таверны " +
         "со стойкой 3-го уровня и поднимите кубок медовухи таверны — начнётся пир. Чем больше " +
         "гостей, тем он сильнее; одному кубок поднимет Сигрун.",
-        $"Holds {Slots} dishes and seats 8. Lay out {MinDishes} or more different dishes near a " +
+        $"Holds {Slots} dishes and seats {Seats}. Lay out {MinDishes} or more different dishes near a " +
         "tavern whose counter is level 3 and raise a cup of tavern mead to start a feast. The " +
         "more guests, the stronger it is; a lone guest drinks with Sigrun.");
 
@@ -453,7 +453,7 @@ internal sealed class FeastTable : MonoBehaviour
             return;
         // Joining from a seat skips the dish and level checks that Raise applies when opening a
         // toast.
-        TavernNet.Raise(id, table.transform.position, Tavern.LevelNear(table.transform.position, 30f));
+        TavernNet.Raise(id, table.transform.position, Tavern.LevelNear(table.transform.position, TavernNet.CounterRadius));
     }
 
     /// <summary>
@@ -572,15 +572,15 @@ internal sealed class FeastTable : MonoBehaviour
             user.Message(MessageHud.MessageType.Center, Loc.T("Чтобы поднять кубок, нужна медовуха таверны", "You need a tavern mead to raise a cup"));
             return;
         }
-        int level = Tavern.LevelNear(transform.position, 30f);
+        int level = Tavern.LevelNear(transform.position, TavernNet.CounterRadius);
         // The level and dish checks apply only to opening a new toast.
         if (!TavernNet.ToastOpen(id))
         {
-            if (level < 3)
+            if (level < Tavern.FeastLevel)
             {
                 user.Message(MessageHud.MessageType.Center, Loc.T(
-                    $"Пир — только у таверны со стойкой {3}-го уровня (очаг с вертелом) не дальше {30f:0} м",
-                    $"A feast needs a tavern counter of level {3} (with the spit hearth) within {30f:0} m"));
+                    $"Пир — только у таверны со стойкой {Tavern.FeastLevel}-го уровня (очаг с вертелом) не дальше {TavernNet.CounterRadius:0} м",
+                    $"A feast needs a tavern counter of level {Tavern.FeastLevel} (with the spit hearth) within {TavernNet.CounterRadius:0} m"));
                 return;
             }
             if (Dishes() < MinDishes)

@@ -115,7 +115,7 @@ namespace ValdeTra.Tavern
                 (2f,    State()),
                 (1.2f,  Stats()),
                 (1.5f,  Saga()),
-                (level >= 2 ? 0.8f : 0f, MeadAdvice()),
+                (level >= Tavern.MeadsLevel ? 0.8f : 0f, MeadAdvice()),
                 (0.8f,  Herself()),
             };
             // Без кандидатов группа улетает, чтобы не разбавлять прочие веса.
@@ -476,9 +476,9 @@ namespace ValdeTra.Tavern
         private static List<string> Invitations(int level)
         {
             // Показываем только ближайшую недостающую ступень: иначе сказка, а не совет.
-            if (level < 2)
+            if (level < Tavern.MeadsLevel)
                 return new List<string> { Loc.T("Одной стойкой сыт не будешь. Поставь рядом бочку — и я сварю что покрепче.", "A counter alone won't get you far. Set a barrel beside it and I'll brew something stronger.") };
-            if (level < 3)
+            if (level < Tavern.FeastLevel)
                 return new List<string> { Loc.T("Сложи очаг с вертелом — и тут будут пиры, о которых споют скальды.", "Build a spit hearth and there'll be feasts the skalds sing about.") };
 
             // Level 3 and above lists feast advice. Talk drops this group entirely while a

@@ -78,7 +78,7 @@ internal static class TavernNet
 
     /// <summary>The tavern turns down a "toast" over the few cooked dishes the board offers.</summary>
     internal static string TooFewDishes() =>
-        Loc.T($"На столе нужно хотя бы {3} разных блюда", $"The table needs at least {3} different dishes");
+        Loc.T($"На столе нужно хотя бы {FeastTable.MinDishes} разных блюда", $"The table needs at least {FeastTable.MinDishes} different dishes");
 
     internal static void Hello()
     {
@@ -240,7 +240,7 @@ internal static class TavernNet
         var minutes = PackConfig.CelebrationMinutes.Value;
         string where;
         var counter = Tavern.CounterNear(
-            player.transform.position, 100000f, 3);
+            player.transform.position, 100000f, Tavern.FeastLevel);
         if (counter != null)
         {
             var delta = counter.transform.position - player.transform.position;
@@ -248,8 +248,8 @@ internal static class TavernNet
                 $"The nearest tavern is {Mathf.RoundToInt(new Vector2(delta.x, delta.z).magnitude)} m {Direction(delta)}.");
         }
         else
-            where = Loc.T($"Найдите таверну со стойкой {3}-го уровня (очаг с вертелом).",
-                $"Find a tavern whose counter is level {3} (with the spit hearth).");
+            where = Loc.T($"Найдите таверну со стойкой {Tavern.FeastLevel}-го уровня (очаг с вертелом).",
+                $"Find a tavern whose counter is level {Tavern.FeastLevel} (with the spit hearth).");
         MessageHud.instance.QueueUnlockMsg(StorageWindow.ItemIcon("MeadTasty"),
             Loc.T("Праздник в таверне", "A feast at the tavern"),
             Loc.T($"{Loc.Pick(reason)}! {minutes} мин праздника. {where} У стойки — комфорт +3 и «Отдых».",
@@ -292,7 +292,7 @@ internal static class TavernNet
         if (!Tavern.CelebrationActive || player == null || player.IsDead() ||
             _claimedKey == _celebrationKey || !Tavern.Enabled)
             return;
-        if (Tavern.CounterNear(player.transform.position, BuffRadius, 3) == null)
+        if (Tavern.CounterNear(player.transform.position, BuffRadius, Tavern.FeastLevel) == null)
             return;
         _claimedKey = _celebrationKey;
         FeastEffects.ApplyCelebration(PackConfig.CelebrationBuffMinutes.Value * 60f);

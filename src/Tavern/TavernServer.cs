@@ -160,10 +160,10 @@ namespace ValdeTra.Tavern
             }
 
             // A new toast: this is where the tavern's requirements are decided.
-            if (counterLevel < 3)
+            if (counterLevel < Tavern.FeastLevel)
             {
-                TavernNet.Refuse(peer, Loc.Both($"Пир — только у таверны со стойкой {3}-го уровня (очаг с вертелом)",
-                    $"A feast needs a tavern counter of level {3} (with the spit hearth)"));
+                TavernNet.Refuse(peer, Loc.Both($"Пир — только у таверны со стойкой {Tavern.FeastLevel}-го уровня (очаг с вертелом)",
+                    $"A feast needs a tavern counter of level {Tavern.FeastLevel} (with the spit hearth)"));
                 return;
             }
             // Counts everyone within 12 m, including the one raising the toast.
@@ -173,10 +173,10 @@ namespace ValdeTra.Tavern
                     $"A toast needs at least {NeededGuests} at the table (within 12 m)"));
                 return;
             }
-            if (DishesOn(zdo).Count < 3)
+            if (DishesOn(zdo).Count < FeastTable.MinDishes)
             {
-                TavernNet.Refuse(peer, Loc.Both($"На столе нужно хотя бы {3} разных блюда",
-                    $"The table needs at least {3} different dishes"));
+                TavernNet.Refuse(peer, Loc.Both($"На столе нужно хотя бы {FeastTable.MinDishes} разных блюда",
+                    $"The table needs at least {FeastTable.MinDishes} different dishes"));
                 return;
             }
 
@@ -195,7 +195,7 @@ namespace ValdeTra.Tavern
         private static void Cheer(Vector3 position, long playerId, string name, (int kind, int index, string god) phrase)
         {
             foreach (var (peer, pos) in Players())
-                if (Vector3.Distance(pos, position) <= 40f) TavernNet.Cheer(peer, playerId, name, phrase);
+                if (Vector3.Distance(pos, position) <= TavernNet.ToastNoticeRadius) TavernNet.Cheer(peer, playerId, name, phrase);
         }
 
         // More guests and more distinct dishes than the floor buy a little more of the bonus,
@@ -211,9 +211,9 @@ namespace ValdeTra.Tavern
             else if (toast.Guests.Count < NeededGuests)
                 failure = Loc.Both($"Тост не удался: кубки подняли меньше {NeededGuests}",
                     $"The toast fell through: fewer than {NeededGuests} raised their cups");
-            else if (dishes.Count < 3)
-                failure = Loc.Both($"Тост не удался: на столе меньше {3} разных блюд",
-                    $"The toast fell through: fewer than {3} different dishes on the table");
+            else if (dishes.Count < FeastTable.MinDishes)
+                failure = Loc.Both($"Тост не удался: на столе меньше {FeastTable.MinDishes} разных блюд",
+                    $"The toast fell through: fewer than {FeastTable.MinDishes} different dishes on the table");
 
             if (failure != null)
             {
