@@ -207,7 +207,7 @@ namespace ValdeTra.Tavern
             for (int i = 0; i < count; i++) Entries.Add(SagaEntry.Read(pkg));
             // Only the newest hundred are kept. With 95 held and 10 appended, the first 5 are
             // dropped.
-            if (Entries.Count > 100) Entries.RemoveRange(0, Entries.Count - 100);
+            if (Entries.Count > SagaServer.SentEntries) Entries.RemoveRange(0, Entries.Count - SagaServer.SentEntries);
             Revision++;
         }
 

@@ -32,7 +32,7 @@ namespace ValdeTra.Tavern
 
         /// <summary>Coin a taken contract pays its taker besides the standing's own, 5%.</summary>
         internal static int ContractCoins(long playerId, int coins) =>
-            coins > 0 && ServerWorn(playerId) == "board2" ? coins + Mathf.Max(1, Mathf.RoundToInt(coins * 0.05f)) : coins;
+            coins > 0 && ServerWorn(playerId) == "board2" ? coins + Mathf.Max(1, Mathf.RoundToInt(coins * BoardCoins)) : coins;
 
         /// <summary>Extra coin on a caravan's earnings, 5%.</summary>
         internal static int CaravanBonus(long peer, int coins)
@@ -40,7 +40,7 @@ namespace ValdeTra.Tavern
             // Returns only the extra coin, not the new total. 100 coins give 5. 10 coins give 0,
             // because RoundToInt(0.5) rounds to the even number.
             if (coins <= 0 || !Enabled || SagaServer.Instance == null) return 0;
-            return SagaServer.Instance.WornIdOfPeer(peer) == "caravanfriend" ? Mathf.RoundToInt(coins * 0.05f) : 0;
+            return SagaServer.Instance.WornIdOfPeer(peer) == "caravanfriend" ? Mathf.RoundToInt(coins * CaravanPrices) : 0;
         }
 
         /// <summary>Sigrun's serving lasting 10% longer if she wears the lord's, 5% if the soul's.</summary>

@@ -52,7 +52,7 @@ internal sealed class SagaPlayer
     /// <summary>
     /// There are always 16 slots, whatever a package held.
     /// </summary>
-    public int[] Counts = new int[16];
+    public int[] Counts = new int[SagaTitles.StatCount];
     public string Choice = "";
     public readonly HashSet<string> Announced = [];
     public readonly HashSet<string> MeadKinds = [];

@@ -192,7 +192,7 @@ namespace ValdeTra.Tavern
             var any = false;
             // The 16 stats are walked by casting 0..15; this bound and the empty counts array in
             // FillTitles must grow together.
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < SagaTitles.StatCount; i++)
             {
                 var stat = (SagaStat)i;
                 // Players with a zero count are left out; the top three by count are shown.
@@ -215,7 +215,7 @@ namespace ValdeTra.Tavern
         {
             var me = SagaNet.Me;
             // Without your own record every count is zero, so no title counts as earned.
-            var counts = me?.Counts ?? new int[16];
+            var counts = me?.Counts ?? new int[SagaTitles.StatCount];
             // "" means wear the rarest earned title, "-" means wear none; each button is disabled
             // while its mode is already chosen.
             var choice = me?.Choice ?? "";
