@@ -104,7 +104,7 @@ namespace ValdeTra.Tavern
         {
             "legend_hunter" => Legends.LegendSpawner.LegendOf(target) != null ? 0.03f : 0f,
             "legend_slayer" => Legends.LegendSpawner.LegendOf(target) != null ? 0.05f : 0f,
-            "legend_bane" => Legends.LegendSpawner.LegendOf(target) != null ? BlessingLonger : 0f,
+            "legend_bane" => Legends.LegendSpawner.LegendOf(target) != null ? 0.08f : 0f,
             "hearth_defender" => IsInvader(target) ? 0.03f : 0f,
             "shield_wall" => IsInvader(target) ? 0.06f : 0f,
             "godbreaker" => target.IsBoss() ? 0.03f : 0f,

@@ -282,7 +282,7 @@ internal static class TavernNet
     {
         if (Tavern.CelebrationActive && Time.time >= _celebrationUntil)
             Tavern.CelebrationActive = false;
-        foreach (var expired in Toasts.Where(kv => kv.Value < Time.time - CounterRadius).Select(kv => kv.Key).ToList())
+        foreach (var expired in Toasts.Where(kv => kv.Value < Time.time - 30f).Select(kv => kv.Key).ToList())
         {
             Toasts.Remove(expired);
             Joined.Remove(expired);
