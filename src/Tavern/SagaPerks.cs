@@ -32,7 +32,7 @@ namespace ValdeTra.Tavern
 
         /// <summary>Coin a taken contract pays its taker besides the standing's own, 5%.</summary>
         internal static int ContractCoins(long playerId, int coins) =>
-            coins > 0 && ServerWorn(playerId) == "board2" ? coins + Mathf.Max(1, Mathf.RoundToInt(coins * 0.05f)) : coins;
+            coins > 0 && ServerWorn(playerId) == "board2" ? coins + Mathf.Max(1, Mathf.RoundToInt(coins * BoardCoins)) : coins;
 
         /// <summary>Extra coin on a caravan's earnings, 5%.</summary>
         internal static int CaravanBonus(long peer, int coins)
@@ -40,7 +40,7 @@ namespace ValdeTra.Tavern
             // Returns only the extra coin, not the new total. 100 coins give 5. 10 coins give 0,
             // because RoundToInt(0.5) rounds to the even number.
             if (coins <= 0 || !Enabled || SagaServer.Instance == null) return 0;
-            return SagaServer.Instance.WornIdOfPeer(peer) == "caravanfriend" ? Mathf.RoundToInt(coins * 0.05f) : 0;
+            return SagaServer.Instance.WornIdOfPeer(peer) == "caravanfriend" ? Mathf.RoundToInt(coins * CaravanPrices) : 0;
         }
 
         /// <summary>Sigrun's serving lasting 10% longer if she wears the lord's, 5% if the soul's.</summary>
@@ -104,7 +104,7 @@ namespace ValdeTra.Tavern
         {
             "legend_hunter" => Legends.LegendSpawner.LegendOf(target) != null ? 0.03f : 0f,
             "legend_slayer" => Legends.LegendSpawner.LegendOf(target) != null ? 0.05f : 0f,
-            "legend_bane" => Legends.LegendSpawner.LegendOf(target) != null ? BlessingLonger : 0f,
+            "legend_bane" => Legends.LegendSpawner.LegendOf(target) != null ? 0.08f : 0f,
             "hearth_defender" => IsInvader(target) ? 0.03f : 0f,
             "shield_wall" => IsInvader(target) ? 0.06f : 0f,
             "godbreaker" => target.IsBoss() ? 0.03f : 0f,
