@@ -15,7 +15,7 @@ namespace ValdeTra.Models
         internal static GameObject CopyVisual(string prefabName, Transform parent, string name)
         {
             GameObject source = PrefabManager.Instance.GetPrefab(prefabName);
-            if (source == (UnityEngine.Object)null)
+            if (source == null)
             {
                 Report.AppendLine("  " + name + ": no prefab " + prefabName);
                 return null;
@@ -39,7 +39,7 @@ namespace ValdeTra.Models
         internal static GameObject CopyLit(string prefabName, Transform parent, string name)
         {
             GameObject source = PrefabManager.Instance.GetPrefab(prefabName);
-            if (source == (UnityEngine.Object)null)
+            if (source == null)
             {
                 Report.AppendLine("  " + name + ": no prefab " + prefabName);
                 return null;
@@ -48,7 +48,7 @@ namespace ValdeTra.Models
             List<string> keepShown = light == null ? new List<string>() : (new [] {
                 light.m_enabledObject, light.m_enabledObjectLow, light.m_enabledObjectHigh }.Where(delegate (GameObject go)
             {
-                return go != (UnityEngine.Object)null;
+                return go != null;
             })).Select(delegate (GameObject go)
             {
                 // Paths are recorded against the source prefab because the same paths are then
@@ -59,7 +59,7 @@ namespace ValdeTra.Models
             {
                 return p != null;
             }).ToList();
-            if (light != null && light.m_fullObject != (UnityEngine.Object)null)
+            if (light != null && light.m_fullObject != null)
             {
                 string full = PathFrom(source.transform, light.m_fullObject.transform);
                 if (full != null)
@@ -68,7 +68,7 @@ namespace ValdeTra.Models
                 }
             }
 
-            string emptyPath = light != null && light.m_emptyObject != (UnityEngine.Object)null ? PathFrom(source.transform, light.m_emptyObject.transform) : null;
+            string emptyPath = light != null && light.m_emptyObject != null ? PathFrom(source.transform, light.m_emptyObject.transform) : null;
             GameObject copy = UnityEngine.Object.Instantiate<GameObject>(source, parent, false);
             copy.name = name;
             copy.transform.localPosition = Vector3.zero;
@@ -89,7 +89,7 @@ namespace ValdeTra.Models
                 {
                     // The empty state object is removed rather than hidden, so nothing is left
                     // that could show the unlit look.
-                    UnityEngine.Object.DestroyImmediate((UnityEngine.Object)transform2.gameObject, true);
+                    UnityEngine.Object.DestroyImmediate(transform2.gameObject, true);
                 }
             }
             foreach (string invisible in new[] { "worn", "broken", "wet" })
@@ -97,7 +97,7 @@ namespace ValdeTra.Models
                 Transform state = copy.transform.Find(invisible);
                 if (state != null)
                 {
-                    UnityEngine.Object.DestroyImmediate((UnityEngine.Object)state.gameObject, true);
+                    UnityEngine.Object.DestroyImmediate(state.gameObject, true);
                 }
             }
             StripToVisuals(copy);
@@ -111,9 +111,9 @@ namespace ValdeTra.Models
             // The walk stops at the root or at the scene top. When the target is not below the
             // root, IsChildOf rejects the path. The root itself yields null, because no names are
             // collected.
-            for (Transform t = target; (UnityEngine.Object)t != (UnityEngine.Object)null && t != (UnityEngine.Object)root; t = t.parent)
+            for (Transform t = target; t != null && t != root; t = t.parent)
             {
-                names.Insert(0, ((UnityEngine.Object)t).name);
+                names.Insert(0, t.name);
             }
             // The path is only returned for a strict descendant of root.
             return target.IsChildOf(root) && names.Count > 0 ? string.Join("/", names) : null;
@@ -126,26 +126,26 @@ namespace ValdeTra.Models
             // Matching is by type name only, so any type with one of these names is kept, whatever
             // its namespace.
             List<Component> allComponents = (from c in root.GetComponentsInChildren<Component>(true)
-                                            where c != (UnityEngine.Object)null && !KeepComponents.Contains(((object)c).GetType().Name)
+                                            where c != null && !KeepComponents.Contains(c.GetType().Name)
                                             select c).ToList();
             // Joints go before behaviours and the rest, because Unity refuses to destroy a
             // component, such as a Rigidbody, that another one on the object still requires.
             foreach (Joint j in allComponents.OfType<Joint>())
             {
-                UnityEngine.Object.DestroyImmediate((UnityEngine.Object)j, true);
+                UnityEngine.Object.DestroyImmediate(j, true);
             }
             foreach (MonoBehaviour b in allComponents.OfType<MonoBehaviour>())
             {
-                UnityEngine.Object.DestroyImmediate((UnityEngine.Object)b, true);
+                UnityEngine.Object.DestroyImmediate(b, true);
             }
             foreach (Component rest in allComponents.Where(delegate (Component c)
             {
                 // Entries destroyed in the earlier passes now compare equal to null and are
                 // skipped here.
-                return c != (UnityEngine.Object)null && !((object)c is MonoBehaviour);
+                return c != null && !(c is MonoBehaviour);
             }))
             {
-                UnityEngine.Object.DestroyImmediate((UnityEngine.Object)rest, true);
+                UnityEngine.Object.DestroyImmediate(rest, true);
             }
         }
 
@@ -172,11 +172,11 @@ namespace ValdeTra.Models
             // iterating transform would skip some of them.
             foreach (Transform old in prefab.transform.Cast<Transform>().ToList())
             {
-                UnityEngine.Object.DestroyImmediate((UnityEngine.Object)old.gameObject, true);
+                UnityEngine.Object.DestroyImmediate(old.gameObject, true);
             }
             foreach (Collider collider in prefab.GetComponents<Collider>())
             {
-                UnityEngine.Object.DestroyImmediate((UnityEngine.Object)collider, true);
+                UnityEngine.Object.DestroyImmediate(collider, true);
             }
             GameObject root = new GameObject("new");
             root.transform.SetParent(prefab.transform, false);
@@ -190,7 +190,7 @@ namespace ValdeTra.Models
             // prefab's layer so that it is treated the same as the rest of the piece.
             foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
             {
-                ((Component)t).gameObject.layer = prefab.layer;
+                t.gameObject.layer = prefab.layer;
             }
             GameObject newCollider = new GameObject("collider");
             newCollider.transform.SetParent(prefab.transform, false);
@@ -199,7 +199,7 @@ namespace ValdeTra.Models
             box.center = colliderCenter;
             box.size = colliderSize;
             WearNTear wnt = prefab.GetComponent<WearNTear>();
-            if (wnt != (UnityEngine.Object)null)
+            if (wnt != null)
             {
                 // Every wear state points at the one assembled root, and wet and fragments are
                 // cleared, so damage never switches to or spawns the removed originals.
@@ -209,7 +209,7 @@ namespace ValdeTra.Models
                 wnt.m_wet = null;
                 wnt.m_fragmentRoots = new GameObject[0];
             }
-            Plugin.Log.LogInfo((object)ValdeTra.Models.Kitbash.Report.ToString());
+            Plugin.Log.LogInfo(ValdeTra.Models.Kitbash.Report.ToString());
         }
 
         // Bounds of a part's own meshes, in its own coordinates, wherever the parent
@@ -222,18 +222,18 @@ namespace ValdeTra.Models
             MeshFilter[] array = part.GetComponentsInChildren<MeshFilter>(true);
             foreach (MeshFilter filter in array)
             {
-                if (!((UnityEngine.Object)filter.sharedMesh == (UnityEngine.Object)null))
+                if (!(filter.sharedMesh == null))
                 {
                     Bounds box = filter.sharedMesh.bounds;
                     // This carries the mesh's own space into the part's space, so child offsets,
                     // rotations and scales all count.
-                    Matrix4x4 meshToPart = toPart * ((Component)filter).transform.localToWorldMatrix;
+                    Matrix4x4 meshToPart = toPart * filter.transform.localToWorldMatrix;
                     for (int corner = 0; corner < 8; corner++)
                     {
                         // The bits of corner (0 to 7) pick the sign of each extent, which
                         // enumerates all eight box corners. Every corner is transformed because a
                         // rotated box's extremes are not its centre plus its extents.
-                        Vector3 local = box.center + Vector3.Scale(box.extents, new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (float)(((corner & 4) == 0) ? (-1) : 1)));
+                        Vector3 local = box.center + Vector3.Scale(box.extents, new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (((corner & 4) == 0) ? (-1) : 1)));
                         Vector3 point = meshToPart.MultiplyPoint3x4(local);
                         if (!any)
                         {
@@ -261,7 +261,7 @@ namespace ValdeTra.Models
         internal static void Fit(GameObject part, Vector3 center, Vector3 size, float yaw = 0f, bool keepAxes = false,
             bool collide = true)
         {
-            if ((UnityEngine.Object)part == (UnityEngine.Object)null)
+            if (part == null)
             {
                 return;
             }
@@ -269,7 +269,7 @@ namespace ValdeTra.Models
             {
                 foreach (Collider collider in part.GetComponentsInChildren<Collider>(true))
                 {
-                    UnityEngine.Object.DestroyImmediate((UnityEngine.Object)collider, true);
+                    UnityEngine.Object.DestroyImmediate(collider, true);
                 }
             }
             Transform t = part.transform;
@@ -327,14 +327,14 @@ namespace ValdeTra.Models
             // requested centre, so a piece whose pivot sits off its middle still lands where it
             // was asked.
             t.localPosition = center - t.localRotation * Vector3.Scale(scale, bounds.center);
-            ValdeTra.Models.Kitbash.Report.AppendLine(string.Format("  {0}: size {1:0.00}×{2:0.00}×{3:0.00} → {4:0.00}×{5:0.00}×{6:0.00}, centre {7}", ((UnityEngine.Object)part).name, native.x, native.y, native.z, size.x, size.y, size.z, center));
+            ValdeTra.Models.Kitbash.Report.AppendLine(string.Format("  {0}: size {1:0.00}×{2:0.00}×{3:0.00} → {4:0.00}×{5:0.00}×{6:0.00}, centre {7}", part.name, native.x, native.y, native.z, size.x, size.y, size.z, center));
         }
 
         // Stands a part on the given foot point, scaled evenly to the given height;
         // `spin` turns it about the vertical.
         internal static void Upright(GameObject part, Vector3 foot, float height, float spin = 0f)
         {
-            if ((UnityEngine.Object)part == (UnityEngine.Object)null)
+            if (part == null)
             {
                 return;
             }
@@ -350,7 +350,7 @@ namespace ValdeTra.Models
             // Height is aligned using min.y, so the lowest point rests on foot.y. x and z use the
             // rotated centre, so the piece is centred over the foot whatever its spin.
             t.localPosition = new Vector3(foot.x - rotatedCenter.x, foot.y - now.min.y * scale, foot.z - rotatedCenter.z);
-            ValdeTra.Models.Kitbash.Report.AppendLine(string.Format("  {0}: height {1:0.00} → {2:0.00}, foot {3}", ((UnityEngine.Object)part).name, now.size.y, height, foot));
+            ValdeTra.Models.Kitbash.Report.AppendLine(string.Format("  {0}: height {1:0.00} → {2:0.00}, foot {3}", part.name, now.size.y, height, foot));
         }
 
         private static int[] Rank(Vector3 v)
@@ -386,14 +386,14 @@ namespace ValdeTra.Models
         internal static GameObject CopyRenderer(string prefabName, Transform parent, string name, Func<MeshRenderer, MeshFilter, float> score)
         {
             GameObject source = PrefabManager.Instance.GetPrefab(prefabName);
-            if (source == (UnityEngine.Object)null)
+            if (source == null)
             {
                 Report.AppendLine("  " + name + ": no prefab " + prefabName);
                 return null;
             }
             List<(MeshRenderer, MeshFilter)> parts = (from r in source.GetComponentsInChildren<MeshRenderer>(true)
                                                             select (r, r.GetComponent<MeshFilter>()) into x
-                                                            where (UnityEngine.Object)x.Item2 != (UnityEngine.Object)null && (UnityEngine.Object)x.Item2.sharedMesh != (UnityEngine.Object)null
+                                                            where x.Item2 != null && x.Item2.sharedMesh != null
                                                             select x).ToList();
             // The part list is written only once per prefab across all models, to keep the logs
             // short.
@@ -417,7 +417,7 @@ namespace ValdeTra.Models
                                    orderby x.Item3 descending
                                    select x)
                             .FirstOrDefault();
-            if ((UnityEngine.Object)best == (UnityEngine.Object)null)
+            if (best == null)
             {
                 Report.AppendLine("  " + name + ": no suitable part in " + prefabName);
                 return null;
@@ -426,10 +426,10 @@ namespace ValdeTra.Models
             // children. Placement is left to Fit or Upright.
             GameObject copy = new GameObject(name);
             copy.transform.SetParent(parent, false);
-            copy.layer = ((Component)best).gameObject.layer;
+            copy.layer = best.gameObject.layer;
             copy.AddComponent<MeshFilter>().sharedMesh = mesh.sharedMesh;
             copy.AddComponent<MeshRenderer>().sharedMaterials = best.sharedMaterials;
-            Report.AppendLine("  " + name + ": from " + prefabName + "/" + ((UnityEngine.Object)best).name + ", mesh " + ((UnityEngine.Object)mesh.sharedMesh).name + ", materials " + string.Join(",", from m in best.sharedMaterials
+            Report.AppendLine("  " + name + ": from " + prefabName + "/" + best.name + ", mesh " + mesh.sharedMesh.name + ", materials " + string.Join(",", from m in best.sharedMaterials
                                                                                                                                                   where (bool)m
                                                                                                                                                   select m.name));
             return copy;
