@@ -219,8 +219,7 @@ namespace ValdeTra.Models
             Matrix4x4 toPart = part.transform.worldToLocalMatrix;
             bool any = false;
             Bounds total = default(Bounds);
-            MeshFilter[] array = part.GetComponentsInChildren<MeshFilter>(true);
-            foreach (MeshFilter filter in array)
+            foreach (MeshFilter filter in part.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (!(filter.sharedMesh == null))
                 {
