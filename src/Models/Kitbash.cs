@@ -79,17 +79,17 @@ namespace ValdeTra.Models
             // skipped.
             foreach (string item in keepShown)
             {
-                Transform transform = copy.transform.Find(item);
-                ((transform != null) ? transform.gameObject : null)?.SetActive(true);
+                Transform shown = copy.transform.Find(item);
+                ((shown != null) ? shown.gameObject : null)?.SetActive(true);
             }
             if (emptyPath != null)
             {
-                Transform transform2 = copy.transform.Find(emptyPath);
-                if (transform2 != null)
+                Transform empty = copy.transform.Find(emptyPath);
+                if (empty != null)
                 {
                     // The empty state object is removed rather than hidden, so nothing is left
                     // that could show the unlit look.
-                    UnityEngine.Object.DestroyImmediate(transform2.gameObject, true);
+                    UnityEngine.Object.DestroyImmediate(empty.gameObject, true);
                 }
             }
             foreach (string invisible in new[] { "worn", "broken", "wet" })
