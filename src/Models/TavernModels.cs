@@ -24,12 +24,12 @@ namespace ValdeTra.Models
         /// </summary>
         internal static UnityEngine.Vector3 BuildCounter(UnityEngine.GameObject prefab)
         {
-            if (ModelLibrary.TryApply(prefab, "tavern_counter", out Transform gltf))
+            if (ModelLibrary.TryApply(prefab, "tavern_counter", out Transform authored))
             {
                 var light = ModelLibrary.Anchor("tavern_counter", "Light");
-                ModelLibrary.AddFlame(gltf, "LanternFlame", new[] { "piece_groundtorch_wood" },
+                ModelLibrary.AddFlame(authored, "LanternFlame", new[] { "piece_groundtorch_wood" },
                     light, LanternFlameScale);
-                ModelLibrary.AddLight(gltf, "Lantern", light, LanternColor, LanternRange,
+                ModelLibrary.AddLight(authored, "Lantern", light, LanternColor, LanternRange,
                     LanternIntensity);
                 var keeper = ModelLibrary.Anchor("tavern_counter", "Keeper");
                 // A model without a Keeper anchor still gets the default spot behind the counter.
@@ -109,9 +109,9 @@ namespace ValdeTra.Models
 
         internal static void BuildHearth(UnityEngine.GameObject prefab)
         {
-            if (ModelLibrary.TryApply(prefab, "tavern_hearth", out Transform gltf))
+            if (ModelLibrary.TryApply(prefab, "tavern_hearth", out Transform authored))
             {
-                ModelLibrary.AddFlame(gltf, "Fire", HearthFlame,
+                ModelLibrary.AddFlame(authored, "Fire", HearthFlame,
                     ModelLibrary.Anchor("tavern_hearth", "Fire"), HearthFlameScale);
                 return;
             }

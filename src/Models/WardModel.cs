@@ -20,12 +20,12 @@ namespace ValdeTra.Models
             // Index into BowlWidth; levels outside 1 to 4 use the nearest end width.
             int i = Mathf.Clamp(tier.Level, 1, BowlWidth.Length) - 1;
 
-            if (ModelLibrary.TryApply(prefab, "ward" + tier.Level, out Transform gltf))
+            if (ModelLibrary.TryApply(prefab, "ward" + tier.Level, out Transform authored))
             {
                 bool grand = tier.Level >= 4;
                 // Level 4 and above use the grand flame list and purple tint. The flame scale is
                 // the bowl width over 0.25, so 0.5 gives 2 and 1 gives 4.
-                ModelLibrary.AddFlame(gltf, "Flame", grand ? GrandFlames : tier.Flames,
+                ModelLibrary.AddFlame(authored, "Flame", grand ? GrandFlames : tier.Flames,
                     ModelLibrary.Anchor("ward" + tier.Level, "Fire"), BowlWidth[i] / 0.25f,
                     grand ? GrandFire : (Color?)null);
                 return;
