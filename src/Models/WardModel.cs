@@ -24,9 +24,9 @@ namespace ValdeTra.Models
             {
                 bool grand = tier.Level >= 4;
                 // Level 4 and above use the grand flame list and purple tint. The flame scale is
-                // the bowl width over 0.25, so 0.5 gives 2 and 1 gives 4.
+                // the bowl width over the torch flame width (0.25), so 0.5 gives 2 and 1 gives 4.
                 ModelLibrary.AddFlame(authored, "Flame", grand ? GrandFlames : tier.Flames,
-                    ModelLibrary.Anchor("ward" + tier.Level, "Fire"), BowlWidth[i] / 0.25f,
+                    ModelLibrary.Anchor("ward" + tier.Level, "Fire"), BowlWidth[i] / ModelLibrary.TorchFlameWidth,
                     grand ? GrandFire : (Color?)null);
                 return;
             }
