@@ -113,11 +113,11 @@ namespace ValdeTra.Models
             // On x the box runs from the chest's left face at -2.0 to x=1.0, which is half the 2 m
             // width. Its centre is -0.5 and its size 3.0.
             const float faceMinusX = ChestX - (0.9f * 0.5f);
-            const float faceZ = TableDepth;
-            box.center = new Vector3((faceMinusX + faceZ) / 2f, 0.62f, 0f);
+            const float facePlusX = TableDepth;
+            box.center = new Vector3((faceMinusX + facePlusX) / 2f, 0.62f, 0f);
             // The height 1.24 matches the top of the stacked chests (0.66 + 0.54 = 1.2), plus a
             // little.
-            box.size = new Vector3(faceZ - faceMinusX, 1.24f, TableDepth + 0.1f);
+            box.size = new Vector3(facePlusX - faceMinusX, 1.24f, TableDepth + 0.1f);
 
             WearNTear wnt = prefab.GetComponent<WearNTear>();
             if (wnt != null)
@@ -142,12 +142,12 @@ namespace ValdeTra.Models
         private static void BuildLedger(Transform root, GameObject table)
         {
             // The table's material is passed only as the shader fallback for the parchment.
-            Material shader = table != null ? table.GetComponentInChildren<MeshRenderer>(true)?.sharedMaterial : null;
+            Material shaderSource = table != null ? table.GetComponentInChildren<MeshRenderer>(true)?.sharedMaterial : null;
             // The pad is raised 12 mm above the top so it doesn't z-fight with it.
             Vector3 at = new Vector3(0.12f, Top + 0.012f, 0.05f);
 
             // the leather pad first, larger than the pages
-            GameObject pad = Parchment.Create(root, "LedgerCover", shader, 0, Parchment.Style.Leather);
+            GameObject pad = Parchment.Create(root, "LedgerCover", shaderSource, 0, Parchment.Style.Leather);
             pad.transform.localPosition = at;
             // Turned 90° on x so the quad lies flat, and 8° on y to sit a little askew.
             pad.transform.localRotation = Quaternion.Euler(90f, 8f, 0f);
@@ -156,7 +156,7 @@ namespace ValdeTra.Models
             // two ledger pages side by side, tilted slightly apart
             for (int side = -1; side <= 1; side += 2)
             {
-                GameObject page = Parchment.Create(root, side < 0 ? "LedgerLeft" : "LedgerRight", shader, side < 0 ? 0 : 1, Parchment.Style.Ledger);
+                GameObject page = Parchment.Create(root, side < 0 ? "LedgerLeft" : "LedgerRight", shaderSource, side < 0 ? 0 : 1, Parchment.Style.Ledger);
                 Transform t = page.transform;
                 // The turn is applied right to left: lay flat, tilt by ±6° about the page's own
                 // axis, then yaw 8° to match the pad.
