@@ -198,12 +198,11 @@ namespace ValdeTra.Models
                 {
                     // At each step it draws one point on each diagonal, so the two lines together
                     // form an X.
-                    foreach ((int, int) tuple in new[] { (cx + dy, cy + dy), (cx + dy, cy - dy) })
+                    foreach ((int x, int y) in new[] { (cx + dy, cy + dy), (cx + dy, cy - dy) })
                     {
-                        (int px2, int py2) = tuple;
-                        if (px2 >= 0 && py2 >= 0 && px2 < Width && py2 < Height)
+                        if (x >= 0 && y >= 0 && x < Width && y < Height)
                         {
-                            px[py2 * Width + px2] = new Color(0.6f, 0.1f, 0.08f);
+                            px[y * Width + x] = new Color(0.6f, 0.1f, 0.08f);
                         }
                     }
                 }
