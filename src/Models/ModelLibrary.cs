@@ -265,7 +265,7 @@ namespace ValdeTra.Models
             map.IndexOf("Bump", System.StringComparison.OrdinalIgnoreCase) >= 0 || map.IndexOf("Normal", System.StringComparison.OrdinalIgnoreCase) >= 0
                 ? Texture2D.normalTexture
                 : map.IndexOf("Occlusion", System.StringComparison.OrdinalIgnoreCase) >= 0
-                    ? (Texture)Texture2D.whiteTexture
+                    ? Texture2D.whiteTexture
                     : Texture2D.blackTexture;
 
         private static GameObject Load(string name)
