@@ -253,18 +253,18 @@ namespace ValdeTra
             var parts = Placeholder.Split(key);
             var slots = new System.Collections.Generic.List<int>();
             System.Text.StringBuilder sb = new System.Text.StringBuilder("^");
-            string anchor = "";
+            string probe = "";
             // This counts the non-whitespace characters of the literal text. "{0} x {1}" has 1 and
             // is skipped below.
-            int literalWords = 0;
+            int literalChars = 0;
             for (int i = 0; i < parts.Length; i++)
             {
                 if (i % 2 == 0)
                 {
                     sb.Append(Regex.Escape(parts[i]));
-                    literalWords += parts[i].Count(c => !char.IsWhiteSpace(c));
+                    literalChars += parts[i].Count(c => !char.IsWhiteSpace(c));
                     // On a tie in length, the first piece stays as the probe.
-                    if (parts[i].Length > anchor.Length) anchor = parts[i];
+                    if (parts[i].Length > probe.Length) probe = parts[i];
                 }
                 else
                 {
@@ -277,10 +277,10 @@ namespace ValdeTra
             }
             sb.Append("$");
             // Шаблон почти без постоянного текста совпал бы с чем угодно — такой пропускается.
-            if (literalWords < 2) return null;
+            if (literalChars < 2) return null;
             // Singleline lets a slot span line breaks. CultureInvariant keeps matching the same
             // under any system culture.
-            return new Template { Pattern = new Regex(sb.ToString(), RegexOptions.Singleline | RegexOptions.CultureInvariant), Slots = slots.ToArray(), Probe = anchor, Translation = translation };
+            return new Template { Pattern = new Regex(sb.ToString(), RegexOptions.Singleline | RegexOptions.CultureInvariant), Slots = slots.ToArray(), Probe = probe, Translation = translation };
         }
 
         private sealed class Template
