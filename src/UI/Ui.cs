@@ -452,18 +452,18 @@ namespace ValdeTra.UI
       // value. They stay on the stack so their own end tag is consumed by them and never closes an
       // outer span of the same name.
       var stack = new List<(string Tag, string Opening)>();
-      int cleanup = 0;
-      while (cleanup < text.Length)
+      int cursor = 0;
+      while (cursor < text.Length)
       {
-        if (text[cleanup] != '<' || !ParseTag(text, cleanup, out int end, out bool closing,
+        if (text[cursor] != '<' || !ParseTag(text, cursor, out int end, out bool closing,
           out string name, out string value))
         {
-          sb.Append(text[cleanup]);
-          cleanup++;
+          sb.Append(text[cursor]);
+          cursor++;
           continue;
         }
 
-        cleanup = end + 1;
+        cursor = end + 1;
         if (closing)
         {
           // A closing tag matches the innermost open span of that name. A closing tag with no open
