@@ -376,15 +376,15 @@ namespace ValdeTra.UI
     // The returned content column keeps a ContentSizeFitter so it grows with its children.
     internal static Transform Scroll(Transform parent, out ScrollRect scroll, float gap = 6f)
     {
-      var template = GUIManager.Instance.CreateScrollView(parent, false, true, 8f, 5f,
+      var scrollView = GUIManager.Instance.CreateScrollView(parent, false, true, 8f, 5f,
         GUIManager.Instance.ValheimScrollbarHandleColorBlock,
         new Color(0f, 0f, 0f, 0.2f), 100f, 100f);
-      var slot = Layout(template, flexWidth: 1f);
+      var slot = Layout(scrollView, flexWidth: 1f);
       slot.flexibleHeight = 1f;
       // The list takes the remaining space but never collapses below 60 px.
       slot.minHeight = 60f;
 
-      scroll = template.GetComponentInChildren<ScrollRect>();
+      scroll = scrollView.GetComponentInChildren<ScrollRect>();
       scroll.scrollSensitivity = 30f;
       Stretch((RectTransform)scroll.transform, 0f, 0f, 0f, 0f);
 
