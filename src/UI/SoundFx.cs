@@ -121,10 +121,10 @@ namespace ValdeTra.UI
                 : sound == "howl"
                     ? new[] { ("Wolf", (System.Func<GameObject, EffectList>)(go => go.GetComponent<BaseAI>()?.m_alertedEffects)) }
                 : new[] { ("Eikthyr", (System.Func<GameObject, EffectList>)(go => go.GetComponent<BaseAI>()?.m_alertedEffects)) };
-            foreach (var render in from)
+            foreach (var source in from)
             {
-                var prefab = ZNetScene.instance.GetPrefab(render.Prefab);
-                var fx = (prefab != null ? render.Effect(prefab) : null)?.m_effectPrefabs?
+                var prefab = ZNetScene.instance.GetPrefab(source.Prefab);
+                var fx = (prefab != null ? source.Effect(prefab) : null)?.m_effectPrefabs?
                     .Where(e => e?.m_prefab != null)
                     .Select(e => e.m_prefab.GetComponentInChildren<ZSFX>(true))
                     .FirstOrDefault(z => z != null && z.m_audioClips != null && z.m_audioClips.Length > 0);
