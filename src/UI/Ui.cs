@@ -376,15 +376,15 @@ namespace ValdeTra.UI
     // The returned content column keeps a ContentSizeFitter so it grows with its children.
     internal static Transform Scroll(Transform parent, out ScrollRect scroll, float gap = 6f)
     {
-      var template = GUIManager.Instance.CreateScrollView(parent, false, true, 8f, 5f,
+      var scrollView = GUIManager.Instance.CreateScrollView(parent, false, true, 8f, 5f,
         GUIManager.Instance.ValheimScrollbarHandleColorBlock,
         new Color(0f, 0f, 0f, 0.2f), 100f, 100f);
-      var slot = Layout(template, flexWidth: 1f);
+      var slot = Layout(scrollView, flexWidth: 1f);
       slot.flexibleHeight = 1f;
       // The list takes the remaining space but never collapses below 60 px.
       slot.minHeight = 60f;
 
-      scroll = template.GetComponentInChildren<ScrollRect>();
+      scroll = scrollView.GetComponentInChildren<ScrollRect>();
       scroll.scrollSensitivity = 30f;
       Stretch((RectTransform)scroll.transform, 0f, 0f, 0f, 0f);
 
@@ -452,18 +452,18 @@ namespace ValdeTra.UI
       // value. They stay on the stack so their own end tag is consumed by them and never closes an
       // outer span of the same name.
       var stack = new List<(string Tag, string Opening)>();
-      int cleanup = 0;
-      while (cleanup < text.Length)
+      int cursor = 0;
+      while (cursor < text.Length)
       {
-        if (text[cleanup] != '<' || !ParseTag(text, cleanup, out int end, out bool closing,
+        if (text[cursor] != '<' || !ParseTag(text, cursor, out int end, out bool closing,
           out string name, out string value))
         {
-          sb.Append(text[cleanup]);
-          cleanup++;
+          sb.Append(text[cursor]);
+          cursor++;
           continue;
         }
 
-        cleanup = end + 1;
+        cursor = end + 1;
         if (closing)
         {
           // A closing tag matches the innermost open span of that name. A closing tag with no open
