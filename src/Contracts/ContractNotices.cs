@@ -30,7 +30,7 @@ namespace ValdeTra.Contracts
             // One recipient goes to its peer alone; everything else goes to all and is filtered by
             // player ID on the receiving side.
             long peer = ids.Count == 1 ? PeerOf(ids[0]) : 0;
-            ZRoutedRpc.instance.InvokeRoutedRPC(peer != 0 ? peer : 0, NoticeRpc, pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(peer, NoticeRpc, pkg);
         }
 
         // Player ID -> that player's peer, as seen by the server. In single player that is the host's
