@@ -229,8 +229,9 @@ namespace ValdeTra.Storage
         private static readonly Dictionary<ZDOID, CountCache> Counts = new Dictionary<ZDOID, CountCache>();
 
         /// <summary>The objects of a point's surroundings, gathered per sector, and those that
-        /// match (FindObjects has no query, and its list is filled without clearing it).</summary>
-        internal static void Near(Vector3 center, float radius, List<ZDO> result, Predicate<ZDO> match)
+        /// match (FindObjects has no query, and its list is filled without clearing it); flat
+        /// measures the distance in XZ alone.</summary>
+        internal static void Near(Vector3 center, float radius, List<ZDO> result, Predicate<ZDO> match, bool flat = false)
         {
             if (ZDOMan.instance == null || ZoneSystem.instance == null) { return; }
             Vector2s zone = ZoneSystem.GetZone(center);
@@ -250,9 +251,10 @@ namespace ValdeTra.Storage
             }
             foreach (ZDO candidate in SectorTemp)
             {
-                // This distance is 3D, height included; ward coverage in WardAllows uses the XZ
-                // distance.
-                if (candidate != null && candidate.IsValid() && (candidate.GetPosition() - center).sqrMagnitude <= radiusSq && match(candidate))
+                // This distance is 3D, height included, unless flat; ward coverage in WardAllows
+                // uses the XZ distance.
+                if (candidate != null && candidate.IsValid() && (flat ? Utils.DistanceXZ(candidate.GetPosition(), center) <= radius
+                    : (candidate.GetPosition() - center).sqrMagnitude <= radiusSq) && match(candidate))
                 {
                     result.Add(candidate);
                 }
@@ -300,21 +302,9 @@ namespace ValdeTra.Storage
             foreach (float radius in _wards.Values) { reach = Mathf.Max(reach, radius); }
 
             WardTemp.Clear();
-            if (ZDOMan.instance != null && ZoneSystem.instance != null)
-            {
-                Vector2s zone = ZoneSystem.GetZone(point);
-                int zones = Mathf.CeilToInt((reach + 1f) / ZoneSystem.instance.m_zoneSize) + 1;
-                Visited.Clear();
-                for (int x = zone.x - zones; x <= zone.x + zones; x++)
-                {
-                    for (int y = zone.y - zones; y <= zone.y + zones; y++)
-                    {
-                        ZDOMan.instance.FindObjects(new Vector2s(x, y), WardTemp, Visited);
-                    }
-                }
-                // Height is not filtered here; each ward's own XZ radius is checked below.
-                WardTemp.RemoveAll(z => z == null || !z.IsValid() || !_wards.ContainsKey(z.GetPrefab()));
-            }
+            // Flat, as each ward's own XZ radius is checked below: a ward high above or below
+            // the point still covers it.
+            Near(point, reach + 1f, WardTemp, z => _wards.ContainsKey(z.GetPrefab()), flat: true);
             bool denied = false;
             foreach (ZDO ward in WardTemp)
             {
