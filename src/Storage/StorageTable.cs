@@ -346,6 +346,10 @@ namespace ValdeTra.Storage
             Op op = (Op)pkg.ReadInt();
             long playerId = pkg.ReadLong();
             bool isAdmin = pkg.ReadBool();
+            if (playerId != SenderPlayerId(sender))
+            {
+                return;
+            }
             TableData data = ReadData();
             DropExpiredReserves(data);
             switch (op)
@@ -421,6 +425,19 @@ namespace ValdeTra.Storage
                     break;
             }
             _nview.GetZDO().Set(DataKey, data.Serialize());
+        }
+
+        /// <summary>Игрок, за которого играет приславший: автор берётся не из пакета, а по его персонажу.</summary>
+        private static long SenderPlayerId(long sender)
+        {
+            if (sender == ZRoutedRpc.instance.m_id)
+            {
+                return Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+            }
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            ZDO zdo = peer != null ? ZDOMan.instance.GetZDO(peer.m_characterID)
+                : Player.GetAllPlayers().Select(p => p.m_nview.GetZDO()).FirstOrDefault(z => z != null && z.GetOwner() == sender);
+            return zdo != null ? zdo.GetLong(ZDOVars.s_playerID, 0L) : 0L;
         }
 
         /// <summary>Снимает протухшие резервы перед любой операцией владельца над данными.</summary>
