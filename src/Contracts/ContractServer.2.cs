@@ -446,6 +446,8 @@ namespace ValdeTra.Contracts
             string name = pkg.ReadString();
             int id = pkg.ReadInt();
             string text = pkg.ReadString();
+            // A peer acts only for the player whose character it plays.
+            if (SenderPlayerId(sender) != playerId) return;
             PlayerContracts player = _state.GetOrAddPlayer(playerId, name);
 
             switch (action)
@@ -531,6 +533,15 @@ namespace ValdeTra.Contracts
                     break;
             }
             Changed();
+        }
+
+        private static long SenderPlayerId(long sender)
+        {
+            if (sender == ZRoutedRpc.instance.m_id)
+                return ZNet.instance.IsDedicated() || Player.m_localPlayer == null ? 0L : Player.m_localPlayer.GetPlayerID();
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            ZDO zdo = peer != null ? ZDOMan.instance.GetZDO(peer.m_characterID) : null;
+            return zdo != null ? zdo.GetLong(ZDOVars.s_playerID, 0L) : 0L;
         }
 
         /// <summary>A hand-in arrives as a list of prefab:amount pairs.</summary>
